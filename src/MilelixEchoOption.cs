@@ -9,22 +9,6 @@ using System.Diagnostics;
 
 namespace PrilaVia
 {
-    interface IEchoOps
-    {
-        string AppVersion();
-        string Executable();
-        List<AppConfigLocation> Locations();
-        byte[] Key();
-        byte[] Read(string path);
-        void Write(string path, byte[] data);
-        string Backup(IList<AppConfigLocation> files);
-        CommandResult RunOption(string executable, string arguments);
-        CommandResult RunOptionAsSystem(string executable, string arguments);
-        bool Administrator { get; }
-        void Wait(int milliseconds);
-        void Log(string text);
-    }
-
     static class MilelixEchoOption
     {
         internal static readonly Version MinimumApp = new Version(10, 9, 9, 204);

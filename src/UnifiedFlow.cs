@@ -6,20 +6,6 @@ using System.Threading;
 
 namespace PrilaVia
 {
-    internal interface IUnifiedSiteSource
-    {
-        SiteRelease SiteLatest();
-    }
-
-    internal interface IUnifiedExtras
-    {
-        ExtraOutcome FixOldCopies();
-
-        ExtraOutcome FixServerReach();
-
-        ExtraOutcome FixEcho();
-    }
-
     internal static class UnifiedFlow
     {
         internal const string ServerOlderStage = "\u0633\u0631\u0648\u0631 \u0628\u0647\u200c\u0631\u0648\u0632\u0631\u0633\u0627\u0646\u06cc";
