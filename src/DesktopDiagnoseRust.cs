@@ -252,7 +252,7 @@ namespace PrilaVia
             bool healthy = results.All(a => MilelixScanFacts.Resolved(a.Value));
             // The "4" in the advice text must stay in step with the 4000 ms timeout passed to
             // Resolve above.
-            Add(healthy ? DiagnosticLevel.Ok : DiagnosticLevel.Warning, "تبدیل نام سرورهای dalmeza (DNS)", serverText + ". " + resultText + ".", healthy ? "تبدیل نام کار می‌کند؛ اقدامی لازم نیست." : "تبدیل نام نشانی‌های dalmeza در " + 4 + " ثانیه انجام نشد؛ اینترنت، DNS کارت شبکه یا فیلترشکن را بررسی کنید.", 30, actionKind: healthy ? DiagnosticActionKind.None : DiagnosticActionKind.FixDns, actionText: healthy ? null : "بررسی و اصلاح DNS");
+            Add(healthy ? DiagnosticLevel.Ok : DiagnosticLevel.Warning, "تبدیل نام سرورهای dalmeza (DNS)", serverText + ". " + resultText + ".", healthy ? "تبدیل نام کار می‌کند؛ اقدامی لازم نیست." : "تبدیل نام نشانی‌های dalmeza در " + 4 + " ثانیه انجام نشد؛ اینترنت، DNS کارت شبکه یا فیلترشکن را بررسی کنید.", 30, actionKind: healthy ? DiagnosticActionKind.None : DiagnosticActionKind.CheckDns, actionText: healthy ? null : "بررسی و اصلاح DNS");
         }
 
         // نسخهٔ قابل‌حمل در LocalApplicationData/dorsandesk می‌نشیند و تنظیمات را مستقل از نسخهٔ نصب‌شده ذخیره می‌کند.

@@ -50,7 +50,7 @@ namespace PrilaVia
             return installations;
         }
 
-        internal static List<MilelixInstallationInfo> FindInstalledApplications(Action<string, string> technicalLogger) {
+        internal static List<MilelixInstallationInfo> FindInstalledApplications(Action<string, string> technicalLogger = null) {
             List<MilelixInstallationInfo> result = new List<MilelixInstallationInfo>();
             ReadUninstallEntries(RegistryHive.CurrentUser, RegistryView.Registry64, result, technicalLogger);
             ReadUninstallEntries(RegistryHive.CurrentUser, RegistryView.Registry32, result, technicalLogger);

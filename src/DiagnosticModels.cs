@@ -93,8 +93,8 @@ namespace PrilaVia
             {
                 // Only TCP probes are counted; probes of other protocols, or in states other than
                 // Connected or Disconnected, appear in neither number.
-                int connected = EndpointProbes.Count(item => item.Endpoint.Protocol == ServerProtocol.Tcp && item.ConnectionState == EndpointConnectionState.Connected);
-                int disconnected = EndpointProbes.Count(item => item.Endpoint.Protocol == ServerProtocol.Tcp && item.ConnectionState == EndpointConnectionState.Disconnected);
+                int connected = EndpointProbes.Count(item => item.Endpoint.Protocol == EndpointProtocol.Tcp && item.ConnectionState == EndpointConnectionState.Connected);
+                int disconnected = EndpointProbes.Count(item => item.Endpoint.Protocol == EndpointProtocol.Tcp && item.ConnectionState == EndpointConnectionState.Disconnected);
                 return "نتیجه عیب‌یابی نوین‌یار" + Environment.NewLine +
                     "مشکل شناسایی‌شده: " + Count(DiagnosticLevel.Error) + Environment.NewLine +
                     "نیازمند بررسی: " + Count(DiagnosticLevel.Warning) + Environment.NewLine +

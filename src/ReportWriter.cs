@@ -63,7 +63,7 @@ namespace PrilaVia
                 text.AppendLine("راهکار: " + item.Solution);
                 if (!string.IsNullOrWhiteSpace(item.HelpUrl))
                     text.AppendLine((string.IsNullOrWhiteSpace(item.HelpLabel) ? "راهنمای تصویری" : item.HelpLabel) + ": " + item.HelpUrl);
-                if (item.ActionKind != PrilaVia.ActionKind.None)
+                if (item.ActionKind != DiagnosticActionKind.None)
                     text.AppendLine("دکمه " + MilelixButtonNumbers.Number(MilelixButtonId.SelectedAction) + " برای ردیف انتخاب‌شده: " + (string.IsNullOrWhiteSpace(item.ActionLabel) ? "باز کردن تنظیمات مربوط" : item.ActionLabel));
                 text.AppendLine();
             }
@@ -255,7 +255,7 @@ namespace PrilaVia
                             .Append("<img src=\"").Append(href).Append("\" alt=\"").Append(label).Append("\" loading=\"lazy\"></a>");
                     cardHtml.Append("<a class=\"help-button\" href=\"").Append(href).Append("\" target=\"_blank\" rel=\"noopener noreferrer\">").Append(label).Append("</a></div>");
                 }
-                if (item.ActionKind != PrilaVia.ActionKind.None)
+                if (item.ActionKind != DiagnosticActionKind.None)
                     cardHtml.Append("<div class=\"action-hint\">در برنامه عیب‌یاب، این ردیف را انتخاب و دکمه ")
                         .Append(MilelixButtonNumbers.Number(MilelixButtonId.SelectedAction)).Append(" «")
                         .Append(WebUtility.HtmlEncode(string.IsNullOrWhiteSpace(item.ActionLabel) ? "باز کردن تنظیمات مربوط" : item.ActionLabel))
