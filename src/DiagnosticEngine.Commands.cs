@@ -44,7 +44,7 @@ namespace PrilaVia
                     // program that is still writing its output.
                     Task<string> output = process.StandardOutput.ReadToEndAsync();
                     Task<string> error = process.StandardError.ReadToEndAsync();
-                    bool exited = process.WaitForExit(Math.Max(0, timeoutMs));
+                    bool exited = process.WaitForExit(timeoutMs);
                     if (!exited)
                     {
                         try { process.Kill(); } catch (Exception) { }
