@@ -83,7 +83,9 @@ namespace PrilaVia
                     while (true)
                     {
                         int left = timeoutMs - (int)watch.ElapsedMilliseconds;
-                        if (left <= 0 || !udp.Poll(left * 1000, SelectMode.SelectRead)) { answer.Error = "بی‌پاسخ پس از " + timeoutMs + " ms"; break; }
+                        if (left <= 0) { answer.Error = "بی‌پاسخ پس از " + timeoutMs + " ms"; break; }
+                        // Poll can return early without data (an interrupted wait), so only the clock ends the wait.
+                        if (!udp.Poll(left * 1000, SelectMode.SelectRead)) continue;
                         int read = udp.Receive(reply);
                         string error;
                         List<IPAddress> addresses = Parse(reply, read, request, out error);

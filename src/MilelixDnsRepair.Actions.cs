@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -34,8 +32,7 @@ namespace PrilaVia
             {
                 result.CreateFolder("DnsRepairLogs");
                 if (Path.DirectorySeparatorChar != '\\') throw new PlatformNotSupportedException("تنظیم DNS کارت شبکه فقط در ویندوز انجام می‌شود.");
-                IPAddress ip;
-                servers = (servers ?? new string[0]).Where(s => IPAddress.TryParse(s, out ip) && ip.AddressFamily == AddressFamily.InterNetwork).Distinct().ToArray();
+                servers = (servers ?? new string[0]).Where(PlainIPv4).Distinct().ToArray();
                 MilelixDnsAdapter adapter = Adapters().FirstOrDefault(a => a.Id == adapterId);
                 string blocked = PolicyReason() ?? (adapter == null ? "کارت شبکهٔ انتخاب‌شده فعال نیست یا مسیر اینترنت ندارد؛ DNS تغییر نکرد."
                     : servers.Length == 0 ? "هیچ DNS پاسخ‌گوی درستی پیدا نشد؛ DNS تغییر نکرد." : null);
@@ -118,7 +115,8 @@ namespace PrilaVia
         private static string[] StaticServers(string adapterId)
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + adapterId))
-                return ((key == null ? null : key.GetValue("NameServer") as string) ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                return ((key == null ? null : key.GetValue("NameServer") as string) ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Where(PlainIPv4).ToArray();
         }
 
         /// <summary>Sets the adapter's IPv4 DNS through netsh; an empty list returns it to DHCP.</summary>

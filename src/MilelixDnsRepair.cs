@@ -136,9 +136,8 @@ namespace PrilaVia
             }
             else if (kind == "dns" && facts.ContainsKey("adapter") && facts.ContainsKey("servers"))
             {
-                IPAddress ip;
                 string[] servers = facts["servers"].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                if (servers.Any(s => !IPAddress.TryParse(s, out ip))) throw new InvalidDataException("پشتیبان DNS نشانی نامعتبر دارد.");
+                if (!servers.All(PlainIPv4)) throw new InvalidDataException("پشتیبان DNS نشانی نامعتبر دارد.");
                 setDns(facts["adapter"], servers);
                 string name = facts.ContainsKey("name") ? facts["name"] : facts["adapter"];
                 message = servers.Length == 0 ? "DNS کارت شبکهٔ «" + name + "» به حالت خودکار (DHCP) برگشت."
@@ -147,6 +146,13 @@ namespace PrilaVia
             else throw new InvalidDataException("پشتیبان DNS / hosts خوانا نیست.");
             DropBackup(folder);
             return message;
+        }
+
+        /// <summary>A dotted IPv4 address written the way it parses, so it is safe on a netsh command line.</summary>
+        internal static bool PlainIPv4(string text)
+        {
+            IPAddress ip;
+            return IPAddress.TryParse(text ?? "", out ip) && ip.AddressFamily == AddressFamily.InterNetwork && ip.ToString() == text;
         }
 
         private static void SaveBackup(string folder, string facts, byte[] hosts)
