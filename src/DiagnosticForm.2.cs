@@ -73,7 +73,7 @@ namespace PrilaVia
             return grid;
         }
 
-        private Button MakeButton(string text, int width, bool primary)
+        private Button MakeButton(string text, int width, bool primary = false)
         {
             Button button = new Button
             {

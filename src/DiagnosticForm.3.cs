@@ -422,7 +422,7 @@ namespace PrilaVia
         }
 
         internal string StartupMaintenanceAction { get; set; }
-
+        internal string StartupDataUserSid { get; set; }
         internal string StartupFixScope { get; set; }
 
         /// <summary>
@@ -566,39 +566,12 @@ namespace PrilaVia
         // Lays the shown buttons out in as many columns as fit; returns the number of rows.
         private int ArrangeButtons(TableLayoutPanel panel, Button[] all, Button[] shown, int width, float scale, int minimum, bool bounded)
         {
-            foreach (Button button in all) button.Dock = DockStyle.Fill;
-            int columns = MilelixLayout.Columns(width, scale, minimum, shown.Length);
-            MilelixTableMap map = MilelixTableMap.Packed(shown.Length, columns);
-            // The cache key covers width, scale and which buttons are shown. An unchanged key
-            // skips the rebuild but still returns the row count.
-            string key = width + ":" + scale + ":" + string.Join(",", shown.Select(button => button.TabIndex.ToString()).ToArray());
-            string previous;
-            if (layoutKeys.TryGetValue(panel, out previous) && previous == key) return map.Rows;
-            List<ColumnStyle> styles = new List<ColumnStyle>();
-            for (int column = 0; column < columns; column++)
-                styles.Add(bounded ? new ColumnStyle(SizeType.Absolute, Math.Min(220f * scale, (float)width / columns)) : new ColumnStyle(SizeType.Percent, 100f / columns));
-            styles.Add(new ColumnStyle(bounded ? SizeType.Percent : SizeType.Absolute, bounded ? 100f : 0f));
-            MilelixTableLayout.Rebuild(panel, all, shown, map, styles.ToArray());
-            layoutKeys[panel] = key;
-            return map.Rows;
+            return MilelixDialogFrame.Arrange(panel, all, shown, width, scale, minimum, bounded);
         }
 
-        /// <summary>
-        /// The height is the tallest wrapped label plus padding, never below 44*scale. Example:
-        /// width 900, 4 columns, scale 1 gives text width 225-24=201.
-        /// </summary>
         private static int ButtonRowHeight(Button[] buttons, int width, int columns, float scale)
         {
-            int textWidth = Math.Max(1, width / columns - (int)Math.Ceiling(24f * scale));
-            int height = (int)Math.Ceiling(44f * scale);
-            foreach (Button button in buttons)
-            {
-                Size measured = TextRenderer.MeasureText(button.Text, button.Font, new Size(textWidth, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
-                height = Math.Max(height, measured.Height + (int)Math.Ceiling(18f * scale));
-                button.Margin = new Padding((int)Math.Ceiling(3f * scale));
-                button.Padding = new Padding((int)Math.Ceiling(4f * scale), 0, (int)Math.Ceiling(4f * scale), 0);
-            }
-            return height;
+            return MilelixDialogFrame.ButtonRowHeight(buttons, width, columns, scale);
         }
 
         /// <summary>
