@@ -66,7 +66,7 @@ namespace PrilaVia
                 result.Server = server; result.UsedFallback = fallback; result.Attempts = attempt;
                 if (log != null)
                     log("TimeVerification Attempt=" + attempt + "; Server=" + server + "; ResolvedAddress=" + (result.ResolvedAddress ?? "") + "; State=" + result.State + "; Samples=" + result.SampleCount + "; Rejected=" + result.RejectedSamples + "; TimeoutSamples=" + result.TimeoutSamples + "; MaxOffsetSeconds=" + (result.HasMeasuredPair ? result.MaximumOffset.ToString("R", System.Globalization.CultureInfo.InvariantCulture) : "unmeasured") + "; Format=" + result.Format + "; Exit=" + command.ExitCode + "; TimedOut=" + command.TimedOut);
-                if (result.State == TimeVerificationState.Success || result.State == TimeVerificationState.AccessDenied) return result;
+                if (result.State == TimeVerificationState.Verified || result.State == TimeVerificationState.AccessDenied) return result;
                 // Exit codes 87 and 50, or the matching HRESULTs in the output, are taken to mean
                 // the /rdtsc switch is not accepted. In that case the retry drops CSV mode instead
                 // of giving up.
@@ -135,7 +135,7 @@ namespace PrilaVia
             // error line clears the run. Example: offsets -1.2 and 0.8 give a maximum of 1.2
             // seconds, which is within the 5-second limit, so the state is Success, with
             // SignedOffset 0.8 taken from the later sample.
-            if (offsets.Count == 2) { result.MaximumOffset = offsets.Max(x => Math.Abs(x)); result.SignedOffset = offsets[offsets.Count - 1]; result.State = result.MaximumOffset <= 5 ? TimeVerificationState.Success : TimeVerificationState.Unsynchronized; }
+            if (offsets.Count == 2) { result.MaximumOffset = offsets.Max(x => Math.Abs(x)); result.SignedOffset = offsets[offsets.Count - 1]; result.State = result.MaximumOffset <= 5 ? TimeVerificationState.Verified : TimeVerificationState.OffsetTooLarge; }
             else if (badSample) result.State = TimeVerificationState.UnstableSamples;
             else if (sawSample) result.State = TimeVerificationState.UnrecognizedOutput;
             else if (result.SampleCount > 0) result.State = TimeVerificationState.InsufficientSamples;

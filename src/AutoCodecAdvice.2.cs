@@ -95,7 +95,7 @@ internal static class MilelixRemovalRemainders {
         if(string.IsNullOrWhiteSpace(executable))return false;
         executable=Environment.ExpandEnvironmentVariables(executable.Trim().Trim('"'));
         return Path.IsPathRooted(executable)&&MilelixProcessCloser.IsMilelixName(Path.GetFileNameWithoutExtension(executable))&&
-            roots.Any(r=>r.Kind==MilelixDataKind.Product&&MilelixDataFiles.Inside(executable,r.Path));
+            roots.Any(r=>r.Kind==MilelixDataKind.Install&&MilelixDataFiles.Inside(executable,r.Path));
     }
     private static object Get(object item,string property){return item.GetType().InvokeMember(property,System.Reflection.BindingFlags.GetProperty,null,item,null);}
     private static object Call(object item,string method,params object[] args){return item.GetType().InvokeMember(method,System.Reflection.BindingFlags.InvokeMethod,null,item,args);}

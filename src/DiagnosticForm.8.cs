@@ -56,7 +56,7 @@ namespace PrilaVia
                     selected = MilelixDialogs.Show(this, service.Dialog()) == DialogResult.Yes
                         ? new List<FreshRepairOffer> { service } : new List<FreshRepairOffer>();
                 }
-                else if (!freshOffers.Any(o => o.HasAction))
+                else if (!freshOffers.Any(o => o.Automatic))
                 {
                     // Offers exist but none has an action, so the batch summary is shown with no
                     // outcomes in place of a choice dialog.
@@ -74,7 +74,7 @@ namespace PrilaVia
                 if (selected.Count == 0) return;
                 // Elevation is needed only when some selected offer has an action. On that path
                 // the finally must not finish troubleshooting, because a relaunch takes over.
-                if (selected.Any(o => o.HasAction) && !IsRunningAsAdministrator())
+                if (selected.Any(o => o.Automatic) && !IsRunningAsAdministrator())
                 {
                     elevating = ElevateForFix(scope); return;
                 }

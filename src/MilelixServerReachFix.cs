@@ -159,7 +159,7 @@ namespace PrilaVia
             // The fix counts as a success only when every failing address now has at least one
             // working probe. An empty retest counts as a failure.
             bool reach = after.Count > 0 && failing.All(ip => after.Any(p => p.Ip == ip && p.Ok));
-            outcome.State = reach ? ExtraState.Changed : ExtraState.Attention;
+            outcome.State = reach ? ExtraState.Fixed : ExtraState.Attention;
             outcome.Message = string.Join("؛ ", fixedItems.ToArray()) +
                 (left.Count > 0 ? "؛ " + string.Join("؛ ", left.ToArray()) : "") +
                 (reach ? ". اکنون " + string.Join("، ", failing.ToArray()) + " وصل می\u200Cشود." :

@@ -226,7 +226,7 @@ namespace PrilaVia
             verification.SignedOffset = m.OffsetSeconds;
             // A measured clock outside its tolerance is OutOfSync. That is distinct from
             // NoResponse, which means nothing was measured at all.
-            verification.State = Accurate(m) ? TimeVerificationState.Confirmed : TimeVerificationState.OutOfSync;
+            verification.State = Accurate(m) ? TimeVerificationState.Verified : TimeVerificationState.OffsetTooLarge;
             verification.CustomFinding = (Accurate(m) ? "ساعت دقیق است" : "ساعت " + Describe(m.OffsetSeconds))
                 + " (اندازه‌گیری با " + m.Source + (m.Precise ? "" : "، دقت ±۱ ثانیه") + ").";
             return verification;

@@ -1,0 +1,16 @@
+using System;
+using System.Security.Principal;
+
+namespace PrilaVia
+{
+    internal static class MaintenanceSecurity
+    {
+        // Changes to services, registry and machine-wide folders need an elevated token.
+        internal static void RequireAdministrator()
+        {
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
+                    throw new UnauthorizedAccessException("این عملیات به دسترسی مدیر سیستم (Administrator) نیاز دارد؛ ابزار را با «Run as administrator» اجرا کنید.");
+        }
+    }
+}
