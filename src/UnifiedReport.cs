@@ -60,38 +60,41 @@ namespace PrilaVia
         {
             outcome = outcome ?? new UnifiedOutcome { Error = "نتیجه‌ای از اجرا ثبت نشد." };
             StringBuilder text = new StringBuilder();
-            text.AppendLine("گزارش نصب و پشتیبانی یکپارچه درسان " + DiagnosticEngine.CurrentVersion);
-            text.AppendLine("زمان: " + DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz"));
-            text.AppendLine("رایانه: " + Environment.MachineName + "؛ ویندوز: " + Environment.OSVersion.VersionString + (Environment.Is64BitOperatingSystem ? " (۶۴ بیتی)" : " (۳۲ بیتی)"));
+            Line(text, "گزارش نصب و پشتیبانی یکپارچه درسان " + DiagnosticEngine.CurrentVersion);
+            Line(text, "زمان: " + DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz"));
+            Line(text, "رایانه: " + Environment.MachineName + "؛ ویندوز: " + Environment.OSVersion.VersionString + (Environment.Is64BitOperatingSystem ? " (۶۴ بیتی)" : " (۳۲ بیتی)"));
             List<string> attention = outcome.Attention.ToList();
             string state = !string.IsNullOrEmpty(outcome.Error) ? "ناموفق" : outcome.Blocked ? "متوقف شد" : outcome.RestartRequired ? "نیازمند راه‌اندازی مجدد ویندوز"
                 : !outcome.Completed ? "ناتمام" : attention.Count == 0 ? "سالم" : "نیازمند بررسی";
-            text.AppendLine("نتیجه: " + state);
-            text.AppendLine("اجرا کامل شد: " + (outcome.Completed ? "بله" : "خیر") + "؛ نصب متوقف شد: " + (outcome.Blocked ? "بله" : "خیر") + "؛ راه‌اندازی مجدد لازم: " + (outcome.RestartRequired ? "بله" : "خیر"));
-            text.AppendLine("نسخهٔ نصب‌شده: " + (string.IsNullOrEmpty(outcome.CurrentVersion) ? "نامشخص" : outcome.CurrentVersion) + "؛ نسخهٔ اعلام‌شده: " + (string.IsNullOrEmpty(outcome.AvailableVersion) ? "نامشخص" : outcome.AvailableVersion));
-            if (!string.IsNullOrEmpty(outcome.Error)) text.AppendLine("خطا: " + outcome.Error);
+            Line(text, "نتیجه: " + state);
+            Line(text, "اجرا کامل شد: " + (outcome.Completed ? "بله" : "خیر") + "؛ نصب متوقف شد: " + (outcome.Blocked ? "بله" : "خیر") + "؛ راه‌اندازی مجدد لازم: " + (outcome.RestartRequired ? "بله" : "خیر"));
+            Line(text, "نسخهٔ نصب‌شده: " + (string.IsNullOrEmpty(outcome.CurrentVersion) ? "نامشخص" : outcome.CurrentVersion) + "؛ نسخهٔ اعلام‌شده: " + (string.IsNullOrEmpty(outcome.AvailableVersion) ? "نامشخص" : outcome.AvailableVersion));
+            if (!string.IsNullOrEmpty(outcome.Error)) Line(text, "خطا: " + outcome.Error);
             Section(text, "اصلاح‌های انجام‌شده", outcome.Repairs);
             Section(text, "موارد نیازمند بررسی", attention);
             Section(text, "موارد سالم", outcome.Healthy);
             Section(text, "اطلاعات", outcome.Notes);
-            text.AppendLine();
+            Line(text, "");
             if (outcome.Scan != null)
             {
-                text.AppendLine("گزارش عیب‌یابی: " + (outcome.Scan.ReportPath ?? "ساخته نشد"));
-                text.AppendLine("بستهٔ عیب‌یابی: " + (outcome.Scan.PackagePath ?? "ساخته نشد"));
+                Line(text, "گزارش عیب‌یابی: " + (outcome.Scan.ReportPath ?? "ساخته نشد"));
+                Line(text, "بستهٔ عیب‌یابی: " + (outcome.Scan.PackagePath ?? "ساخته نشد"));
             }
-            else text.AppendLine("عیب‌یابی پایانی اجرا نشد.");
-            if (!string.IsNullOrEmpty(runLog)) text.AppendLine("لاگ اجرا: " + runLog);
+            else Line(text, "عیب‌یابی پایانی اجرا نشد.");
+            if (!string.IsNullOrEmpty(runLog)) Line(text, "لاگ اجرا: " + runLog);
             return text.ToString();
         }
+
+        // Lines end in CRLF on every system, like the run log.
+        private static void Line(StringBuilder text, string line) { text.Append(line).Append("\r\n"); }
 
         private static void Section(StringBuilder text, string title, IEnumerable<string> items)
         {
             List<string> list = items.Where(i => !string.IsNullOrWhiteSpace(i)).ToList();
-            text.AppendLine();
-            text.AppendLine(title + " (" + list.Count + "):");
-            if (list.Count == 0) text.AppendLine("- ندارد");
-            foreach (string item in list) text.AppendLine("- " + item.Trim().Replace("\r\n", "\r\n  "));
+            Line(text, "");
+            Line(text, title + " (" + list.Count + "):");
+            if (list.Count == 0) Line(text, "- ندارد");
+            foreach (string item in list) Line(text, "- " + item.Trim().Replace("\r\n", "\r\n  "));
         }
 
         /// <summary>
