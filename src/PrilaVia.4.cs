@@ -57,6 +57,7 @@ namespace PrilaVia
         public bool HadPreviousInstall { get { return plan.OldInstallations.Count > 0 || plan.UnresolvedInstallations.Count > 0; } }
         public string InstallerPath { get { return installer; } }
         public string LogPath { get { return logPath; } }
+        internal InstallerAcquisition Acquisition { get { return acquisition; } }
 
         public void Log(string text) { }
 
