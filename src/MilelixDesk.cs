@@ -128,23 +128,8 @@ namespace PrilaVia {
   internal sealed class NativeMilelixServiceRepair : IMilelixServiceRepair {
     readonly MaintenanceResult result; string expectedExe;
     internal NativeMilelixServiceRepair(MaintenanceResult result){ this.result=result; }
-    static List<MilelixServiceRecord> Registered() {
-      var records=new List<MilelixServiceRecord>();
-      using(var search=new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Service")) {
-        search.Options.Timeout=TimeSpan.FromSeconds(10);
-        using(var services=search.Get()) foreach(System.Management.ManagementObject service in services) using(service) {
-          var path=Convert.ToString(service["PathName"]);
-          var exe=MilelixDataServicePause.ServiceExecutable(path);
-          var name=Convert.ToString(service["Name"]);
-          // A service is kept if its name matches, if it uses the exact display name, or if its
-          // executable's file name matches.
-          if (!MilelixProcessCloser.IsMilelixName(name)
-              && !string.Equals(name, "MilelixDesk Service", StringComparison.OrdinalIgnoreCase)
-              && (string.IsNullOrEmpty(exe)
-                  || !MilelixProcessCloser.IsMilelixName(Path.GetFileNameWithoutExtension(exe)))) continue;
-          records.Add(new MilelixServiceRecord{Name=name,Path=path,Executable=exe,State=Convert.ToString(service["State"]),Mode=Convert.ToString(service["StartMode"]),Account=Convert.ToString(service["StartName"])});
-        }
-      }
+    internal static List<MilelixServiceRecord> Registered() {
+      var records=NativeMilelixServiceSetup.Services();
       // More than one match is refused so that no service is picked by guesswork.
       if (records.Count>1) throw new IOException("بیش از یک سرویس درسان ثبت شده است؛ پشتیبانی باید مسیر صحیح را مشخص کند.");
       return records;
@@ -153,19 +138,7 @@ namespace PrilaVia {
       var found=Registered(); MilelixServiceRecord r;
       if (found.Count==1) r=found[0];
       else {
-        var c=new List<string>();
-        foreach (MilelixInstallationInfo app in DiagnosticEngine.FindInstalledApplications(null))
-          if (!string.IsNullOrWhiteSpace(app.InstallLocation))
-            c.Add(Path.Combine(app.InstallLocation, "dorsandesk.exe"));
-        foreach (string root in new[] {
-          Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-          Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-          Environment.GetEnvironmentVariable("ProgramW6432"),
-          Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs") }) {
-          if (!string.IsNullOrWhiteSpace(root)) c.Add(Path.Combine(root, "dorsandesk", "dorsandesk.exe"));
-        }
-        var files=c.Where(File.Exists).Select(Path.GetFullPath).Distinct(StringComparer.OrdinalIgnoreCase)
-          .Where(NativeMilelixServiceSetup.ProductFile).ToArray();
+        var files=NativeMilelixServiceSetup.InstalledFiles();
         if (files.Length!=1) throw new IOException(files.Length==0 ? "فایل نصب‌شده پیدا نشد؛ از دکمه " + MilelixButtonNumbers.Number(MilelixButtonId.Reinstall) + " استفاده کنید." : "چند نسخهٔ نصب‌شده پیدا شد؛ انتخاب خودکار مسیر امن نیست.");
         r=new MilelixServiceRecord{Executable=files[0]};
       }

@@ -358,20 +358,7 @@ namespace PrilaVia
             service.CreateFolder("InstallServiceLogs");
             try
             {
-                var repair = new NativeMilelixServiceRepair(service);
-                // The callback records that the repair flow changed something, so the maintenance
-                // result reports it.
-                MilelixServiceRepairFlow.Run(repair, true, () => { service.Changed = true; });
-                // The in-app service is the fallback that carries the direct flag
-                // through the service boundary for a session with no elevated
-                // helper; best-effort because the helper path does not need it.
-                try { MilelixInAppService.Enable(repair.Read().Executable, service.Log); }
-                catch (Exception e) { service.Log("In-app service option: " + e.Message); }
-                // The app's direct-internet decision is written always when it
-                // has a service, so the app can never read an absent or an
-                // inherited value meaning the other thing.
-                try { UnifiedDirect.ApplyAppOption(repair.Read().Executable, service.Log); }
-                catch (Exception e) { service.Log("App direct-internet option: " + e.Message); }
+                NativeMilelixServiceSetup.Ensure(service, null);
             }
             finally { foreach (var line in service.Lines) log(line); }
         }

@@ -58,7 +58,7 @@ namespace PrilaVia
             return guidKey || supportedLegacyKey;
         }
 
-        private static bool HasMsiCommand(string command, Guid product)
+        internal static bool HasMsiCommand(string command, Guid product)
         {
             var match = Regex.Match(command ?? "",
                 @"\A\s*(?:""(?<exe>[^""]+)""|(?<exe>\S+))\s+(?<args>[^\r\n]+)\z");
