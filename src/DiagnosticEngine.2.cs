@@ -320,7 +320,7 @@ namespace PrilaVia
                 Add(DiagnosticLevel.Ok, "نسخه درسان‌دسک", "نسخه شناسایی‌شده " + DisplayVersion(newest) + " است و حداقل نسخه لازم 10.8.5 را تأمین می‌کند.", "در این بخش اقدامی لازم نیست.", 14, null, null, false, DiagnosticActionKind.None, null, null);
         }
 
-        private static MilelixUpdatePlan CreateMilelixUpdatePlan(Version detected, IEnumerable<MilelixInstallationInfo> installed)
+        internal static MilelixUpdatePlan CreateMilelixUpdatePlan(Version detected, IEnumerable<MilelixInstallationInfo> installed)
         {
             // The installer choice follows the OS bitness, not the bitness of the current process
             // or of the detected install.

@@ -58,7 +58,7 @@ namespace PrilaVia
         public string InstallerPath { get { return installer; } }
         public string LogPath { get { return logPath; } }
 
-        public void Log(string text) { }
+        public void Log(string text) { log(text); }
 
         public void Progress(int percent, string text)
         {
