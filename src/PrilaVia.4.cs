@@ -59,7 +59,7 @@ namespace PrilaVia
         public string LogPath { get { return logPath; } }
         internal InstallerAcquisition Acquisition { get { return acquisition; } }
 
-        public void Log(string text) { }
+        public void Log(string text) { log(text); }
 
         public void Progress(int percent, string text)
         {
