@@ -24,7 +24,7 @@ namespace PrilaVia
             internal List<FreshRepairOffer> Ran;
         }
 
-        private async void CheckToolUpdateAsync()
+        private async void RandomIdClick(object sender, EventArgs e)
         {
             // The early return leaves the UI untouched when another maintenance step is running or
             // starting is not allowed.
@@ -62,43 +62,6 @@ namespace PrilaVia
         {
             try { await RunServiceMaintenanceAsync(false); }
             catch (Exception ex) { ShowActionError(ex); }
-        }
-
-        // alreadyConfirmed skips a second prompt in a repair batch
-        private async Task RunServiceMaintenanceAsync(bool alreadyConfirmed)
-        {
-            // Availability is re-read right before running, so a click on a button that went stale
-            // does nothing.
-            if (!CanStartMaintenance() || !CanUseDependentAction(MilelixButtonId.RestartServices)) return;
-            if (!alreadyConfirmed)
-            {
-                MilelixDialogModel ask = new MilelixDialogModel();
-                ask.Title = "بازنشانی سرویس\u200Cها";
-                ask.Tone = DialogTone.Warning; ask.Confirmation = true;
-                ask.PrimaryText = "بازنشانی سرویس\u200Cها"; ask.CancelText = "انصراف";
-                ask.Summary = "سرویس\u200Cهای درسان\u200Cدسک متوقف و دوباره تنظیم، نصب و اجرا می\u200Cشوند.";
-                ask.Notice = "کاربر و رمز هیچ جایی ذخیره نمی\u200Cشوند؛ بعد از بازنشانی باید دوباره وارد شوند.";
-                // Anything except Yes, including closing the dialog, cancels before any service is
-                // touched.
-                if (MilelixDialogs.Show(this, ask) != DialogResult.Yes) return;
-            }
-            SetUpdateUiEnabled(false);
-            try
-            {
-                ServiceMaintenance result = await Task.Run(DiagnosticEngine.RestartMainServices);
-                latestRun.MaintenanceNotes.Add(new TechnicalEntry { Name = "بازنشانی سرویس\u200Cها", Value = result.Log });
-                // Earlier results are marked stale only when the services actually changed, so
-                // dependent buttons tied to old results hide.
-                if (result.Changed) MarkActionsStale();
-                MilelixDialogModel done = new MilelixDialogModel();
-                done.Title = result.Success ? "سرویس\u200Cها بازنشانی شدند" : "بازنشانی کامل نشد";
-                done.Tone = result.Success ? DialogTone.Success : DialogTone.Warning;
-                done.Summary = result.Message;
-                done.Details = result.Log;
-                MilelixDialogs.Show(this, done);
-            }
-            catch (Exception ex) { ShowActionError(ex); }
-            finally { SetUpdateUiEnabled(true); }
         }
 
         protected override void WndProc(ref Message message)
@@ -243,35 +206,6 @@ namespace PrilaVia
 
         // Keeps a hidden dependent button from leaving an empty gap in the footer
         private void ArrangeAvailableActions() { ApplyResponsiveLayout(); }
-
-        private async void RefreshInstallerAsync()
-        {
-            if (updateInProgress || (worker != null && worker.IsBusy)) return;
-            string cache = InstallerCache.DefaultRoot;
-            bool wow64 = Environment.Is64BitOperatingSystem;
-            string found; try { found = await Task.Run(() => MilelixActionAvailability.FindInstaller(cache, wow64)); }
-            catch (Exception ex) { SafeLog("RefreshInstaller", ex); found = null; }
-            // The flag is set only after the background search, so the early return above and the
-            // timer's busy test see this refresh as running while the update plan executes;
-            // finally always clears it and re-reads the buttons.
-            updateInProgress = true;
-            try
-            {
-                MilelixUpdatePlan plan = null;
-                if (found != null) plan = DiagnosticEngine.CreateArtifactUpdatePlan(found);
-                else if (MilelixDeskUpdater.HasPendingReinstall(cache, wow64))
-                    plan = DiagnosticEngine.CreateManualReinstallPlan(true); // repair retry may still have local work
-                // Returning here still runs the finally block, so availability is refreshed even
-                // when nothing is queued.
-                if (plan == null) return; // nothing queued or pending: stay silent
-                await RunMilelixUpdateAsync(plan, null, true);
-            }
-            catch (Exception ex) { ShowActionError(ex); }
-            finally { updateInProgress = false; RefreshActionAvailability(); }
-            // This is reached only when the plan step completed or its error was shown; an early
-            // return skips the data resume offer.
-            if (MilelixDataJournal.Active) OfferDataResumeAsync();
-        }
 
         private void InstallerFolderClick(object sender, EventArgs e)
         {

@@ -62,7 +62,7 @@ namespace PrilaVia {
             } catch (Exception ex) { ShowActionError(ex); }
             finally { updateInProgress = false; SetUpdateUiEnabled(true); }
         }
-        async void ConnectionRestoreClick(object sender, EventArgs e) {
+        async void RestoreConnectionsClick(object sender, EventArgs e) {
             if (!CanStartMaintenance("connections-restore")) return;
             string archive;
             using (var dialog = new OpenFileDialog {
@@ -112,7 +112,7 @@ namespace PrilaVia {
             } catch (Exception ex) { progressLabel.Text = "بازیابی کامل نشد."; ShowActionError(ex); }
             finally { updateInProgress = false; SetUpdateUiEnabled(true); }
         }
-        async void ResultGridDoubleClick(object sender, EventArgs e) {
+        async void OpenSelectedAction(object sender, EventArgs e) {
             // The double-click does nothing unless the selected-action button is usable and a row
             // is selected.
             if (!CanUseDependentAction(MilelixButtonId.SelectedAction) || resultsGrid.SelectedRows.Count == 0) return;
@@ -148,7 +148,7 @@ namespace PrilaVia {
                 }
             } catch (Exception ex) { ShowActionError(ex); }
         }
-        async void ReinstallClick(object sender, EventArgs e) { await ReinstallAsync(); }
+        async void ReinstallButtonClick(object sender, EventArgs e) { await ReinstallAsync(); }
         async System.Threading.Tasks.Task ReinstallAsync() {
             // A running diagnostic scan blocks reinstalling; the user is told to press the button
             // again after the scan finishes.

@@ -12,7 +12,7 @@ namespace PrilaVia
 {
     internal sealed partial class DiagnosticForm : Form
     {
-        private async Task RunUpdateActionAsync(DiagnosticResult sourceResult)
+        private async Task RunMilelixUpdateAsync(DiagnosticResult sourceResult)
         {
             MilelixUpdatePlan plan = latestRun == null ? null : latestRun.UpdatePlan;
             if (plan == null)
@@ -268,7 +268,7 @@ namespace PrilaVia
             }
         }
 
-        private async Task RunDnsAsync()
+        private async Task DnsBatchFixAsync()
         {
             if (!CanStartMaintenance("dns"))
             {
@@ -333,7 +333,7 @@ namespace PrilaVia
         /// async void, so every failure must be caught here; the catch sends it to ShowActionError
         /// rather than letting it escape to the message loop.
         /// </summary>
-        private async void RestoreDnsAsync()
+        private async void UndoDnsClick(object sender, EventArgs e)
         {
             if (ActionsBusy)
             {

@@ -14,7 +14,7 @@ namespace PrilaVia
         /// confirm it, apply it, then loop back to scan again. Retry or a declined confirmation
         /// restarts the loop; Cancel or closing the dialog ends it.
         /// </summary>
-        private async void FirstRunRepairButton_Click(object sender, EventArgs e)
+        private async void DnsClick(object sender, EventArgs e)
         {
             // While a batch repair is running, this button hands off to the batch fix instead of
             // starting its own scan.

@@ -19,7 +19,7 @@ namespace PrilaVia
         /// Runs after a scan finishes to offer repairs for that scan's results. It exits when the
         /// run is no longer the latest, so an outdated result never drives a repair.
         /// </summary>
-        private async void ShowFreshRepairChoiceAsync(DiagnosticRun completedRun)
+        private async void OfferFreshRepairs(DiagnosticRun completedRun)
         {
             if (freshOffersRunning || ActionsBusy || completedRun == null ||
                 !ReferenceEquals(latestRun, completedRun) || !Visible || IsDisposed) return;
@@ -158,7 +158,7 @@ namespace PrilaVia
         /// <summary>
         /// Fire-and-forget wrapper; FullUninstallAsync handles its own exceptions.
         /// </summary>
-        private async void RunFullUninstall()
+        private async void FullUninstallClick(object sender, EventArgs e)
         {
             await FullUninstallAsync();
         }
@@ -179,17 +179,17 @@ namespace PrilaVia
                 action = ShowMaintenanceResult("بررسی دوباره ساعت", result);
             }
         }
-        private async void TimeViewRefreshAsync()
+        private async void RecheckTimeClick(object sender, EventArgs e)
         {
             // Skipped while a scan or another maintenance task is running, to avoid overlapping
             // work.
             if (worker.IsBusy || updateInProgress) return;
             SetUpdateUiEnabled(false); updateInProgress = true;
-            try { await RunReadOnlyTimeChecks(); }
+            try { await ReadOnlyTimeRecheckAsync(); }
             catch (Exception error) { ShowActionError(error); }
             finally { updateInProgress = false; SetUpdateUiEnabled(true); }
         }
-        private async void TimeRepairAsync()
+        private async Task TimeRepairAsync()
         {
             if (!CanStartMaintenance("time")) return;
             SetUpdateUiEnabled(false); updateInProgress = true;
@@ -215,7 +215,7 @@ namespace PrilaVia
                 DialogResult action = ShowMaintenanceResult("اصلاح ساعت", result);
                 // Retry here runs only read-only checks; the repair is never repeated
                 // automatically.
-                if (action == DialogResult.Retry) await RunReadOnlyTimeChecks();
+                if (action == DialogResult.Retry) await ReadOnlyTimeRecheckAsync();
             }
             catch (Exception error) { ShowActionError(error); }
             finally { updateInProgress = false; SetUpdateUiEnabled(true); }

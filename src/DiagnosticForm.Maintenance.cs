@@ -8,7 +8,7 @@ namespace PrilaVia
 {
     internal sealed partial class DiagnosticForm : Form
     {
-        private async void CheckToolUpdate()
+        private async void CheckToolUpdateAsync()
         {
             // Checked once per form, and only where the directory separator is a backslash.
             if (toolUpdateChecked || Path.DirectorySeparatorChar != '\\') return;
@@ -136,7 +136,7 @@ namespace PrilaVia
             }
         }
 
-        private async void RefreshInstallerLookup()
+        private async void RefreshInstallerAsync()
         {
             if (installerLookupRunning || ActionsBusy || IsDisposed) return;
             installerLookupRunning = true;
