@@ -57,7 +57,7 @@ namespace PrilaVia
             RunServiceMaintenance();
         }
 
-        // Confirms first, rewrites the Milelix services, then restarts them and re-reads the realtime address
+        // Confirms first, then restarts the Milelix service and repairs its registration if broken
         private async void RunServiceMaintenance()
         {
             try { await RunServiceMaintenanceAsync(false); }
