@@ -1,10 +1,9 @@
-#if PENDING_PARTS
 using System;
 using System.Collections.Generic;
 using Xunit;
 
 namespace PrilaVia.Tests {
-public class PartFPendingTests {
+public class PartFUpdaterTests {
     // The install sequence with every outside step recorded instead of done; the installer answers
     // with the given exit codes, one per attempt.
     sealed class Steps : IInstallSteps {
@@ -60,4 +59,3 @@ public class PartFPendingTests {
     }
 }
 }
-#endif

@@ -1,4 +1,3 @@
-#if PENDING_PARTS
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,10 +9,10 @@ namespace PrilaVia.Tests {
 // Part E: the uninstall commands and their quoting, the installer exit codes, the copies a full
 // removal covers, and the data tools (connections backup, cache cleanup, restore of a backup).
 // The private folders of the tool go to a temporary data folder (XDG_DATA_HOME under Mono).
-public sealed class PartEPendingTests : IDisposable {
+public sealed class PartETests : IDisposable {
     readonly string temp = Path.Combine(Path.GetTempPath(), "PartE-" + Guid.NewGuid().ToString("N"));
     readonly string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    public PartEPendingTests() { Directory.CreateDirectory(temp); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "home")); }
+    public PartETests() { Directory.CreateDirectory(temp); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "home")); }
     public void Dispose() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); try { Directory.Delete(temp, true); } catch (IOException) { } }
 
     string Put(string relative, string text, int ageDays = 0) {
@@ -204,4 +203,3 @@ public sealed class PartEPendingTests : IDisposable {
     }
 }
 }
-#endif

@@ -1,4 +1,3 @@
-#if PENDING_PARTS
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,7 +11,7 @@ using Xunit;
 
 namespace PrilaVia.Tests
 {
-    public class PartKPendingTests
+    public class PartKScanTests
     {
         [Fact]
         public void ScanOfALogFolderFindsTheOldPeerAndPackagesRedactedLogsWithoutTheCrashRecords()
@@ -134,4 +133,3 @@ namespace PrilaVia.Tests
         }
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if PENDING_PARTS
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,10 +14,10 @@ using Xunit;
 namespace PrilaVia.Tests {
 // Part I: the unified run's report, this tool's own update (against a server on 127.0.0.1),
 // what an uninstall leaves behind, and the troubleshooter's clock repair and recheck.
-public sealed class PartIPendingTests : IDisposable {
+public sealed class PartIUnifiedTests : IDisposable {
     readonly string temp = Path.Combine(Path.GetTempPath(), "PartI-" + Guid.NewGuid().ToString("N"));
     readonly string xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    public PartIPendingTests() { Directory.CreateDirectory(temp); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data")); }
+    public PartIUnifiedTests() { Directory.CreateDirectory(temp); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data")); }
     public void Dispose() {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
         try { Directory.Delete(temp, true); } catch (IOException) { }
@@ -56,7 +55,7 @@ public sealed class PartIPendingTests : IDisposable {
         File.WriteAllText(log, "service line");
         string file = UnifiedReport.Export(folder, Path.Combine(temp, "Desktop"), new[] { new FileInfo(log), new FileInfo(Path.Combine(temp, "gone.log")) });
         using (ZipArchive zip = ZipFile.OpenRead(file)) {
-            Assert.Equal(new[] { "گزارش-عملیات.txt", "گزارش-نتیجه.txt", "لاگ‌ها/001-MilelixDesk_rCURRENT.log" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(new[] { "لاگ‌ها/001-MilelixDesk_rCURRENT.log", "گزارش-عملیات.txt", "گزارش-نتیجه.txt" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
             using (var reader = new StreamReader(zip.GetEntry("گزارش-عملیات.txt").Open())) Assert.DoesNotContain(profile, reader.ReadToEnd());
         }
         Assert.Throws<DirectoryNotFoundException>(() => UnifiedReport.Export(Path.Combine(temp, "none"), temp, null));
@@ -224,10 +223,10 @@ public sealed class PartIPendingTests : IDisposable {
     [InlineData("12:00:01, d:+00.0312s o:+00.5000s\r\n12:00:03, d:+00.0300s o:-00.8000s", TimeVerificationState.Verified, true, false)]
     [InlineData("12:00:01, d:+00.0312s o:+12.0000s\r\n12:00:03, d:+00.0300s o:+12.5000s", TimeVerificationState.OffsetTooLarge, false, false)]
     [InlineData("12:00:01, error: 0x800705B4", TimeVerificationState.NoResponse, false, true)]
-    public void RecheckJudgesTheMeasuredPair(string chart, TimeVerificationState state, bool success, bool inconclusive) {
+    public void RecheckJudgesTheMeasuredPair(string chart, object state, bool success, bool inconclusive) {
         var calls = new List<string>();
         MaintenanceResult r = MilelixTimeRepair.Recheck(Runner(calls, chart), () => { });
-        Assert.Equal(state, r.ClockVerification.State);
+        Assert.Equal((TimeVerificationState)state, r.ClockVerification.State);
         Assert.Equal(success, r.Success);
         Assert.Equal(inconclusive, r.VerificationInconclusive);
         Assert.Equal(WindowsTimeSyncState.Synchronized, r.ClockWindowsStatus.State);
@@ -258,4 +257,3 @@ public sealed class PartIPendingTests : IDisposable {
     }
 }
 }
-#endif

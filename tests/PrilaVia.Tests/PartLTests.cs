@@ -1,4 +1,3 @@
-#if PENDING_PARTS
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +7,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace PrilaVia.Tests {
-public class PartLPendingTests {
+public class PartLTests {
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
     static IEnumerable<Button> Buttons(Control parent) {
@@ -61,4 +60,3 @@ public class PartLPendingTests {
     }
 }
 }
-#endif

@@ -1,4 +1,3 @@
-#if PENDING_PARTS
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +11,7 @@ using Xunit;
 namespace PrilaVia.Tests {
 // UnifiedUpdate's statics (Endpoint, TargetX64, the edition flags) are shared by these tests.
 [Collection("UnifiedUpdate")]
-public class PartHPendingTests : IDisposable {
+public class PartHTests : IDisposable {
     // A version API on 127.0.0.1: answers each POST with the next queued (status, body) and keeps
     // the request bodies it received.
     sealed class VersionServer : IDisposable {
@@ -52,7 +51,7 @@ public class PartHPendingTests : IDisposable {
     readonly VersionServer server = new VersionServer();
     readonly string endpointBefore = UnifiedUpdate.Endpoint;
 
-    public PartHPendingTests() {
+    public PartHTests() {
         // The way the program reaches a test server: its own command-line argument.
         UnifiedUpdate.Endpoint = UnifiedUpdate.EndpointFromArguments(new[] { "--run", "--update-endpoint=" + server.Endpoint });
         UnifiedUpdate.TargetX64 = true; UnifiedUpdate.AllowServerEdition = false; UnifiedUpdate.RequireServerEdition = false;
@@ -252,4 +251,3 @@ public class PartHPendingTests : IDisposable {
     }
 }
 }
-#endif
