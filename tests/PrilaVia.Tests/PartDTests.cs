@@ -14,33 +14,26 @@ public class PartDTests {
     // A speed endpoint on 127.0.0.1 that answers the probe's four steps; `fault` makes it refuse
     // the handshake ("protocol") or under-count an upload ("upload").
     sealed class SpeedServer : IDisposable {
-        readonly HttpListener listener = new HttpListener();
+        readonly LoopbackHttp server;
         internal readonly string Endpoint;
         internal SpeedServer(int maxBytes, string fault) {
-            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            Endpoint = "http://127.0.0.1:" + port + "/speed";
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/speed/");
-            listener.Start();
-            new Thread(() => {
-                while (listener.IsListening) {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch (Exception) { return; }
-                    string step = context.Request.QueryString["step"];
-                    byte[] body;
-                    if (step == "hello") body = Encoding.UTF8.GetBytes("{\"protocol\":" + (fault == "protocol" ? 2 : 1) + ",\"ready\":true,\"max_bytes\":" + maxBytes + "}");
-                    else if (step == "download") body = new byte[int.Parse(context.Request.QueryString["bytes"])];
-                    else if (step == "upload") {
-                        long received = 0; var buffer = new byte[65536]; int read;
-                        while ((read = context.Request.InputStream.Read(buffer, 0, buffer.Length)) > 0) received += read;
-                        body = Encoding.UTF8.GetBytes("{\"protocol\":1,\"received\":" + (fault == "upload" ? received / 2 : received) + "}");
-                    } else body = Encoding.UTF8.GetBytes("ok");
-                    context.Response.ContentLength64 = body.Length;
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            }) { IsBackground = true }.Start();
+            server = new LoopbackHttp(context => {
+                string step = context.Request.QueryString["step"];
+                byte[] body;
+                if (step == "hello") body = Encoding.UTF8.GetBytes("{\"protocol\":" + (fault == "protocol" ? 2 : 1) + ",\"ready\":true,\"max_bytes\":" + maxBytes + "}");
+                else if (step == "download") body = new byte[int.Parse(context.Request.QueryString["bytes"])];
+                else if (step == "upload") {
+                    long received = 0; var buffer = new byte[65536]; int read;
+                    while ((read = context.Request.InputStream.Read(buffer, 0, buffer.Length)) > 0) received += read;
+                    body = Encoding.UTF8.GetBytes("{\"protocol\":1,\"received\":" + (fault == "upload" ? received / 2 : received) + "}");
+                } else body = Encoding.UTF8.GetBytes("ok");
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            Endpoint = server.Root + "speed";
         }
-        public void Dispose() { listener.Close(); }
+        public void Dispose() { server.Dispose(); }
     }
 
     [Theory]

@@ -19,24 +19,15 @@ public class PartFTests : IDisposable {
     // Range with If-Range with 206 (200 when the ETag no longer matches). With Cut set, a full
     // answer breaks off half way once.
     sealed class InstallerServer : IDisposable {
-        readonly HttpListener listener = new HttpListener();
+        readonly LoopbackHttp server;
         internal readonly string Address;
         internal volatile byte[] Content; internal volatile string ETag = "\"v1\"";
         internal volatile bool Cut;
         internal readonly List<string> Requests = new List<string>();
         internal InstallerServer(byte[] content) {
             Content = content;
-            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            Address = "http://127.0.0.1:" + port + "/file";
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            new Thread(() => {
-                while (listener.IsListening) {
-                    HttpListenerContext c;
-                    try { c = listener.GetContext(); } catch (Exception) { return; }
-                    try { Answer(c); } catch (Exception) { }
-                }
-            }) { IsBackground = true }.Start();
+            server = new LoopbackHttp(Answer);
+            Address = server.Root + "file";
         }
         void Answer(HttpListenerContext c) {
             string range = c.Request.Headers["Range"], ifRange = c.Request.Headers["If-Range"], none = c.Request.Headers["If-None-Match"];
@@ -50,7 +41,7 @@ public class PartFTests : IDisposable {
             if (Cut && from == 0) { Cut = false; r.OutputStream.Write(data, 0, data.Length / 2); r.OutputStream.Flush(); r.Abort(); return; }
             r.OutputStream.Write(data, (int)from, (int)(data.Length - from)); r.Close();
         }
-        public void Dispose() { listener.Stop(); listener.Close(); }
+        public void Dispose() { server.Dispose(); }
     }
 
     // The real transport's single requests, pointed at the test server instead of the fixed host

@@ -15,33 +15,26 @@ public class PartHTests : IDisposable {
     // A version API on 127.0.0.1: answers each POST with the next queued (status, body) and keeps
     // the request bodies it received.
     sealed class VersionServer : IDisposable {
-        readonly HttpListener listener = new HttpListener();
+        readonly LoopbackHttp server;
         internal readonly Queue<KeyValuePair<int, string>> Answers = new Queue<KeyValuePair<int, string>>();
         internal readonly List<string> Requests = new List<string>();
         internal readonly string Endpoint;
         internal VersionServer() {
-            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            Endpoint = "http://127.0.0.1:" + port + "/api/version";
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/api/");
-            listener.Start();
-            new Thread(() => {
-                while (listener.IsListening) {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch (Exception) { return; }
-                    using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) lock (Requests) Requests.Add(context.Request.HttpMethod + " " + reader.ReadToEnd());
-                    KeyValuePair<int, string> answer;
-                    lock (Answers) answer = Answers.Count > 0 ? Answers.Dequeue() : new KeyValuePair<int, string>(404, "");
-                    byte[] body = Encoding.UTF8.GetBytes(answer.Value);
-                    context.Response.StatusCode = answer.Key;
-                    context.Response.ContentType = "application/json";
-                    context.Response.ContentLength64 = body.Length;
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            }) { IsBackground = true }.Start();
+            server = new LoopbackHttp(context => {
+                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) lock (Requests) Requests.Add(context.Request.HttpMethod + " " + reader.ReadToEnd());
+                KeyValuePair<int, string> answer;
+                lock (Answers) answer = Answers.Count > 0 ? Answers.Dequeue() : new KeyValuePair<int, string>(404, "");
+                byte[] body = Encoding.UTF8.GetBytes(answer.Value);
+                context.Response.StatusCode = answer.Key;
+                context.Response.ContentType = "application/json";
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            Endpoint = server.Root + "api/version";
         }
         internal void Answer(int status, string body) { lock (Answers) Answers.Enqueue(new KeyValuePair<int, string>(status, body)); }
-        public void Dispose() { listener.Close(); }
+        public void Dispose() { server.Dispose(); }
     }
 
     static string Now() { return DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(); }

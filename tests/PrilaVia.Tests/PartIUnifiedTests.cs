@@ -63,30 +63,21 @@ public sealed class PartIUnifiedTests : IDisposable {
 
     // ---- tool update
     sealed class Site : IDisposable {
-        readonly HttpListener listener = new HttpListener();
+        readonly LoopbackHttp server;
         internal readonly Dictionary<string, Tuple<int, byte[], string>> Routes = new Dictionary<string, Tuple<int, byte[], string>>();
         internal readonly string Root;
-        internal Site() {
-            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            Root = "http://127.0.0.1:" + port + "/";
-            listener.Prefixes.Add(Root); listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
-        }
-        void Serve() {
-            while (listener.IsListening) {
-                HttpListenerContext c;
-                try { c = listener.GetContext(); } catch (Exception) { return; }
-                Tuple<int, byte[], string> r;
-                if (!Routes.TryGetValue(c.Request.Url.AbsolutePath, out r)) r = Tuple.Create(404, new byte[0], (string)null);
-                c.Response.StatusCode = r.Item1;
-                if (r.Item3 != null) c.Response.RedirectLocation = r.Item3;
-                c.Response.ContentLength64 = r.Item2.Length;
-                c.Response.OutputStream.Write(r.Item2, 0, r.Item2.Length);
-                c.Response.Close();
-            }
+        internal Site() { server = new LoopbackHttp(Serve); Root = server.Root; }
+        void Serve(HttpListenerContext c) {
+            Tuple<int, byte[], string> r;
+            if (!Routes.TryGetValue(c.Request.Url.AbsolutePath, out r)) r = Tuple.Create(404, new byte[0], (string)null);
+            c.Response.StatusCode = r.Item1;
+            if (r.Item3 != null) c.Response.RedirectLocation = r.Item3;
+            c.Response.ContentLength64 = r.Item2.Length;
+            c.Response.OutputStream.Write(r.Item2, 0, r.Item2.Length);
+            c.Response.Close();
         }
         internal void Text(string path, string text) { Routes[path] = Tuple.Create(200, Encoding.UTF8.GetBytes(text), (string)null); }
-        public void Dispose() { listener.Close(); }
+        public void Dispose() { server.Dispose(); }
     }
     static string Sha(byte[] data) { using (var sha = SHA256.Create()) return string.Concat(sha.ComputeHash(data).Select(b => b.ToString("x2"))); }
 
