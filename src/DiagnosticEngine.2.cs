@@ -463,7 +463,7 @@ namespace PrilaVia
 
         internal static string SelectWindowsInstallerUrl(bool is64BitOperatingSystem)
         {
-            return is64BitOperatingSystem ? WindowsX64InstallerUrl : WindowsX86InstallerUrl;
+            return MilelixNetworkSettings.Service(is64BitOperatingSystem ? WindowsX64InstallerUrl : WindowsX86InstallerUrl);
         }
 
         internal static string SelectWindowsInstallerFileName(bool is64BitOperatingSystem)

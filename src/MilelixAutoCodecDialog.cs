@@ -22,7 +22,7 @@ namespace PrilaVia {
         internal Func<CancellationToken, Action<string>, string> RunProbe =
             (token, progress) => {
                 AutoCodecEvidence evidence = AutoCodecProbe.Run(token, progress);
-                SpeedResult speed = MilelixSpeedProbe.Run(MilelixSpeedProbe.DefaultEndpoint, token, progress);
+                SpeedResult speed = MilelixSpeedProbe.Run(MilelixNetworkSettings.Service(MilelixSpeedProbe.DefaultEndpoint), token, progress);
                 // A cancel that arrives after the speed test still discards the report.
                 token.ThrowIfCancellationRequested();
                 return AutoCodecAdvice.Report(evidence, speed);

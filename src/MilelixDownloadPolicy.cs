@@ -17,10 +17,11 @@ namespace PrilaVia
         internal const string Host = "downloads.example";
         internal static bool Allowed(string address)
         {
-            Uri url;
+            // The host and port are the ones service-hosts.xml maps the download host to, if any.
+            Uri url, allowed = new Uri(MilelixNetworkSettings.Service("https://" + Host + "/"));
             return Uri.TryCreate(address, UriKind.Absolute, out url) &&
-                url.Scheme == "https" && string.Equals(url.Host, Host, StringComparison.OrdinalIgnoreCase) &&
-                url.IsDefaultPort && url.UserInfo.Length == 0 && url.Fragment.Length == 0;
+                url.Scheme == "https" && string.Equals(url.Host, allowed.Host, StringComparison.OrdinalIgnoreCase) &&
+                url.Port == allowed.Port && url.UserInfo.Length == 0 && url.Fragment.Length == 0;
         }
         internal static void Require(string address)
         {

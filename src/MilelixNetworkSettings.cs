@@ -41,6 +41,11 @@ namespace PrilaVia
         internal const string DefaultExpectedDns = "203.0.113.27";
         internal static string LoadWarning;
         /// <summary>
+        /// Product host names mapped to another host[:port] by the optional service-hosts.xml beside
+        /// the settings file; empty means every address the code names is used as it is.
+        /// </summary>
+        internal static Dictionary<string, string> Hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
         /// Begins with defaults, so readers see usable settings even before Load runs or when Load
         /// fails.
         /// </summary>
@@ -53,6 +58,54 @@ namespace PrilaVia
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Milelix", "PrilaVia", "network-settings.xml");
             }
+        }
+
+        internal static string HostsPath { get { return Path.Combine(Path.GetDirectoryName(SettingsPath), "service-hosts.xml"); } }
+
+        /// <summary>
+        /// The address to reach for one the code names: a URL keeps its scheme and path and takes
+        /// the mapped host and port (the scheme's default when the mapping names none); a bare
+        /// "host" or "host:port" takes the mapped host and keeps its own port.
+        /// </summary>
+        internal static string Service(string address)
+        {
+            string to; Uri url, target;
+            if (address == null) return null;
+            if (address.Contains("://"))
+            {
+                if (!Uri.TryCreate(address, UriKind.Absolute, out url) || !Hosts.TryGetValue(url.Host, out to)) return address;
+                target = new Uri("https://" + to);
+                return new UriBuilder(url) { Host = target.Host, Port = target.IsDefaultPort ? -1 : target.Port }.Uri.AbsoluteUri;
+            }
+            int colon = address.LastIndexOf(':');
+            string host = colon > 0 ? address.Substring(0, colon) : address;
+            if (!Hosts.TryGetValue(host, out to)) return address;
+            return new Uri("https://" + to).Host + (colon > 0 ? address.Substring(colon) : "");
+        }
+
+        /// <summary>
+        /// Reads &lt;MilelixServiceHosts version="1"&gt; with &lt;Host name="downloads.example"
+        /// address="127.0.0.1:8443"/&gt; rows; a row without a plain host[:port] address is refused.
+        /// </summary>
+        internal static Dictionary<string, string> ParseHosts(string xml)
+        {
+            XmlDocument document = new XmlDocument { XmlResolver = null };
+            using (XmlReader reader = XmlReader.Create(new StringReader(xml ?? ""),
+                new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 65536 }))
+                document.Load(reader);
+            XmlElement root = document.DocumentElement;
+            if (root == null || root.Name != "MilelixServiceHosts" || root.GetAttribute("version") != "1")
+                throw new IOException("قالب فایل نشانی سرویس‌ها پشتیبانی نمی‌شود.");
+            Dictionary<string, string> hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (XmlElement e in root.SelectNodes("Host").Cast<XmlElement>())
+            {
+                string name = e.GetAttribute("name").Trim(), to = e.GetAttribute("address").Trim();
+                Uri check;
+                if (name.Length == 0 || !Uri.TryCreate("https://" + to, UriKind.Absolute, out check) || check.PathAndQuery != "/" || check.UserInfo.Length != 0 || check.Fragment.Length != 0)
+                    throw new IOException("نشانی سرویس «" + name + "» («" + to + "») معتبر نیست.");
+                hosts[name] = to;
+            }
+            return hosts;
         }
 
         internal static MilelixNetworkOptions Snapshot()
@@ -245,14 +298,17 @@ namespace PrilaVia
             // Reset before trying, so any failure, or a missing file, leaves the defaults active.
             // Only read or parse errors set LoadWarning.
             current = Defaults();
+            Hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             LoadWarning = null;
             try
             {
                 MilelixDataFiles.RequirePlainPath(SettingsPath);
+                if (File.Exists(HostsPath)) Hosts = ParseHosts(File.ReadAllText(HostsPath));
                 if (!File.Exists(SettingsPath)) return;
                 if (new FileInfo(SettingsPath).Length > 65536) throw new IOException("فایل تنظیمات بیش از حد بزرگ است.");
                 current = Deserialize(File.ReadAllText(SettingsPath));
             }
+
             catch (Exception ex)
             {
                 LoadWarning = "تنظیمات ذخیره‌شده شبکه خوانده نشد؛ پیش‌فرض‌ها فعال‌اند. از دکمه "

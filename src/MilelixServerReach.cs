@@ -111,7 +111,7 @@ namespace PrilaVia
             // hosts seen in logs.
             foreach (string text in rendezvousOptions ?? new string[0]) add(text, 21116, "app");
             foreach (string text in relayOptions ?? new string[0]) add(text, 21117, "app");
-            foreach (string text in BuiltIn) add(text, 21116, "built-in");
+            foreach (string text in BuiltIn) add(MilelixNetworkSettings.Service(text), 21116, "built-in");
             foreach (string line in logLines ?? new string[0])
             {
                 if (found.Count >= MaxEndpoints) break;

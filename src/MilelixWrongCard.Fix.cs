@@ -52,7 +52,7 @@ namespace PrilaVia
             state = WrongCardState.Unrelated;
             if (!check.Applies && check.Gate == CardVersionGate.NotAffected)
                 return "خطای اتصال سرویس در گزارش هست، ولی نسخهٔ " + check.Version + " انتخاب کارت شبکهٔ آسیب‌دیده را ندارد؛ علت چیز دیگری است.";
-            List<string> servers = e.Servers.Count > 0 ? e.Servers : MilelixServerReach.BuiltIn.ToList();
+            List<string> servers = e.Servers.Count > 0 ? e.Servers : MilelixServerReach.BuiltIn.Select(MilelixNetworkSettings.Service).ToList();
             string reached = servers.Take(MaxServers).FirstOrDefault(ops.TcpReachable);
             if (reached == null)
                 return "سرویس به سرور وصل نمی‌شود، ولی سرورها از مسیر معمول ویندوز هم وصل نشدند؛ مشکل از انتخاب کارت شبکه نیست (اینترنت یا مسیر را بررسی کنید).";

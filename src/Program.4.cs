@@ -112,7 +112,7 @@ namespace PrilaVia
         {
             // Sends a HEAD request with redirects off and an 8-second limit. Any status below 500
             // counts as reachable.
-            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.remote-desk.example/"); UnifiedDirect.Prepare(request); request.Method = "HEAD"; request.AllowAutoRedirect = false; request.Timeout = request.ReadWriteTimeout = 8000; using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) return (int)response.StatusCode < 500; }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; HttpWebRequest request = (HttpWebRequest)WebRequest.Create(MilelixNetworkSettings.Service("https://api.remote-desk.example/")); UnifiedDirect.Prepare(request); request.Method = "HEAD"; request.AllowAutoRedirect = false; request.Timeout = request.ReadWriteTimeout = 8000; using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) return (int)response.StatusCode < 500; }
             catch (WebException ex) { using (HttpWebResponse response = ex.Response as HttpWebResponse) return response != null && (int)response.StatusCode >= 400 && (int)response.StatusCode < 500; }
             catch { return false; }
         }

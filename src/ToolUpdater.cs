@@ -40,7 +40,7 @@ namespace PrilaVia
         {
             foreach (bool cms in new[] { false, true })
             {
-                string source = cms ? CmsLink : ReleaseFile;
+                string source = MilelixNetworkSettings.Service(cms ? CmsLink : ReleaseFile);
                 try
                 {
                     string text = Encoding.UTF8.GetString(Fetch(source, MaxReleaseBytes, null));
@@ -99,13 +99,13 @@ namespace PrilaVia
         internal static string Download(ToolRelease release, Action<int> percent)
         {
             if (release == null || release.Sha256 == null) throw new InvalidDataException("انتشار تأییدشده‌ای برای دریافت نیست.");
-            if (!Allowed(release.Url, release.FromCms ? CmsLink : ReleaseFile)) throw new InvalidDataException("نشانی فایل انتشار پذیرفته نشد.");
+            if (!Allowed(release.Url, MilelixNetworkSettings.Service(release.FromCms ? CmsLink : ReleaseFile))) throw new InvalidDataException("نشانی فایل انتشار پذیرفته نشد.");
             string folder = Path.Combine(Path.GetTempPath(), "PrilaVia-Update", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, "PrilaVia-" + release.Version + ".exe");
             try
             {
-                byte[] data = Fetch(release.Url, MaxBytes, percent, release.FromCms ? CmsLink : ReleaseFile);
+                byte[] data = Fetch(release.Url, MaxBytes, percent, MilelixNetworkSettings.Service(release.FromCms ? CmsLink : ReleaseFile));
                 string hash;
                 using (SHA256 sha = SHA256.Create()) hash = string.Concat(sha.ComputeHash(data).Select(b => b.ToString("x2")).ToArray());
                 if (hash != release.Sha256) throw new InvalidDataException("فایل دریافت‌شده با هش انتشار یکسان نیست؛ اجرا نشد.");

@@ -58,10 +58,10 @@ namespace PrilaVia
             var result = new ClockMeasurement();
             // All five NTP queries start at once, each with its own 1500 ms limit, so one slow
             // server costs no more than its own timeout.
-            var ntp = NtpServers.Select(server => System.Threading.Tasks.Task.Run(() => Sntp(server, 1500))).ToArray();
+            var ntp = NtpServers.Select(server => System.Threading.Tasks.Task.Run(() => Sntp(MilelixNetworkSettings.Service(server), 1500))).ToArray();
             // The HTTPS fallback starts alongside the NTP queries, not after them, so its own wait
             // overlaps theirs inside the same budget.
-            var https = System.Threading.Tasks.Task.Run(() => HttpsDate(HttpsSource, budgetMs));
+            var https = System.Threading.Tasks.Task.Run(() => HttpsDate(MilelixNetworkSettings.Service(HttpsSource), budgetMs));
             var clock = Stopwatch.StartNew();
             var pending = new System.Collections.Generic.List<System.Threading.Tasks.Task<ClockMeasurement>>(ntp);
             while (pending.Count > 0)

@@ -23,6 +23,7 @@ namespace PrilaVia
             var directFirst = UnifiedDirect.FromArguments(args);
             UnifiedDirect.Set(directFirst);
             UnifiedEdition.ReportInScan = true;
+            MilelixNetworkSettings.Load();
             string endpointError = null;
             // A bad endpoint argument is only remembered here. The elevated helper below runs
             // regardless, and only the interactive path reports the error and exits with 1.

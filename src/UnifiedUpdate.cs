@@ -211,7 +211,7 @@ namespace PrilaVia
                 new DataContractJsonSerializer(typeof(UnifiedVersionRequest)).WriteObject(buffer, request);
                 body = buffer.ToArray();
             }
-            HttpWebRequest web = (HttpWebRequest)WebRequest.Create(Endpoint);
+            HttpWebRequest web = (HttpWebRequest)WebRequest.Create(MilelixNetworkSettings.Service(Endpoint));
             web.Method = "POST";
             web.ContentType = "application/json";
             web.Accept = "application/json";
