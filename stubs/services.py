@@ -18,21 +18,27 @@ from urllib.parse import urlsplit, parse_qs, quote
 HERE = os.path.dirname(os.path.abspath(__file__))
 SITE = os.path.join(HERE, "site")
 STATE = os.path.join(HERE, "state")
+CA_HOME = os.path.join(os.path.expanduser("~"), ".local", "share", "prilavia-stand-in-ca")
 CERT, KEY = os.path.join(STATE, "cert.pem"), os.path.join(STATE, "key.pem")
 VERSION = re.compile(r"(?<![\d.])\d{1,5}(?:\.\d{1,5}){2,3}(?!\.?\d)")
 SPEED_MAX = 1310720
 
 
 def make_cert():
-    """A CA of its own (state/ca.pem, the one to trust) and the server's certificate it signs."""
+    """A CA of its own, one a machine (kept in CA_HOME and copied to state/ca.pem, the one to trust, so every
+    checkout serves with the CA this machine already trusts; its name is unique, since a trust store keys CAs by
+    name), and the server's certificate it signs."""
     os.makedirs(STATE, exist_ok=True)
-    ca, ca_key, request = os.path.join(STATE, "ca.pem"), os.path.join(STATE, "ca-key.pem"), os.path.join(STATE, "server.csr")
+    os.makedirs(CA_HOME, exist_ok=True)
+    ca, ca_key, request = os.path.join(CA_HOME, "ca.pem"), os.path.join(CA_HOME, "ca-key.pem"), os.path.join(STATE, "server.csr")
     run = lambda *args: subprocess.run(["openssl"] + list(args), check=True, capture_output=True)
-    run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "825", "-keyout", ca_key, "-out", ca, "-subj", "/CN=PrilaVia stand-in CA")
+    if not (os.path.exists(ca) and os.path.exists(ca_key)):
+        run("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "825", "-keyout", ca_key, "-out", ca, "-subj", "/CN=PrilaVia stand-in CA " + os.urandom(4).hex())
+    shutil.copyfile(ca, os.path.join(STATE, "ca.pem"))
     run("req", "-newkey", "rsa:2048", "-nodes", "-keyout", KEY, "-out", request, "-subj", "/CN=127.0.0.1")
     with open(os.path.join(STATE, "server.ext"), "w") as f: f.write("subjectAltName=IP:127.0.0.1,DNS:localhost\nextendedKeyUsage=serverAuth\n")
     run("x509", "-req", "-in", request, "-CA", ca, "-CAkey", ca_key, "-CAcreateserial", "-days", "825", "-out", CERT, "-extfile", os.path.join(STATE, "server.ext"))
-    print(ca)
+    print(os.path.join(STATE, "ca.pem"))
 
 
 def version_key(name):
