@@ -32,6 +32,8 @@ namespace PrilaVia
             if (args.Contains("--finish-service-elevated")) return MilelixFinishStep.RunElevatedHelper(args);
             if (endpointError != null) { MessageBox.Show(endpointError, "درسان", MessageBoxButtons.OK, MessageBoxIcon.Warning); return 1; }
             UnifiedDns.PolicyEnabled = true;
+            // The scan's endpoints and the DNS resolvers come from the same settings file as the troubleshooter's.
+            MilelixNetworkSettings.Load();
             var dataSid = args.FirstOrDefault(item => item.StartsWith("--data-user-sid="));
             // When a data-user SID is passed, the process must run as that user. A mismatch shows
             // the message and exits with 1 before the form opens.
