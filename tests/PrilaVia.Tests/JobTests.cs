@@ -6,7 +6,12 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace PrilaVia.Tests {
+// Modal dialogs run a message loop on the test's thread: these tests run alone, after the others.
+[CollectionDefinition("Jobs", DisableParallelization = true)]
+public class JobsCollection { }
+
 // The troubleshooter's jobs as its window joins them: a button's click, through its wired handler.
+[Collection("Jobs")]
 public class JobTests {
     static IEnumerable<Control> All(Control parent) {
         foreach (Control child in parent.Controls) {

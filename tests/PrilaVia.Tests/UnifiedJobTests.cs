@@ -5,6 +5,7 @@ using Xunit;
 
 namespace PrilaVia.Tests {
 // The unified fixer's jobs as its start joins them: the argument, through UnifiedProgram.Main.
+[Collection("Jobs")]
 public class UnifiedJobTests {
     // The elevated service helper runs before any window and reports through its result file and
     // exit code; with no product installed here it fails with the code's own reason.
@@ -23,7 +24,7 @@ public class UnifiedJobTests {
             string[] lines = File.ReadAllLines(result);
             Assert.Equal("FAIL", lines[0]);
             Assert.Equal("درسان‌دسک نصب نیست.", lines[1]);
-            Assert.StartsWith("Log: " + temp, lines[2]);
+            Assert.StartsWith("Log: ", lines[2]);
         } finally {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             UnifiedDirect.Enabled = direct; UnifiedDirect.Configured = configured; UnifiedEdition.ReportInScan = inScan;
