@@ -177,10 +177,9 @@ namespace PrilaVia {
                 // Line starts advance by length plus one, assuming single-character line breaks as
                 // the RichTextBox reports them after the text is set.
                 output.Select(start, lines[i].Length);
-                // SelectionFont takes its own copy, so disposing the temporary font right away is
-                // fine.
-                using (Font f = new Font(Font.FontFamily, i == 0 ? 14 : 11, FontStyle.Bold))
-                    output.SelectionFont = f;
+                // The box keeps the font it is given and draws with it later (Mono does not copy
+                // it), so the font is not disposed here.
+                output.SelectionFont = new Font(Font.FontFamily, i == 0 ? 14 : 11, FontStyle.Bold);
                 output.SelectionColor = MilelixTheme.AccentText;
                 start += lines[i].Length + 1;
             }

@@ -63,5 +63,17 @@ public class JobTests {
             }
         } finally { UnifiedFastClock.MeasureOverride = before; }
     }
+
+    // The codec check (button 10) ends by showing its report with the first two lines in large type; the
+    // window keeps drawing it afterwards.
+    [Fact]
+    public void CodecReportIsShownAndStaysDrawable() {
+        using (var dialog = new MilelixAutoCodecDialog()) {
+            dialog.Show();
+            typeof(MilelixAutoCodecDialog).GetMethod("ShowReport", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { "advice\nreason\nfacts" });
+            dialog.Refresh();
+            Application.DoEvents();
+        }
+    }
 }
 }
