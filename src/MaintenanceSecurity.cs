@@ -1,5 +1,4 @@
 using System;
-using System.Security.Principal;
 
 namespace PrilaVia
 {
@@ -8,9 +7,8 @@ namespace PrilaVia
         // Changes to services, registry and machine-wide folders need an elevated token.
         internal static void RequireAdministrator()
         {
-            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
-                if (!new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator))
-                    throw new UnauthorizedAccessException("این عملیات به دسترسی مدیر سیستم (Administrator) نیاز دارد؛ ابزار را با «Run as administrator» اجرا کنید.");
+            if (!UnifiedProgram.IsAdmin())
+                throw new UnauthorizedAccessException("این عملیات به دسترسی مدیر سیستم (Administrator) نیاز دارد؛ ابزار را با «Run as administrator» اجرا کنید.");
         }
     }
 }
