@@ -30,7 +30,13 @@ namespace PrilaVia.Tests
                     "[" + stamp + "] INFO [src] config " + profile + "/MilelixDesk2.toml from 198.51.100.23\n", new UTF8Encoding(false));
                 File.WriteAllText(Path.Combine(logs, "crash-20250101.dmp"), "dump", new UTF8Encoding(false));
 
-                DiagnosticRun run = new DiagnosticEngine("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 2000, reports, logs).Run(null);
+                var shown = new List<DiagnosticResult>();
+                DiagnosticRun run = new DiagnosticEngine("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 2000, reports, logs).Run((percent, text, result) => { if (result != null) lock (shown) shown.Add(result); });
+
+                // Every row added from the parallel sections reaches the window once, and the run keeps them in Order.
+                Assert.Equal(run.Results.Count, shown.Count);
+                Assert.Equal(run.Results.OrderBy(r => r.Order).ToList(), run.Results);
+                Assert.Contains(WebUtility.HtmlEncode(MilelixPeerVersions.Stage + " 123456789"), File.ReadAllText(run.ReportPath));
 
                 DiagnosticResult peer = run.Results.Single(r => r.Title == MilelixPeerVersions.Stage + " 123456789");
                 Assert.Equal(DiagnosticLevel.Warning, peer.Level);
