@@ -220,7 +220,7 @@ namespace PrilaVia
                     // completes therefore never triggers the unbound retry.
                     return new TcpTestResult { Success = false, Detail = detail, SourceUnusable = bind && UnifiedDirect.SourceUnusable(socket) && UnifiedDirect.IsBound(client.Client) };
                 }
-                finally { if (pending != null) pending.AsyncWaitHandle.Close(); }
+                finally { if (pending != null && pending.IsCompleted) pending.AsyncWaitHandle.Close(); }
             }
         }
 
