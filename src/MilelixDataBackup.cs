@@ -33,9 +33,9 @@ namespace PrilaVia
 
         internal static bool IsTool(MilelixButtonId action)
         {
-            // Tools are the contiguous enum range from AutoResolve to NetworkTargets, so a new
+            // Tools are the contiguous enum range from CheckDns to NetworkTargets, so a new
             // tool must be declared inside that range to be numbered and detected.
-            return action >= MilelixButtonId.AutoResolve
+            return action >= MilelixButtonId.CheckDns
                 && action <= MilelixButtonId.NetworkTargets;
         }
 
@@ -66,7 +66,7 @@ namespace PrilaVia
 
         internal static string Label(MilelixButtonId action)
         {
-            // Throws KeyNotFoundException for any id without an entry here, including AutoResolve.
+            // Throws KeyNotFoundException for any id without an entry here, including SelectedAction.
             return Labels[action];
         }
 

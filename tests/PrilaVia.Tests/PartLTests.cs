@@ -27,13 +27,16 @@ public class PartLTests {
             List<Button> buttons = Buttons(form).ToList();
             var found = new Dictionary<MilelixButtonId, Button>();
             foreach (MilelixButtonId id in Enum.GetValues(typeof(MilelixButtonId))) {
-                // AutoResolve has no button; the selected-action button is taken off the layout until a row offers an action.
-                if (id == MilelixButtonId.AutoResolve || id == MilelixButtonId.SelectedAction) continue;
+                // The selected-action button is taken off the layout until a row offers an action.
+                if (id == MilelixButtonId.SelectedAction) continue;
                 Button button = buttons.SingleOrDefault(b => b.TabIndex == (int)id && b.Text.StartsWith(MilelixButtonNumbers.Caption((int)id, ""), StringComparison.Ordinal));
                 Assert.True(button != null, "button " + id);
                 found[id] = button;
             }
             Assert.StartsWith(MilelixButtonNumbers.Caption((int)MilelixButtonId.ResetId, "") + MilelixButtonNumbers.Label(MilelixButtonId.ResetId), found[MilelixButtonId.ResetId].Text);
+            // The tools read ۵ to ۱۳, as the window's caption and intro say.
+            Assert.StartsWith("۵ ـ", found[MilelixButtonId.CheckDns].Text);
+            Assert.StartsWith("۱۳ ـ", found[MilelixButtonId.InstallerFolder].Text);
             foreach (MilelixButtonId data in new[] { MilelixButtonId.ResetId, MilelixButtonId.ClearCache, MilelixButtonId.Backup, MilelixButtonId.Restore })
                 Assert.Same(found[MilelixButtonId.CheckDns].Parent, found[data].Parent);
         }
