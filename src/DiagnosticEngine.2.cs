@@ -135,9 +135,10 @@ namespace PrilaVia
                 // CreateFromDirectory throws if the target file already exists, so any earlier zip
                 // with the same name is removed first.
                 if (File.Exists(run.PackagePath)) File.Delete(run.PackagePath);
-                // Logs are redacted in place before zipping, so the report folder on disk also
-                // holds redacted logs afterwards.
+                // Logs and the report files beside them are redacted in place before zipping, so the
+                // report folder on disk also holds redacted files afterwards; crash records stay as written.
                 SupportRedactor.RedactFolder(Path.Combine(run.RunFolder, "logs"), run.ServerEndpoints.Select((item) => item.Address));
+                SupportRedactor.RedactFolder(run.RunFolder, run.ServerEndpoints.Select((item) => item.Address), SearchOption.TopDirectoryOnly);
                 // The zip is written to ReportsRoot, outside RunFolder, so the archive never tries
                 // to include itself.
                 ZipFile.CreateFromDirectory(run.RunFolder, run.PackagePath, CompressionLevel.Optimal, false);

@@ -222,6 +222,7 @@ namespace PrilaVia
                 // place.
                 latestRun.PackagePath = null;
                 string package = Path.Combine(latestRun.ReportsRoot, "MilelixDesk-Support-AfterRepair-" + Guid.NewGuid().ToString("N") + ".zip");
+                SupportRedactor.RedactFolder(latestRun.RunFolder, latestRun.ServerEndpoints.Select(item => item.Address), SearchOption.TopDirectoryOnly);
                 ZipFile.CreateFromDirectory(latestRun.RunFolder, package, CompressionLevel.Optimal, false);
                 latestRun.PackagePath = package;
                 RebuildResultRows(); UpdateSummary(); return null;

@@ -39,14 +39,14 @@ namespace PrilaVia
             });
         }
 
-        // Rewrites every file under the folder in place; a folder that does not exist has nothing to redact.
-        internal static void RedactFolder(string folder, IEnumerable<string> addresses)
+        // Rewrites every file under the folder (or only in it) in place; a folder that does not exist has nothing to redact.
+        internal static void RedactFolder(string folder, IEnumerable<string> addresses, SearchOption files = SearchOption.AllDirectories)
         {
             if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return;
             List<string> keep = (addresses ?? new string[0]).ToList();
             string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             var encoding = new UTF8Encoding(false);
-            foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.GetFiles(folder, "*", files))
             {
                 string text = File.ReadAllText(file, encoding);
                 string redacted = Redact(text, keep, profile);

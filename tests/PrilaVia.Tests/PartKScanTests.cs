@@ -27,7 +27,9 @@ namespace PrilaVia.Tests
                 string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 File.WriteAllText(Path.Combine(logs, "dorsandesk_rCURRENT.log"),
                     "[" + stamp + "] INFO [src] [connect-result] peer=123456789 result=old_host\n" +
-                    "[" + stamp + "] INFO [src] config " + profile + "/MilelixDesk2.toml from 198.51.100.23\n", new UTF8Encoding(false));
+                    "[" + stamp + "] INFO [src] config " + profile + "/MilelixDesk2.toml from 198.51.100.23\n" +
+                    "[" + stamp + "] INFO [server-status] registered=true local=198.51.100.23\n" +
+                    "[" + DateTime.Now.AddMinutes(-30).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "] INFO [server-status] registered=true local=198.51.100.77\n", new UTF8Encoding(false));
                 File.WriteAllText(Path.Combine(logs, "crash-20250101.dmp"), "dump", new UTF8Encoding(false));
 
                 var shown = new List<DiagnosticResult>();
@@ -53,6 +55,11 @@ namespace PrilaVia.Tests
                     Assert.DoesNotContain(profile + "/", text);
                     Assert.Contains("198.51.x.x", text);
                     Assert.Contains("peer=123456789 result=old_host", text);
+                    // The report files beside the logs name the address change without the public addresses; the id stays.
+                    string all = string.Concat(zip.Entries.Select(e => new StreamReader(e.Open()).ReadToEnd()));
+                    Assert.Contains("198.51.x.x به 198.51.x.x", new StreamReader(zip.GetEntry("Report.txt").Open()).ReadToEnd());
+                    Assert.DoesNotContain("198.51.100.", all);
+                    Assert.Contains("123456789", new StreamReader(zip.GetEntry("Report.txt").Open()).ReadToEnd());
                 }
             }
             finally
