@@ -134,6 +134,8 @@ namespace PrilaVia
 
         private static Dictionary<string, string> MsiProperties(string path)
         {
+            // msi.dll is a Windows library; elsewhere the package is refused with a sentence of its own.
+            if (Path.DirectorySeparatorChar != '\\') throw new PlatformNotSupportedException("خواندن مشخصات فایل MSI فقط در ویندوز انجام می‌شود.");
             Dictionary<string, string> properties = new Dictionary<string, string>(StringComparer.Ordinal);
             IntPtr database, view = IntPtr.Zero;
             uint error = MsiOpenDatabaseW(path, IntPtr.Zero, out database);

@@ -16,7 +16,8 @@ namespace PrilaVia
 
         internal NativeInstalledProbe(Action<string> log) { this.log = log ?? delegate { }; }
 
-        public string RegisteredExecutable() { return new NativeMilelixServiceSetup(log).FindExecutable(false); }
+        // Only the registered service's executable (a Windows service), or null; the install folders are the candidates.
+        public string RegisteredExecutable() { return Path.DirectorySeparatorChar != '\\' ? null : NativeMilelixServiceRepair.Registered().Select(s => s.Executable).FirstOrDefault(NativeMilelixServiceSetup.ProductFile); }
 
         public IEnumerable<MilelixInstallationInfo> Entries()
         {
