@@ -214,14 +214,12 @@ namespace PrilaVia
     }
     internal sealed class MilelixActionAvailability
     {
-        private const string Win64InstallerUrl = "https://downloads.example/download/desk-windows-x86_64.msi?os=windows&arch=x86_64&ext=msi";
-        private const string Win32InstallerUrl = "https://downloads.example/download/desk-windows-x86.msi?os=windows&arch=x86&ext=msi";
         internal string InstallerFile;
         internal static string FindInstaller(string root, bool is64Bit)
         {
             // The installer matching the machine's architecture is looked up first, and the other
-            // one is used as a fallback.
-            var urls = is64Bit ? new[] { Win64InstallerUrl, Win32InstallerUrl } : new[] { Win32InstallerUrl, Win64InstallerUrl };
+            // one is used as a fallback, each under the address its download used.
+            var urls = new[] { DiagnosticEngine.SelectWindowsInstallerUrl(is64Bit), DiagnosticEngine.SelectWindowsInstallerUrl(!is64Bit) };
             // I/O, access, argument and security errors for one URL are ignored, so the lookup
             // continues with the next URL and returns null when nothing is found.
             foreach (var url in urls) try { string saved = InstallerCache.FindSavedInstaller(root, url); if (!string.IsNullOrEmpty(saved)) return saved; } catch (System.IO.IOException) { } catch (UnauthorizedAccessException) { } catch (ArgumentException) { } catch (System.Security.SecurityException) { }

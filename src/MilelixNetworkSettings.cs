@@ -85,7 +85,8 @@ namespace PrilaVia
 
         /// <summary>
         /// Reads &lt;MilelixServiceHosts version="1"&gt; with &lt;Host name="downloads.example"
-        /// address="127.0.0.1:8443"/&gt; rows; a row without a plain host[:port] address is refused.
+        /// address="127.0.0.1:8443"/&gt; rows; a row without a plain host[:port] address on this machine
+        /// (localhost, 127.x.x.x, ::1) is refused.
         /// </summary>
         internal static Dictionary<string, string> ParseHosts(string xml)
         {
@@ -101,7 +102,9 @@ namespace PrilaVia
             {
                 string name = e.GetAttribute("name").Trim(), to = e.GetAttribute("address").Trim();
                 Uri check;
-                if (name.Length == 0 || !Uri.TryCreate("https://" + to, UriKind.Absolute, out check) || check.PathAndQuery != "/" || check.UserInfo.Length != 0 || check.Fragment.Length != 0)
+                IPAddress ip;
+                if (name.Length == 0 || !Uri.TryCreate("https://" + to, UriKind.Absolute, out check) || check.PathAndQuery != "/" || check.UserInfo.Length != 0 || check.Fragment.Length != 0
+                    || !(check.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || IPAddress.TryParse(check.Host.Trim('[', ']'), out ip) && IPAddress.IsLoopback(ip)))
                     throw new IOException("نشانی سرویس «" + name + "» («" + to + "») معتبر نیست.");
                 hosts[name] = to;
             }
@@ -303,7 +306,9 @@ namespace PrilaVia
             try
             {
                 MilelixDataFiles.RequirePlainPath(SettingsPath);
-                if (File.Exists(HostsPath)) Hosts = ParseHosts(File.ReadAllText(HostsPath));
+                // A bad service-hosts.xml leaves only the mapping empty; the network settings still load.
+                try { if (File.Exists(HostsPath)) Hosts = ParseHosts(File.ReadAllText(HostsPath)); }
+                catch (Exception ex) { LoadWarning = "فایل نشانی سرویس‌ها خوانده نشد؛ نشانی‌های خود برنامه به کار می‌روند." + Environment.NewLine + ex.GetBaseException().Message; }
                 if (!File.Exists(SettingsPath)) return;
                 if (new FileInfo(SettingsPath).Length > 65536) throw new IOException("فایل تنظیمات بیش از حد بزرگ است.");
                 current = Deserialize(File.ReadAllText(SettingsPath));

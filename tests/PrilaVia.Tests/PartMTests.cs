@@ -56,9 +56,39 @@ namespace PrilaVia.Tests
         [InlineData("<MilelixServiceHosts version=\"2\"><Host name=\"a.example\" address=\"localhost\"/></MilelixServiceHosts>")]
         [InlineData("<MilelixServiceHosts version=\"1\"><Host name=\"a.example\" address=\"localhost:8443/x\"/></MilelixServiceHosts>")]
         [InlineData("<MilelixServiceHosts version=\"1\"><Host name=\"a.example\" address=\"user@localhost\"/></MilelixServiceHosts>")]
+        [InlineData("<MilelixServiceHosts version=\"1\"><Host name=\"a.example\" address=\"203.0.113.5:8443\"/></MilelixServiceHosts>")] // not this machine
         public void ServiceHostsFileRefusesWhatIsNotAPlainHostAndPort(string xml)
         {
             Assert.Throws<IOException>(() => MilelixNetworkSettings.ParseHosts(xml));
+        }
+
+        // A bad service-hosts.xml leaves only the mapping empty: the network settings beside it stay in force.
+        [Fact]
+        public void BadServiceHostsFileKeepsTheNetworkSettings()
+        {
+            string temp = Path.Combine(Path.GetTempPath(), "PartM-" + Guid.NewGuid().ToString("N"));
+            string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
+            try
+            {
+                MilelixNetworkOptions local = MilelixNetworkSettings.Defaults();
+                for (int i = 0; i < local.Endpoints.Count; i++) { local.Endpoints[i].Address = "127.0.0.1"; local.Endpoints[i].Port = 41000 + i; }
+                local.ExpectedDnsAddress = "127.0.0.1"; local.Resolvers = new[] { "127.0.0.1", "127.0.0.2", "127.0.0.3", "127.0.0.4" };
+                Directory.CreateDirectory(Path.GetDirectoryName(MilelixNetworkSettings.SettingsPath));
+                File.WriteAllText(MilelixNetworkSettings.SettingsPath, MilelixNetworkSettings.Serialize(local));
+                File.WriteAllText(MilelixNetworkSettings.HostsPath, "<MilelixServiceHosts version=\"2\"/>");
+                MilelixNetworkSettings.Load();
+                Assert.All(MilelixNetworkSettings.Snapshot().Endpoints, e => Assert.Equal("127.0.0.1", e.Address));
+                Assert.Equal("127.0.0.4", MilelixNetworkSettings.Resolvers[3]);
+                Assert.Empty(MilelixNetworkSettings.Hosts);
+                Assert.StartsWith("فایل نشانی سرویس‌ها", MilelixNetworkSettings.LoadWarning);
+            }
+            finally
+            {
+                try { Directory.Delete(temp, true); } catch (IOException) { }
+                MilelixNetworkSettings.Load();
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            }
         }
 
         [Fact]
