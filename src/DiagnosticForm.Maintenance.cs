@@ -151,7 +151,19 @@ namespace PrilaVia
                     savedInstaller = installer;
                     RefreshActionAvailability();
                 }
+                // A reinstall left pending (its config handoff still waits) is offered once per
+                // pending mark: with the saved installer, or else with a fresh download.
+                MilelixUpdatePlan plan = null;
+                if (installer != null) plan = DiagnosticEngine.CreateArtifactUpdatePlan(installer);
+                else if (MilelixDeskUpdater.HasPendingReinstall(InstallerCache.DefaultRoot, Environment.Is64BitOperatingSystem))
+                {
+                    long mark = File.GetLastWriteTimeUtc(MilelixConfigHandoff.PendingPath).Ticks;
+                    if (mark != offeredPendingMark) { offeredPendingMark = mark; plan = DiagnosticEngine.CreateManualReinstallPlan(true); } // repair retry may still have local work
+                }
+                if (plan == null) return; // nothing queued or pending: stay silent
+                await RunMilelixUpdateAsync(plan, null, true);
             }
+            catch (Exception ex) { ShowActionError(ex); }
             finally
             {
                 installerLookupRunning = false;

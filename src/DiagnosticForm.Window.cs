@@ -34,6 +34,8 @@ namespace PrilaVia
         private bool mainActionsEnabled = true;
         private bool freshOffersRunning, freshOffersRequested, installerLookupRunning, toolUpdateChecked, finishRunning;
         private string presetFixScope, savedInstaller, batchCurrentLabel;
+        // The pending-reinstall mark last offered without a saved installer.
+        private long offeredPendingMark;
         // Not null only while a repair batch collects its outcomes.
         private List<KeyValuePair<string, MaintenanceResult>> batchOutcomes;
         private PendingFixCheck pendingFixCheck;
