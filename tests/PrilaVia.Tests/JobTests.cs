@@ -140,12 +140,20 @@ public class JobTests {
     }
 
     // The codec check (button 10) ends by showing its report with the first two lines in large type; the
-    // window keeps drawing it afterwards.
+    // window keeps drawing it afterwards. The probe is the dialog's replaceable one, the start its button.
     [Fact]
-    public void CodecReportIsShownAndStaysDrawable() {
-        using (var dialog = new MilelixAutoCodecDialog()) {
+    public void CodecReportShowsTheAdviceFirstInLargeType() {
+        using (var dialog = new MilelixAutoCodecDialog { RunProbe = (token, progress) => "advice\nreason\nfacts" }) {
             dialog.Show();
-            typeof(MilelixAutoCodecDialog).GetMethod("ShowReport", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { "advice\nreason\nfacts" });
+            var output = (RichTextBox)typeof(MilelixAutoCodecDialog).GetField("output", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+            Button start = All(dialog).OfType<Button>().Single(b => b.Text == "شروع بررسی خودکار");
+            Dialogs(start.PerformClick, seen => output.Text.Length > 0, 15);
+            Assert.Equal(new[] { "advice", "reason", "facts" }, output.Lines);
+            foreach (var line in new[] { Tuple.Create(0, 14f, true), Tuple.Create(7, 11f, true), Tuple.Create(14, dialog.Font.Size, false) }) {
+                output.Select(line.Item1, 1);
+                Assert.Equal(line.Item2, output.SelectionFont.Size);
+                Assert.Equal(line.Item3, output.SelectionFont.Bold);
+            }
             dialog.Refresh();
             Application.DoEvents();
         }

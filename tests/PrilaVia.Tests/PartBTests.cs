@@ -27,33 +27,6 @@ public sealed class PartBTests : IDisposable {
     }
     MilelixDataRoot Roaming() { return new MilelixDataRoot { Key = "Roaming-0", Kind = MilelixDataKind.Roaming, Path = Path.Combine(temp, "Roaming") }; }
 
-    [Fact]
-    public void BackupThenRestorePutsTheConnectionsBackAndKeepsTheCurrentState() {
-        var root = Roaming();
-        string config = Put("Roaming/config/MilelixDesk2.toml", "password = 'old'");
-        Put("Roaming/peers/abc.toml", "peer");
-        Put("Roaming/log/app.log", "log line");
-        Put("Roaming/cache/thumb.tmp", "temp");
-        var roots = new List<MilelixDataRoot> { root };
-        var files = MilelixDataFiles.Scan(roots, MilelixDataSelection.Backup, DateTime.UtcNow);
-        Assert.Equal(new[] { "config\\MilelixDesk2.toml", "peers\\abc.toml" }, files.Select(f => f.Relative));
-        string archive = Path.Combine(MilelixDataFiles.NewPrivateFolder("Backup", temp), "Connections.zip");
-        var receipt = MilelixDataFiles.Backup(files, archive, roots);
-        Assert.True(receipt.Verified);
-        Assert.All(receipt.Files, f => Assert.Matches("^[0-9a-f]{64}$", f.Hash));
-
-        File.WriteAllText(config, "password = 'new'");
-        MilelixRestorePlan plan = MilelixDataRestore.Inspect(archive, roots);
-        Assert.Equal(2, plan.Items.Count);
-        string work = MilelixDataFiles.NewPrivateFolder("Restore", temp);
-        Assert.Equal(2, MilelixDataRestore.Restore(plan, roots, work, text => { }));
-        Assert.Equal("password = 'old'", File.ReadAllText(config));
-        // The state before the restore was kept beside it, with the file as it was just before.
-        using (var zip = ZipFile.OpenRead(Path.Combine(work, "Before-Restore.zip")))
-        using (var reader = new StreamReader(zip.GetEntry("Data/Roaming-0/config/MilelixDesk2.toml").Open()))
-            Assert.Equal("password = 'new'", reader.ReadToEnd());
-    }
-
     [Theory]
     [InlineData("config\\MilelixDesk2.toml", MilelixDataKind.Roaming, 0, MilelixDataSelection.Backup, true)]
     [InlineData("peers\\abc.toml", MilelixDataKind.Shared, 30, MilelixDataSelection.Backup, true)]

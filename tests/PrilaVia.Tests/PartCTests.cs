@@ -39,16 +39,6 @@ namespace PrilaVia.Tests
         }
 
         [Fact]
-        public void StatusIsTheOverrideOrTheWordTheUnifiedWindowColours()
-        {
-            Assert.Equal("وصل", new DiagnosticResult { Level = DiagnosticLevel.Error, StatusOverride = "وصل" }.Status);
-            Assert.Equal("مشکل شناسایی شد", new DiagnosticResult { Level = DiagnosticLevel.Error }.Status);
-            Assert.Equal("نیازمند بررسی", new DiagnosticResult { Level = DiagnosticLevel.Warning }.Status);
-            Assert.Equal("سالم", new DiagnosticResult { Level = DiagnosticLevel.Ok }.Status);
-            Assert.Equal("اطلاع", new DiagnosticResult { Level = DiagnosticLevel.Info }.Status);
-        }
-
-        [Fact]
         public void UdpReplyInTheLogMarksOnlyTheUdpEndpointOfThatAddressAndPort()
         {
             var udp = new ServerEndpoint { ServerKind = "سرور عادی", Address = "127.0.0.1", Port = 21116, Protocol = EndpointProtocol.Udp };

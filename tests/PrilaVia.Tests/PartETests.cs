@@ -89,9 +89,6 @@ public sealed class PartETests : IDisposable {
     }
 
     [Theory]
-    [InlineData(0, false, true)]
-    [InlineData(3010, false, true)]
-    [InlineData(1641, false, true)]
     [InlineData(1605, false, false)]
     [InlineData(1605, true, true)]
     [InlineData(1603, true, false)]

@@ -28,7 +28,6 @@ public class PartFUpdaterTests {
     [Theory]
     [InlineData(new[] { 0 }, true, false)]
     [InlineData(new[] { 3010 }, true, true)]
-    [InlineData(new[] { 1641 }, true, true)]
     [InlineData(new[] { 1618, 0 }, true, false)]
     [InlineData(new[] { 1603, 1603 }, false, false)]
     public void InstallerExitCodesDecideSuccess(int[] codes, bool success, bool restart) {

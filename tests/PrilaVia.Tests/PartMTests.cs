@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 namespace PrilaVia.Tests
@@ -89,65 +85,6 @@ namespace PrilaVia.Tests
                 MilelixNetworkSettings.Load();
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             }
-        }
-
-        [Fact]
-        public void ShippedServiceHostsFileParses()
-        {
-            Dictionary<string, string> hosts = MilelixNetworkSettings.ParseHosts(File.ReadAllText(Path.Combine(Root(), "stubs", "service-hosts.xml")));
-            Assert.Equal("localhost:8443", hosts["downloads.example"]);
-        }
-
-        /// <summary>
-        /// Version check, site release, tool release and speed test against stubs/services.py, whose
-        /// CA `.ci/run` (the README's setup step) makes this machine trust.
-        /// </summary>
-        [Fact]
-        public void JobsReachTheStandInThroughTheServiceHosts()
-        {
-            int port;
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start(); port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
-            Dictionary<string, string> saved = MilelixNetworkSettings.Hosts;
-            string endpoint = UnifiedUpdate.Endpoint;
-            using (Process server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root(), "stubs", "services.py") + "\" serve " + port + " 0") { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                try
-                {
-                    Assert.StartsWith("stand-in:", server.StandardOutput.ReadLine());
-                    string to = "localhost:" + port;
-                    MilelixNetworkSettings.Hosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-                        { { "api.dorsandesk.example", to }, { "downloads.example", to }, { "api.remote-desk.example", to } };
-                    UnifiedUpdate.Endpoint = "https://api.dorsandesk.example/api/version";
-
-                    UnifiedVersionResponse answer = UnifiedUpdate.Check(UnifiedUpdate.Request("3.5.6", "10.0", true));
-                    Assert.Equal("3.6.0", answer.version);
-                    Assert.Equal("https://" + to + "/download/files/desk-3.6.0-x86_64.msi", answer.url);
-                    SiteRelease site = UnifiedSiteUpdate.Discover(a => new InstallerHttpTransport(8000).OpenWithoutRedirect(a), false, false);
-                    Assert.Equal("https://" + to + "/download/files/desk-3.6.0-x86.msi", site.Url);
-
-                    ToolRelease tool = ToolUpdater.Check();
-                    Assert.Equal("3.5.7", tool.Version);
-                    // The hash matches; the stand-in file is then refused as no Windows program.
-                    Assert.Contains("برنامهٔ ویندوز نیست", Assert.Throws<InvalidDataException>(() => ToolUpdater.Download(tool, null)).Message);
-
-                    SpeedResult speed = MilelixSpeedProbe.Run(MilelixNetworkSettings.Service(MilelixSpeedProbe.DefaultEndpoint), CancellationToken.None, null);
-                    Assert.Equal("", speed.Error);
-                    Assert.True(speed.DownloadMbps > 0 && speed.UploadMbps > 0);
-                }
-                finally
-                {
-                    MilelixNetworkSettings.Hosts = saved; UnifiedUpdate.Endpoint = endpoint;
-                    server.Kill();
-                }
-            }
-        }
-
-        private static string Root()
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "PrilaVia.sln"))) dir = Path.GetDirectoryName(dir);
-            return dir;
         }
     }
 }

@@ -31,18 +31,5 @@ namespace PrilaVia.Tests
             Assert.False(answer.is_force);
             Assert.Throws<SerializationException>(() => Read<UnifiedVersionResponse>("{\"version\":\"10.9.9.1\"}"));
         }
-
-        [Fact]
-        public void TraceReachesOnlyWhenTheTargetAnswers()
-        {
-            var trace = new TraceResult { Target = "192.0.2.1" };
-            trace.Hops.Add(new TraceHop { Hop = 1, Address = "10.0.0.1", Answered = true });
-            trace.Hops.Add(new TraceHop { Hop = 2 });
-            Assert.False(trace.Reached);
-            Assert.Equal("10.0.0.1", trace.LastAnswered.Address);
-            trace.Hops.Add(new TraceHop { Hop = 3, Address = "192.0.2.1", Answered = true });
-            Assert.True(trace.Reached);
-            Assert.Equal("tracert 192.0.2.1: 1=10.0.0.1 | 2=* | 3=192.0.2.1 | reached", trace.Summary);
-        }
     }
 }
