@@ -34,8 +34,9 @@ namespace PrilaVia
         private bool mainActionsEnabled = true;
         private bool freshOffersRunning, freshOffersRequested, installerLookupRunning, toolUpdateChecked, finishRunning;
         private string presetFixScope, savedInstaller, batchCurrentLabel;
-        // The pending-reinstall mark last offered without a saved installer.
-        private long offeredPendingMark;
+        // The pending-reinstall mark last offered without a saved installer, for every window as
+        // CreateArtifactUpdatePlan keeps its offer.
+        private static long offeredPendingMark;
         // Not null only while a repair batch collects its outcomes.
         private List<KeyValuePair<string, MaintenanceResult>> batchOutcomes;
         private PendingFixCheck pendingFixCheck;
