@@ -139,7 +139,7 @@ public class JobTests {
         return dir;
     }
 
-    // The codec check (button 10) ends by showing its report with the first two lines in large type; the
+    // The codec check (button 9) ends by showing its report with the first two lines in large type; the
     // window keeps drawing it afterwards. The probe is the dialog's replaceable one, the start its button.
     [Fact]
     public void CodecReportShowsTheAdviceFirstInLargeType() {
