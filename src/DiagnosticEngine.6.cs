@@ -146,7 +146,7 @@ namespace PrilaVia
                         try
                         {
                             string name = run.FreshLogScan
-                                ? FreshLogOutputName(log.Name)
+                                ? FreshLogOutputName(LogOutputName(logFolder, log))
                                 : LogOutputName(logFolder, log);
                             CopySharedFileRange(log.FullName, Path.Combine(output, name),
                                 run.FreshLogScan ? workItem.StartOffset : 0L, workItem.EndOffset);

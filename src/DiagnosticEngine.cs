@@ -283,17 +283,15 @@ internal sealed partial class DiagnosticEngine
         string origin = "";
         foreach (var folder in new[] { userFolder }.Concat(ServiceLogFolders()))
         {
-            // Only backslash is trimmed here while Candidate trims DirectorySeparatorChar; both
-            // equal backslash on Windows.
-            string root = folder.TrimEnd('\\');
-            if (!full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) continue;
+            string root = folder.TrimEnd(Path.DirectorySeparatorChar);
+            if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
             string within = full.Substring(root.Length + 1);
             // Service files get a "service-" prefix, so service id_server.log becomes
             // "service-id_server.log" and stays apart from the user's file of that name.
             origin = folder == userFolder ? "" : "service-";
             // Subfolders are flattened with dashes: "2024\\a.log" under the user folder becomes
             // "2024-a.log".
-            return origin + within.Replace('\\', '-');
+            return origin + within.Replace(Path.DirectorySeparatorChar, '-');
         }
         // A file under none of the known folders keeps its bare name.
         return log.Name;

@@ -69,6 +69,36 @@ namespace PrilaVia.Tests
             }
         }
 
+        [Fact]
+        public void FreshScanCopiesSameNamedLogsOfTwoSubfoldersApart()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "PartK-" + Guid.NewGuid().ToString("N"));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                string logs = Path.Combine(root, "log");
+                foreach (string day in new[] { "a", "b" })
+                {
+                    Directory.CreateDirectory(Path.Combine(logs, day));
+                    File.WriteAllText(Path.Combine(logs, day, "dorsandesk_rCURRENT.log"), "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "] INFO " + day + "\n");
+                }
+                var cleanup = new LogScanBaseline { CapturedAt = DateTime.Now.AddMinutes(-5) };
+                DiagnosticRun run = new DiagnosticEngine("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 2000, Path.Combine(root, "reports"), logs, cleanup).Run((percent, text, result) => { });
+
+                Assert.True(run.FreshLogScan);
+                Assert.Equal(2, run.LogFilesCopied);
+                using (ZipArchive zip = ZipFile.OpenRead(run.PackagePath))
+                    Assert.Equal(new[] { "a-dorsandesk_rCURRENT-after-cleanup.log", "b-dorsandesk_rCURRENT-after-cleanup.log" },
+                        zip.Entries.Where(e => e.FullName.Replace('\\', '/').StartsWith("logs/", StringComparison.Ordinal)).Select(e => e.Name).OrderBy(n => n, StringComparer.Ordinal).ToArray());
+            }
+            finally
+            {
+                listener.Stop();
+                try { Directory.Delete(root, true); } catch (IOException) { }
+            }
+        }
+
         private static CrashEventRecord Event(int id, int minute, params string[] strings)
         {
             return new CrashEventRecord { EventId = id, Source = id == 1001 ? "Windows Error Reporting" : "Application Error", Time = new DateTime(2025, 1, 1, 10, minute, 0), Strings = strings };
