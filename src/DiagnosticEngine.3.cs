@@ -56,12 +56,12 @@ namespace PrilaVia
             ReadUninstallEntries(RegistryHive.CurrentUser, RegistryView.Registry32, result, technicalLogger);
             ReadUninstallEntries(RegistryHive.LocalMachine, RegistryView.Registry64, result, technicalLogger);
             ReadUninstallEntries(RegistryHive.LocalMachine, RegistryView.Registry32, result, technicalLogger);
-            // Entries are deduplicated by hive/view/key name, ignoring case. On 64-bit Windows the
-            // 64- and 32-bit views of HKCU can return the same key, so the same entry would
-            // otherwise be listed twice. Entries from different hives or views that share a key
-            // name stay separate.
+            // Entries are deduplicated by hive/key name for HKCU and by hive/view/key name for
+            // HKLM, ignoring case. On 64-bit Windows the 64- and 32-bit views of HKCU return the
+            // same key, so the same entry would otherwise be listed twice. Entries from different
+            // hives, or from the two HKLM views, that share a key name stay separate.
             return result
-                .GroupBy(item => item.RegistrySource, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(item => item.RegistryHive == RegistryHive.CurrentUser ? item.RegistryHive + "/" + item.RegistryKeyName : item.RegistrySource, StringComparer.OrdinalIgnoreCase)
                 .Select(group => group.First())
                 .ToList();
         }

@@ -93,5 +93,18 @@ namespace PrilaVia.Tests
             Assert.Equal("", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
             Assert.Empty(HostFileProbe.ServiceFolders(@"\MilelixDesk", HostFileProbe.LogFolder));
         }
+
+        // The per-user uninstall key is one key in both registry views (as under Mono's registry).
+        [Fact]
+        public void PerUserInstallSeenInBothRegistryViewsIsListedOnce()
+        {
+            const string key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{7d1c0e52-4b1a-4c3e-9f5e-2a6b8c9d0e1f}";
+            using (Microsoft.Win32.RegistryKey entry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key)) { entry.SetValue("DisplayName", "Milelix Desk"); entry.SetValue("DisplayVersion", "10.9.9"); }
+            try
+            {
+                Assert.Single(DiagnosticEngine.FindInstalledApplications().Where(i => i.RegistryKeyName == "{7d1c0e52-4b1a-4c3e-9f5e-2a6b8c9d0e1f}"));
+            }
+            finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(key); }
+        }
     }
 }
