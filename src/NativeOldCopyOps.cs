@@ -160,14 +160,15 @@ namespace PrilaVia {
         public string Backup(CopyPlan plan) {
             var folder = MilelixDataFiles.NewPrivateFolder("OldCopy");
             var report = new System.Text.StringBuilder();
-            report.AppendLine("kept: " + plan.Newest.Exe + " " + plan.Newest.Version);
+            report.AppendLine("kept: " + (plan.Newest == null ? "-" : plan.Newest.Exe + " " + plan.Newest.Version));
             foreach (var old in plan.Old) {
                 report.AppendLine("old: " + old.Exe + " " + old.Version);
                 foreach (var item in old.Services) report.AppendLine("  service: " + item.Name + " state=" + item.State + " mode=" + item.Mode + " command=" + item.Command);
                 foreach (var item in old.RunValues) report.AppendLine("  run: " + item.Text);
                 foreach (var item in old.Entries) report.AppendLine("  entry: " + item.RegistrySource + " " + item.DisplayText + " uninstall=" + item.UninstallString);
             }
-            // Newest may be null here, and an empty array then skips the kept-service lines.
+            // Newest may be null here: the kept line then reads "-", and an empty array skips the
+            // kept-service lines.
             foreach (var host in plan.Newest == null ? new CopyCandidate[0] : new[] { plan.Newest })
                 foreach (var item in host.Services) report.AppendLine("kept service: " + item.Name + " command=" + item.Command);
             {
@@ -194,7 +195,7 @@ namespace PrilaVia {
             // Backslashes and quotes are escaped so that a service name cannot end the WQL string
             // literal.
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Service WHERE Name = '" + name.Replace("\\", "\\\\").Replace("'", "\\'") + "'")) {
-                foreach (ManagementObject item in searcher.Get()) return item;
+                using (ManagementObjectCollection found = searcher.Get()) foreach (ManagementObject item in found) return item;
             }
             // A missing service throws, so StopService, StartService and WaitState fail loudly and
             // do not pass silently.
