@@ -111,7 +111,9 @@ namespace PrilaVia
                     {
                         using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\PersistentRoutes"))
                         {
-                            if (key != null)
+                            // Written once, before the first delete, so it still lists the routes
+                            // this run removes.
+                            if (key != null && !File.Exists(Path.Combine(ensureBackup(), "PersistentRoutes.txt")))
                             {
                                 File.WriteAllText(Path.Combine(ensureBackup(), "PersistentRoutes.txt"),
                                     string.Join("\r\n", key.GetValueNames()), new UTF8Encoding(false));
