@@ -134,18 +134,19 @@ namespace PrilaVia
             lock (resultsLock)
                 summary = run.Results.FirstOrDefault(r => r.Title == "جمع‌بندی پاسخ UDP");
             string finding = MilelixScanFacts.UdpSummary(run.EndpointProbes);
+            // The summary is Ok only when no UDP probe is left Indeterminate; non-UDP probes are
+            // ignored.
+            bool resolved = run.EndpointProbes.All(p => p.Endpoint.Protocol != EndpointProtocol.Udp || p.ConnectionState != EndpointConnectionState.Indeterminate);
             if (summary != null)
             {
                 summary.Finding = finding;
-                // The summary turns Ok only when no UDP probe is left Indeterminate; non-UDP
-                // probes are ignored. Otherwise the level stays as it was and only the text
-                // changes.
-                if (run.EndpointProbes.All(p => p.Endpoint.Protocol != EndpointProtocol.Udp || p.ConnectionState != EndpointConnectionState.Indeterminate))
+                // Otherwise the level stays as it was and only the text changes.
+                if (resolved)
                     summary.Level = DiagnosticLevel.Ok;
             }
             else
             {
-                Add(DiagnosticLevel.Ok, "جمع‌بندی پاسخ UDP", finding, "پاسخ‌های UDP سرور شناسه در لاگ خود برنامه ثبت شده است.", 58);
+                Add(resolved ? DiagnosticLevel.Ok : DiagnosticLevel.Info, "جمع‌بندی پاسخ UDP", finding, "پاسخ‌های UDP سرور شناسه در لاگ خود برنامه ثبت شده است.", 58);
             }
         }
 

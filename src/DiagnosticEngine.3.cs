@@ -149,7 +149,7 @@ namespace PrilaVia
                 List<string> stopped = new List<string>();
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name, DisplayName, State, StartMode FROM Win32_Service"))
                 using (ManagementObjectCollection services = searcher.Get()) {
-                    foreach (ManagementObject service in services) {
+                    foreach (ManagementObject service in services) using (service) {
                         string name = Convert.ToString(service["Name"], CultureInfo.InvariantCulture);
                         string displayName = Convert.ToString(service["DisplayName"], CultureInfo.InvariantCulture);
                         // Name and DisplayName are matched together, so a hit in either one
@@ -161,7 +161,6 @@ namespace PrilaVia
                         found.Add(displayName);
                         if (!string.Equals(state, "Running", StringComparison.OrdinalIgnoreCase)) stopped.Add(displayName);
                         AddTechnical("سرویس درسان‌دسک", "Name=" + name + "; DisplayName=" + displayName + "; State=" + state + "; StartMode=" + startMode);
-                        service.Dispose();
                     }
                 }
                 // When no matching service exists, ServiceRunningNow is left unchanged, because

@@ -44,9 +44,9 @@ namespace PrilaVia
                     string remote = parts[2];
                     foreach (ServerEndpoint endpoint in tcpEndpoints)
                     {
-                        // An endpoint matches when its address appears anywhere in the remote
-                        // column and the column ends with ":" plus the port.
-                        if (remote.IndexOf(endpoint.Address, StringComparison.OrdinalIgnoreCase) >= 0 && remote.EndsWith(":" + endpoint.Port, StringComparison.OrdinalIgnoreCase))
+                        // An endpoint matches when the remote column is its address (bracketed for
+                        // IPv6) followed by ":" and the port.
+                        if (remote.Equals(endpoint.Address + ":" + endpoint.Port, StringComparison.OrdinalIgnoreCase) || remote.Equals("[" + endpoint.Address + "]:" + endpoint.Port, StringComparison.OrdinalIgnoreCase))
                         {
                             reachableEndpoints.Add(endpoint.DisplayText);
                         }

@@ -473,6 +473,8 @@ namespace PrilaVia
                     // consequence of it; say so instead of accusing the network.
                     Add(DiagnosticLevel.Info, rule.Title + " (پیامد ردشدن شناسه)", rule.Finding + detail, "در این حالت تغییر اینترنت یا شبکه و اجرای دوبارهٔ سرویس کمکی نمی\u200Cکند؛ ردیف «شناسه روی سرور پذیرفته نمی\u200Cشود» را ببینید.", 78);
                     findings++;
+                    // These rows count toward the same limit of 8 findings.
+                    if (findings >= 8) break;
                     continue;
                 }
                 Add(recent ? DiagnosticLevel.Warning : DiagnosticLevel.Info,
