@@ -463,12 +463,12 @@ namespace PrilaVia
             {
                 EditionVerdict after;
                 try { after = ops.Edition(); }
-                catch (Exception ex) { after = new EditionVerdict { Message = ex.GetBaseException().Message }; }
-                if (after.Is32)
+                catch (Exception ex) { after = null; Warn(result, ops, "نسخهٔ ۶۴ بیتی", "نصب\u200cکننده پایان یافت، ولی نسخهٔ برنامهٔ نصب\u200cشده بررسی نشد: " + ex.GetBaseException().Message); }
+                if (after != null && after.Is32)
                 {
                     Warn(result, ops, "نسخهٔ ۶۴ بیتی", "نصب\u200cکننده پایان یافت، ولی برنامهٔ نصب\u200cشده هنوز ۳۲ بیتی است: " + after.Message);
                 }
-                else
+                else if (after != null)
                 {
                     result.Repairs.Add("نسخهٔ ۶۴ بیتی: نسخهٔ ۶۴ بیتی نصب شد. " + after.Message);
                     ops.Report("نسخهٔ ۶۴ بیتی", "انجام شد", after.Message);
