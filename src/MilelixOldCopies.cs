@@ -151,10 +151,10 @@ namespace PrilaVia {
                         }
                     } catch (Exception e) {
                         failed.Add("سرویس «" + service.Name + "»: " + e.GetBaseException().Message);
-                        // If stopping or repointing throws while the newest copy has no service yet,
-                        // the service is started again so the machine is not left with no running
-                        // service; an old service beside the newest copy's stays stopped. A failure
-                        // here is swallowed because the error is already recorded.
+                        // If stopping or repointing throws while the newest copy has no service
+                        // yet, the service is started again so the machine is not left with no
+                        // running service; an old service beside the newest copy's stays stopped.
+                        // A failure here is swallowed because the error is already recorded.
                         if (!newestHasService) try {
                             ops.StartService(service.Name);
                         } catch (Exception) {
