@@ -79,7 +79,7 @@ namespace PrilaVia {
                     // The timeout keeps an unresponsive WMI provider from stalling the gather
                     // step; a failure is only logged, and the remaining sources are still read.
                     searcher.Options.Timeout = TimeSpan.FromSeconds(10);
-                    foreach (ManagementObject item in searcher.Get()) using (item) {
+                    using (ManagementObjectCollection found = searcher.Get()) foreach (ManagementObject item in found) using (item) {
                         var command = Convert.ToString(item["PathName"]);
                         var path = MilelixDataServicePause.ServiceExecutable(command);
                         var host = string.IsNullOrEmpty(path) ? null : get(path);
@@ -90,7 +90,7 @@ namespace PrilaVia {
             try {
                 using (var searcher = new ManagementObjectSearcher("SELECT ProcessId, ExecutablePath FROM Win32_Process WHERE Name LIKE 'milelix%'")) {
                     searcher.Options.Timeout = TimeSpan.FromSeconds(10);
-                    foreach (ManagementObject item in searcher.Get()) using (item) {
+                    using (ManagementObjectCollection found = searcher.Get()) foreach (ManagementObject item in found) using (item) {
                         var path = Convert.ToString(item["ExecutablePath"]);
                         var host = string.IsNullOrEmpty(path) ? null : get(path);
                         if (host != null) host.Pids.Add(Convert.ToInt32(item["ProcessId"], CultureInfo.InvariantCulture));
