@@ -29,9 +29,9 @@ namespace PrilaVia
             if (Path.DirectorySeparatorChar != '\\') return;
             Report(59, "در حال بررسی سیاست خروجی فایروال ویندوز...", null);
 
-            bool resultionkoReadOK = false, outboundBlocker = false;
+            bool profilesRead = false, outboundBlocker = false;
             List<bool> enabledStates = new List<bool>();
-            List<string> resultionkoLogPaths = new List<string>();
+            List<string> firewallLogPaths = new List<string>();
             try
             {
                 // Emits one tab-separated PROFILE line per firewall profile: name, enabled,
@@ -42,7 +42,7 @@ namespace PrilaVia
                 AddTechnical("بررسی پروفایل فایروال", "ExitCode=" + result.ExitCode + "; TimedOut=" + result.TimedOut);
                 if (!result.TimedOut && result.ExitCode == 0)
                 {
-                    resultionkoReadOK = true;
+                    profilesRead = true;
                     foreach (string line in (result.Output ?? string.Empty).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         // Strips a leading byte-order mark, which UTF-8 console output can put
@@ -58,7 +58,7 @@ namespace PrilaVia
                         // Only a profile that is both enabled and active counts as blocking
                         // outbound traffic.
                         if (enabled && activeProfile && p[4].Equals("Block", StringComparison.OrdinalIgnoreCase)) outboundBlocker = true;
-                        if (!string.IsNullOrWhiteSpace(p[6])) resultionkoLogPaths.Add(Environment.ExpandEnvironmentVariables(p[6]));
+                        if (!string.IsNullOrWhiteSpace(p[6])) firewallLogPaths.Add(Environment.ExpandEnvironmentVariables(p[6]));
                         AddTechnical("پروفایل فایروال ویندوز", "Name=" + p[1] + "; Enabled=" + p[2] + "; Active=" + p[3] + "; DefaultOutbound=" + p[4] + "; LogBlocked=" + p[5] + "; LogFile=" + SafePath(p[6]));
                     }
                 }
@@ -68,16 +68,16 @@ namespace PrilaVia
 
             // The registry is read only when PowerShell failed or timed out; it has no active
             // flag, so any enabled profile with outbound block counts.
-            if (!resultionkoReadOK)
+            if (!profilesRead)
             {
                 try
                 {
                     foreach (FirewallProfileState profile in FirewallProfileState.ReadRegistry())
                     {
-                        resultionkoReadOK = true;
+                        profilesRead = true;
                         enabledStates.Add(profile.Enabled);
                         if (profile.Enabled && profile.OutboundBlock) outboundBlocker = true;
-                        if (!string.IsNullOrWhiteSpace(profile.LogFile)) resultionkoLogPaths.Add(Environment.ExpandEnvironmentVariables(profile.LogFile));
+                        if (!string.IsNullOrWhiteSpace(profile.LogFile)) firewallLogPaths.Add(Environment.ExpandEnvironmentVariables(profile.LogFile));
                         AddTechnical("پروفایل فایروال ویندوز (رجیستری)", "Name=" + profile.Name + "; Enabled=" + profile.Enabled + "; DefaultOutbound=" + (profile.OutboundBlock ? "Block" : "Allow") + "; LogFile=" + SafePath(profile.LogFile));
                     }
                 }
@@ -87,9 +87,9 @@ namespace PrilaVia
             string fallbackLog = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "LogFiles", "Firewall", "pfirewall.log");
             // The default log path is always tried as well, even when no profile named a log file;
             // duplicates are removed below.
-            resultionkoLogPaths.Add(fallbackLog);
+            firewallLogPaths.Add(fallbackLog);
             HashSet<string> droppedEndpoints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string logPath in resultionkoLogPaths.Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (string logPath in firewallLogPaths.Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 try
                 {
@@ -142,7 +142,7 @@ namespace PrilaVia
 
             // If neither PowerShell nor the registry gave any profile, no summary finding is
             // added.
-            if (resultionkoReadOK)
+            if (profilesRead)
             {
                 Add(DiagnosticLevel.Info, "سیاست خروجی فایروال ویندوز", "در پروفایل‌های فعال، سیاست پیش‌فرض خروجی Block مشاهده نشد و حذف صریح مقصدهای UDP نیز در لاگ قابل‌خواندن فایروال پیدا نشد.", "این نتیجه وجود قانون خاص، آنتی‌ویروس یا فایروال شبکه را رد نمی‌کند؛ بی‌پاسخ‌ماندن UDP همچنان نتیجه قطعی باز یا بسته بودن پورت نیست.", 59, null, null, false, DiagnosticActionKind.None, null, null);
             }
