@@ -132,7 +132,7 @@ namespace PrilaVia
             // that is the ambiguous case needing the explanation.
             if (totalUdpOpenNoResponse > 0)
             {
-                Add(DiagnosticLevel.Info, "جمع\u200Cبندی پاسخ UDP", "نتیجه " + udpEndpoints.Count + " مقصد UDP: پاسخ\u200Cدار " + totalUdpResponded + "، رد صریح " + totalUdpRejected + "، بی\u200Cپاسخ و نامشخص " + totalUdpOpenNoResponse + ". جزئیات تک\u200Cتک مقصدها در جدول گزارش ثبت شده است.", "«بی\u200Cپاسخ» را قطع اعلام نمی\u200Cکنیم: پورت UDP ممکن است باز باشد ولی به بسته عمومی جواب ندهد، یا فایروال رایانه، شبکه یا سرور بسته را بی\u200Cصدا حذف کرده باشد. فقط پاسخ معتبر، رد صریح یا ثبت DROP در فایروال نتیجه قوی\u200Cتری می\u200Cدهد.", 58, null, null, false, DiagnosticActionKind.None, null, null);
+                Add(DiagnosticLevel.Info, MilelixScanFacts.UdpSummaryTitle, "نتیجه " + udpEndpoints.Count + " مقصد UDP: پاسخ\u200Cدار " + totalUdpResponded + "، رد صریح " + totalUdpRejected + "، بی\u200Cپاسخ و نامشخص " + totalUdpOpenNoResponse + ". جزئیات تک\u200Cتک مقصدها در جدول گزارش ثبت شده است.", "«بی\u200Cپاسخ» را قطع اعلام نمی\u200Cکنیم: پورت UDP ممکن است باز باشد ولی به بسته عمومی جواب ندهد، یا فایروال رایانه، شبکه یا سرور بسته را بی\u200Cصدا حذف کرده باشد. فقط پاسخ معتبر، رد صریح یا ثبت DROP در فایروال نتیجه قوی\u200Cتری می\u200Cدهد.", 58, null, null, false, DiagnosticActionKind.None, null, null);
             }
         }
 

@@ -158,12 +158,12 @@ namespace PrilaVia
             // Explicit rejections and pattern-proven circumstances first.
             if (scan.Rejected)
             {
-                Add(DiagnosticLevel.Error, "شناسه روی سرور پذیرفته نمی‌شود", RegistrationLog.RejectedFinding(scan),
+                Add(DiagnosticLevel.Error, RegistrationLog.RejectedTitle, RegistrationLog.RejectedFinding(scan),
                     RegistrationLog.RejectedSolution(run.InstalledVersion), 77); n++;
             }
             else if (scan.NotRegistered)
             {
-                Add(DiagnosticLevel.Warning, "ثبت در سرور انجام نمی‌شود", RegistrationLog.NotRegisteredFinding(scan),
+                Add(DiagnosticLevel.Warning, RegistrationLog.NotRegisteredTitle, RegistrationLog.NotRegisteredFinding(scan),
                     RegistrationLog.NotRegisteredSolution(scan, run.InstalledVersion), 77); n++;
             }
             else
@@ -198,7 +198,7 @@ namespace PrilaVia
                 // reply and no explicit reason in the log.
                 bool noAlternative = !scan.RegisteredNow && scan.UdpReplies.Count == 0 && !scan.Explicit;
                 Add(noAlternative ? DiagnosticLevel.Warning : DiagnosticLevel.Info,
-                    "ثبت از راه TCP با سرور سازگار نیست", RegistrationLog.HandshakeFinding(scan), RegistrationLog.HandshakeSolution(), 77);
+                    RegistrationLog.HandshakeTitle, RegistrationLog.HandshakeFinding(scan), RegistrationLog.HandshakeSolution(), 77);
                 n++;
             }
 

@@ -136,7 +136,7 @@ namespace PrilaVia
             // blocking is reported first.
             if (MilelixScanFacts.AllProfilesOff(enabledStates))
             {
-                Add(DiagnosticLevel.Info, "فایروال ویندوز خاموش است", "فایروال ویندوز در همهٔ پروفایل‌ها (Domain، Private و Public) خاموش است؛ پس جلوی درسان‌دسک را نمی‌گیرد.", "اگر خاموش‌بودن فایروال عمدی نیست (سیاست سازمان یا آنتی‌ویروس دیگر)، آن را با مدیر شبکه روشن کنید؛ قاعده‌های اجازهٔ درسان‌دسک آماده است. فایروال شبکه یا آنتی‌ویروس جداگانه بررسی نمی‌شود.", 59, null, null, false, DiagnosticActionKind.None, null, null);
+                Add(DiagnosticLevel.Info, MilelixScanFacts.FirewallOffTitle, MilelixScanFacts.FirewallOffFinding, MilelixScanFacts.FirewallOffSolution, 59, null, null, false, DiagnosticActionKind.None, null, null);
                 return;
             }
 

@@ -129,10 +129,9 @@ namespace PrilaVia
                 return;
             DiagnosticResult summary;
             // Results is shared with other checks, so the lookup is done under resultsLock. The
-            // match is by the exact title string used in the Add call below, so the two must stay
-            // identical.
+            // match is by UdpSummaryTitle, the title the endpoint step and the Add call below use.
             lock (resultsLock)
-                summary = run.Results.FirstOrDefault(r => r.Title == "جمع‌بندی پاسخ UDP");
+                summary = run.Results.FirstOrDefault(r => r.Title == MilelixScanFacts.UdpSummaryTitle);
             string finding = MilelixScanFacts.UdpSummary(run.EndpointProbes);
             // The summary is Ok only when no UDP probe is left Indeterminate; non-UDP probes are
             // ignored.
@@ -146,7 +145,7 @@ namespace PrilaVia
             }
             else
             {
-                Add(resolved ? DiagnosticLevel.Ok : DiagnosticLevel.Info, "جمع‌بندی پاسخ UDP", finding, "پاسخ‌های UDP سرور شناسه در لاگ خود برنامه ثبت شده است.", 58);
+                Add(resolved ? DiagnosticLevel.Ok : DiagnosticLevel.Info, MilelixScanFacts.UdpSummaryTitle, finding, "پاسخ‌های UDP سرور شناسه در لاگ خود برنامه ثبت شده است.", 58);
             }
         }
 
@@ -242,7 +241,7 @@ namespace PrilaVia
             }
             // هر نام تا چند ثانیه زمان دارد و نمونه‌ها مستقل‌اند؛ موازی می‌پرسیم تا بیشینهٔ زمان واقعی پاسخ را
             //‌بسنجد نه جمع زمان‌ها را.
-            var results = MilelixScanFacts.DnsNames.AsParallel().AsOrdered().Select(host => new KeyValuePair<string, string>(host, MilelixScanFacts.Resolve(host, 4000, Dns.GetHostAddresses))).ToList();
+            var results = MilelixScanFacts.DnsNames.AsParallel().AsOrdered().Select(host => new KeyValuePair<string, string>(host, MilelixScanFacts.Resolve(host, MilelixScanFacts.DnsTimeoutMs, Dns.GetHostAddresses))).ToList();
             foreach (KeyValuePair<string, string> item in results)
                 AddTechnical("تبدیل نام " + item.Key, item.Value);
             // Adapters often share DNS servers, so duplicates are removed only in the displayed
@@ -251,9 +250,7 @@ namespace PrilaVia
             string resultText = string.Join("؛ ", results.Select(a => a.Key + " ← " + a.Value).ToArray());
             // A single unresolved host makes the whole check a Warning with a DNS fix action.
             bool healthy = results.All(a => MilelixScanFacts.Resolved(a.Value));
-            // The "4" in the advice text must stay in step with the 4000 ms timeout passed to
-            // Resolve above.
-            Add(healthy ? DiagnosticLevel.Ok : DiagnosticLevel.Warning, "تبدیل نام سرورهای dalmeza (DNS)", serverText + ". " + resultText + ".", healthy ? "تبدیل نام کار می‌کند؛ اقدامی لازم نیست." : "تبدیل نام نشانی‌های dalmeza در " + 4 + " ثانیه انجام نشد؛ اینترنت، DNS کارت شبکه یا فیلترشکن را بررسی کنید.", 30, actionKind: healthy ? DiagnosticActionKind.None : DiagnosticActionKind.CheckDns, actionText: healthy ? null : "بررسی و اصلاح DNS");
+            Add(healthy ? DiagnosticLevel.Ok : DiagnosticLevel.Warning, "تبدیل نام سرورهای dalmeza (DNS)", serverText + ". " + resultText + ".", healthy ? "تبدیل نام کار می‌کند؛ اقدامی لازم نیست." : "تبدیل نام نشانی‌های dalmeza در " + MilelixScanFacts.DnsTimeoutMs / 1000 + " ثانیه انجام نشد؛ اینترنت، DNS کارت شبکه یا فیلترشکن را بررسی کنید.", 30, actionKind: healthy ? DiagnosticActionKind.None : DiagnosticActionKind.CheckDns, actionText: healthy ? null : "بررسی و اصلاح DNS");
         }
 
         // نسخهٔ قابل‌حمل در LocalApplicationData/dorsandesk می‌نشیند و تنظیمات را مستقل از نسخهٔ نصب‌شده ذخیره می‌کند.

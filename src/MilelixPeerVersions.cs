@@ -11,10 +11,10 @@ namespace PrilaVia {
 
         const RegexOptions Opts = RegexOptions.Compiled | RegexOptions.CultureInvariant;
 
-        static readonly Regex Result = new Regex(@"\[connect-result\] peer=([^\s@]+)\S* result=([a-z_]+)", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-        static readonly Regex Summary = new Regex(@"\[connect-summary\] host=([^\s@]+)\S* .*?\bresult=(.*)$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-        static readonly Regex PeerInfo = new Regex(@"\bhandle_peer_info id=([^\s@]+)\S* .*?\bversion=(\d+\.\d+\.\d+(?:\.\d+)?)", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-        static readonly Regex LanOld = new Regex(@"\b(\d{6,12}) answers on the local network without encryption \(older version\)", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        static readonly Regex Result = new Regex(@"\[connect-result\] peer=([^\s@]+)\S* result=([a-z_]+)", Opts);
+        static readonly Regex Summary = new Regex(@"\[connect-summary\] host=([^\s@]+)\S* .*?\bresult=(.*)$", Opts);
+        static readonly Regex PeerInfo = new Regex(@"\bhandle_peer_info id=([^\s@]+)\S* .*?\bversion=(\d+\.\d+\.\d+(?:\.\d+)?)", Opts);
+        static readonly Regex LanOld = new Regex(@"\b(\d{6,12}) answers on the local network without encryption \(older version\)", Opts);
 
         static readonly Regex OldText = new Regex(@"نسخهٔ دستگاه مقابل قدیمی|نسخه دستگاه مقابل قدیمی|remote MilelixDesk too old|remote device runs an old version", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         static readonly Regex RelayText = new Regex(@"Relay برقرار نشد|relay", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
