@@ -49,8 +49,7 @@ namespace PrilaVia
                     Add(DiagnosticLevel.Warning, "فایل لاگ درسان\u200Cدسک", "پوشه لاگ وجود دارد، اما فایلی داخل آن پیدا نشد.", "درسان\u200Cدسک را اجرا کنید، مشکل را دوباره ایجاد کنید و سپس بررسی را تکرار کنید.", 65);
                     return;
                 }
-                FileInfo[] byWriteTime = files;
-                FileInfo[] eligibleLogs = byWriteTime
+                FileInfo[] eligibleLogs = files
                     .Where(file => file.LastWriteTime >= run.LogWindowStart && file.LastWriteTime <= run.LogWindowEnd.AddMinutes(10))
                     .ToArray();
                 run.LogFilesInWindow = eligibleLogs.Length;

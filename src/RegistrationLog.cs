@@ -381,7 +381,7 @@ namespace PrilaVia
                 + codes
                 + (scan.RejectingServers.Count > 0 ? "، از " + scan.RejectingServers.Count + " سرور" : "")
                 + "): این شناسه روی سرور با کلید یا دستگاه دیگری ثبت شده است و تا رفع آن کسی نمی‌تواند به این رایانه وصل شود. "
-                + "تعداد پاسخ رد: " + (scan.Rejections > 0 ? (object)scan.Rejections : scan.ConflictLines)
+                + "تعداد پاسخ رد: " + (scan.Rejections > 0 ? scan.Rejections : scan.ConflictLines)
                 + "؛ اولین بار " + RegistrationScan.Stamp(scan.FirstRejection) + "، آخرین بار " + RegistrationScan.Stamp(scan.LastRejection) + ".";
             text += scan.LastAccepted.HasValue
                 ? " آخرین ثبت موفق: " + RegistrationScan.Stamp(scan.LastAccepted) + "."
