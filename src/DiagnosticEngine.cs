@@ -49,14 +49,12 @@ internal sealed partial class DiagnosticEngine
     [ThreadStatic] private static int currentSection;
 
     /// <summary>
-    /// Not changed on these lines.
+    /// Rows added so far; counted under resultsLock.
     /// </summary>
     private int addCounter;
 
-    // Rule findings produced during the scan. Added before the new-update prediction runs, which is what
-    // the text of the finding promises: a repair that the scan is about to carry out by itself is not offered
-    // again. These already state their advice and get their reference from SectionFor, so the scan copies them
-    // as they are instead of passing them through AddRule a second time.
+    // The repairs the unified fixer made just before it started this scan. Run takes the list once and
+    // clears it, so this run's report lists them and a later run does not.
     internal static List<string> RepairsBeforeScan;
 
     private void AnalyzeConnectionPath(string text)
