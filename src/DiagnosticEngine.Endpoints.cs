@@ -78,16 +78,16 @@ namespace PrilaVia
             // This is built from every endpoint, UDP included, so each TCP endpoint's address is
             // present as a key and the pingByAddress lookup in the TCP loop below always finds it.
             // The addresses are distinct case-insensitively, so each host is pinged once.
-            string[] tcpAddresses = serverEndpoints.Select(item => item.Address).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-            PingTestResult[] pingResults = new PingTestResult[tcpAddresses.Length];
+            string[] pingAddresses = serverEndpoints.Select(item => item.Address).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            PingTestResult[] pingResults = new PingTestResult[pingAddresses.Length];
             // Each iteration writes only its own slot, so the parallel pings need no locking and
             // keep the same order as the address array.
-            Parallel.For(0, tcpAddresses.Length, index => pingResults[index] = TestPingAddress(tcpAddresses[index]));
+            Parallel.For(0, pingAddresses.Length, index => pingResults[index] = TestPingAddress(pingAddresses[index]));
             Dictionary<string, PingTestResult> pingByAddress = new Dictionary<string, PingTestResult>(StringComparer.OrdinalIgnoreCase);
-            for (int index = 0; index < tcpAddresses.Length; index++)
+            for (int index = 0; index < pingAddresses.Length; index++)
             {
-                pingByAddress[tcpAddresses[index]] = pingResults[index];
-                AddTechnical("Ping " + tcpAddresses[index], pingResults[index].Detail);
+                pingByAddress[pingAddresses[index]] = pingResults[index];
+                AddTechnical("Ping " + pingAddresses[index], pingResults[index].Detail);
             }
 
             for (int index = 0; index < tcpEndpoints.Count; index++)
