@@ -40,7 +40,7 @@ namespace PrilaVia {
                 if (!peers.TryGetValue(id, out p)) { peers[id] = p = new PeerRecord { Id = id }; }
                 return p;
             };
-            Func<DateTime?, DateTime, DateTime?> later = delegate(DateTime? a, DateTime b) { return !a.HasValue || b > a.Value ? (DateTime?)b : a; };
+            Func<DateTime?, DateTime, DateTime?> later = delegate(DateTime? a, DateTime b) { return !a.HasValue || b > a.Value ? b : a; };
 
             foreach (var raw in lines ?? Enumerable.Empty<string>()) {
                 if (string.IsNullOrEmpty(raw)) { continue; }
