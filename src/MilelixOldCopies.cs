@@ -128,7 +128,7 @@ namespace PrilaVia {
             }
             List<string> done = new List<string>();
             List<string> failed = new List<string>();
-            List<string> leaved = new List<string>();
+            List<string> leftBehind = new List<string>();
             bool newestHasService = plan.Newest.Services.Count > 0;
             foreach (CopyCandidate old in plan.Old) {
                 foreach (ServiceRef service in old.Services) {
@@ -202,7 +202,7 @@ namespace PrilaVia {
                 } else {
                     // A copy without an MSI code is not uninstalled. Its folder is listed so the
                     // user can remove it by hand.
-                    leaved.Add(old.Folder);
+                    leftBehind.Add(old.Folder);
                 }
             }
             // After the old copies are removed, this checks that the kept exe still exists, since
@@ -215,8 +215,8 @@ namespace PrilaVia {
                 + ") خاموش شد: " + string.Join("؛ ", done.ToArray())
                 + ". نسخهٔ " + plan.Newest.Version + " با همان شناسه و تنظیمات حفظ شد (پشتیبان: "
                 + backup + ").";
-            if (leaved.Count > 0) {
-                message += " فایل‌های نسخهٔ قدیمی در " + string.Join("، ", leaved.ToArray())
+            if (leftBehind.Count > 0) {
+                message += " فایل‌های نسخهٔ قدیمی در " + string.Join("، ", leftBehind.ToArray())
                            + " مانده و دیگر اجرا نمی‌شود؛ اگر در «Settings > Apps» هست، آن را با نسخهٔ کمتر حذف کنید.";
             }
             if (failed.Count > 0) {
