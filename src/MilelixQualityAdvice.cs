@@ -22,9 +22,9 @@ namespace PrilaVia {
 /// </summary>
 internal static class MilelixQualityAdvice {
     internal static MilelixQualityTrial Recommend(AutoCodecEvidence evidence, SpeedResult speed, bool sending) {
-        // Despite the name, this is the measured throughput in Mbps for the chosen direction; null
-        // means unmeasured and disables every bandwidth rule.
-        double? loss = sending ? speed.UploadMbps : speed.DownloadMbps;
+        // The measured throughput in Mbps for the chosen direction; null means unmeasured and
+        // disables every bandwidth rule.
+        double? throughput = sending ? speed.UploadMbps : speed.DownloadMbps;
         string candidate = AutoCodecAdvice.Candidate(evidence, speed, sending);
         // If the candidate codec is already listed for this direction, the hardware rule below is
         // skipped.
@@ -38,15 +38,15 @@ internal static class MilelixQualityAdvice {
         // only with a pre-6.2 Windows version, or with a 32-bit system of at most four processors.
         bool hardwareWeakness = !codecAlreadyCompatible && (weakCpu || (limitedMemory && (oldWindows ||
             (evidence.Windows64Bit == false && modestCpu))));
-        bool limited = loss != null && loss < 1;
-        bool capped = loss != null && loss < 2;
+        bool limited = throughput != null && throughput < 1;
+        bool capped = throughput != null && throughput < 2;
         // Wi-Fi gets a tighter jitter limit (40 ms instead of 60).
         bool unstable = speed.LatencyMs != null && speed.LatencyMs > 200 ||
             speed.JitterMs != null && speed.JitterMs > 60 || speed.PingFailed >= 2 ||
             evidence.LocalConnection == "وای\u200Cفای" && speed.JitterMs != null && speed.JitterMs > 40;
         // Bandwidth between 2 and 5 Mbps only matters when the link is also unstable; below 2 it
         // is already capped.
-        bool weak = loss != null && loss < 5 && unstable;
+        bool weak = throughput != null && throughput < 5 && unstable;
         if (!capped && !weak && !lowMemory && !hardwareWeakness) {
             return null;
         }
