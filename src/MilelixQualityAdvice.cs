@@ -138,9 +138,9 @@ internal static class MilelixRemovalRemainders {
                 Environment.SpecialFolder.StartMenu,Environment.SpecialFolder.CommonStartMenu};
             // The desktop and Start Menu folders are collected in a set, so a path returned twice
             // is only walked once.
-            var roots2=new HashSet<string>(special.Select(Environment.GetFolderPath).Where(p=>!string.IsNullOrEmpty(p)),StringComparer.OrdinalIgnoreCase);
+            var shortcutRoots=new HashSet<string>(special.Select(Environment.GetFolderPath).Where(p=>!string.IsNullOrEmpty(p)),StringComparer.OrdinalIgnoreCase);
             var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach(string root in roots2){
+            foreach(string root in shortcutRoots){
                 if(!Directory.Exists(root))continue;var pending=new Stack<string>();pending.Push(root);
                 while(pending.Count>0){
                     string directory=pending.Pop();
