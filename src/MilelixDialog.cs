@@ -90,7 +90,7 @@ namespace PrilaVia {
             AcceptButton = primary;
             // Escape and the close box give Cancel, or the primary result when there is no cancel
             // button.
-            CancelButton = (IButtonControl)cancel ?? primary;
+            CancelButton = cancel ?? primary;
 
             body.RowCount = rows.Count;
             for (int row = 0; row < rows.Count; row++) {

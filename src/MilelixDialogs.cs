@@ -167,7 +167,7 @@ namespace PrilaVia {
         }
 
         internal static MilelixDialogModel TimeRepair() {
-            MilelixDialogModel model = new MilelixDialogModel {
+            return new MilelixDialogModel {
                 Title = "اصلاح ساعت",
                 Confirmation = true,
                 PrimaryText = "اصلاح ساعت",
@@ -176,7 +176,6 @@ namespace PrilaVia {
                 Notice = "اگر خارج از ایران هستید، انصراف را بزنید.",
                 Details = "Time zone: Iran Standard Time (UTC+03:30), automatic time zone off.\r\nNTP: time.windows.com; fallback ntp.time.ir, asia.pool.ntp.org, time.cloudflare.com when the primary does not answer.\r\nAccuracy is measured again after synchronization."
             };
-            return model;
         }
 
         internal static Button Button(string text, bool primary) {
