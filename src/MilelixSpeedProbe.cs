@@ -127,7 +127,7 @@ namespace PrilaVia {
             request.Method = body.HasValue ? "POST" : "GET";
             request.Timeout = request.ReadWriteTimeout = (int)Math.Min(30000, left.TotalMilliseconds);
             request.AllowAutoRedirect = false;
-            request.UserAgent = "PrilaVia/3.5.6";
+            request.UserAgent = "PrilaVia/" + DiagnosticEngine.CurrentVersion;
             // A cancel aborts the request in flight; the abort then surfaces as a cancel.
             using (token.Register(request.Abort)) {
                 try {

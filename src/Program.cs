@@ -40,7 +40,7 @@ MilelixSingleInstance.WaitForHandoff(args);
 if(Path.DirectorySeparatorChar!='\\'){RunWindow(args);return;}
 using(MilelixSingleInstance instance=new MilelixSingleInstance(MilelixSingleInstance.CurrentName()))
  {if(!instance.Owns)
-   {MilelixReplaceResult outcome=instance.ReplaceOlder(new Version("3.5.6"));
+   {MilelixReplaceResult outcome=instance.ReplaceOlder(new Version(DiagnosticEngine.CurrentVersion));
     if(outcome==MilelixReplaceResult.Blocked){Application.EnableVisualStyles();MilelixDialogs.Notice(null,"نسخهٔ قدیمی عیب‌یاب باز است","نسخهٔ "+instance.OtherVersion+" عیب‌یاب هنوز باز است و بسته نشد. آن پنجره را ببندید و دوباره همین برنامه را باز کنید.",DialogTone.Warning);}
     // Anything other than a successful replacement hands focus to the running copy and exits, so
     // two windows never share the instance.
