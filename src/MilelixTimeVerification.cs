@@ -116,9 +116,9 @@ namespace PrilaVia
             {
                 double delay, offset; string identity;
                 string format = "RDTSC";
-                bool csv = TryCsv(line, out delay, out offset, out identity);
-                if (!csv) { format = "d/o"; csv = TryTraditional(line, out delay, out offset, out identity); }
-                if (csv)
+                bool parsed = TryCsv(line, out delay, out offset, out identity);
+                if (!parsed) { format = "d/o"; parsed = TryTraditional(line, out delay, out offset, out identity); }
+                if (parsed)
                 {
                     // A repeated sample identity or a delay outside 0..3 seconds rejects the line,
                     // breaks the current pair and later marks the result UnstableSamples rather
@@ -133,7 +133,7 @@ namespace PrilaVia
             }
             // Only a run of two consecutive clean samples counts as measured; any rejected or
             // error line clears the run. Example: offsets -1.2 and 0.8 give a maximum of 1.2
-            // seconds, which is within the 5-second limit, so the state is Success, with
+            // seconds, which is within the 5-second limit, so the state is Verified, with
             // SignedOffset 0.8 taken from the later sample.
             if (offsets.Count == 2) { result.MaximumOffset = offsets.Max(x => Math.Abs(x)); result.SignedOffset = offsets[offsets.Count - 1]; result.State = result.MaximumOffset <= 5 ? TimeVerificationState.Verified : TimeVerificationState.OffsetTooLarge; }
             else if (badSample) result.State = TimeVerificationState.UnstableSamples;
