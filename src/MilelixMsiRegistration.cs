@@ -238,11 +238,11 @@ namespace PrilaVia
             var m = Regex.Match(productCode ?? "",
                 @"\A\{?([0-9A-Fa-f]{8})-([0-9A-Fa-f]{4})-([0-9A-Fa-f]{4})-([0-9A-Fa-f]{4})-([0-9A-Fa-f]{12})\}?\z");
             if (!m.Success) return null;
-            Func<string, string> swap = delegate(string s)
+            Func<string, string> reverse = delegate(string s)
             {
                 return new string(s.Reverse().ToArray());
             };
-            Func<string, string> bytes = delegate(string s)
+            Func<string, string> swapPairs = delegate(string s)
             {
                 return string.Concat(Enumerable.Range(0, s.Length / 2)
                     .Select(delegate(int i) { return new string(new[] { s[2 * i + 1], s[2 * i] }); }));
@@ -251,8 +251,8 @@ namespace PrilaVia
             // 87654321DCBA10FE32547698BADCFE10. The first three groups are reversed whole; in
             // "2345" the pairs 23 and 45 become 32 and 54. The result is always 32 uppercase hex
             // characters.
-            return (swap(m.Groups[1].Value) + swap(m.Groups[2].Value) + swap(m.Groups[3].Value)
-                + bytes(m.Groups[4].Value) + bytes(m.Groups[5].Value)).ToUpperInvariant();
+            return (reverse(m.Groups[1].Value) + reverse(m.Groups[2].Value) + reverse(m.Groups[3].Value)
+                + swapPairs(m.Groups[4].Value) + swapPairs(m.Groups[5].Value)).ToUpperInvariant();
         }
 
         // True only when there is nothing promising a MilelixDesk installation at
