@@ -61,7 +61,7 @@ namespace PrilaVia
             return kind == LogKind.Server || kind == LogKind.Service || kind == LogKind.ServiceRoot;
         }
 
-        // The pure part of SelectCandidates: no file system, so a test can hand it
+        // The pure part of the engine's log choice (TestLogs): no file system, so a test can hand it
         // fake candidates. Fills Reason on everything it takes so the report can
         // show why each log is there.
         internal static List<LogCandidate> Select(IList<LogCandidate> all, bool freshMode,
