@@ -3,7 +3,7 @@ namespace PrilaVia {
  sealed class MilelixBackupLocationDialog : Form{readonly TextBox path;internal string SelectedPath{get{return path.Text.Trim();}}internal MilelixBackupLocationDialog(){Text="محل ذخیره پشتیبان";Font=MilelixTheme.UiFont(10F);BackColor=MilelixDialogs.Background;ForeColor=MilelixDialogs.Ink;AutoScaleDimensions=new SizeF(96F,96F);AutoScaleMode=AutoScaleMode.Dpi;RightToLeft=RightToLeft.Yes;RightToLeftLayout=false;StartPosition=FormStartPosition.CenterParent;MinimumSize=new Size(640,370);ClientSize=new Size(740,340);MinimizeBox=false;MaximizeBox=false;
 // Row heights are 96-DPI base values; the frame callback rescales rows 2 and 4 when the width
 // changes.
-var layout=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),ColumnCount=1,RowCount=5,RightToLeft=RightToLeft.Yes};layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F));foreach(float height in new[]{42F,52F,45F,66F,55F}){var rowHeight=(float)height;layout.RowStyles.Add(new RowStyle(SizeType.Absolute,rowHeight));}
+var layout=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(24),ColumnCount=1,RowCount=5,RightToLeft=RightToLeft.Yes};layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F));foreach(float height in new[]{42F,52F,45F,66F,55F})layout.RowStyles.Add(new RowStyle(SizeType.Absolute,height));
 layout.Controls.Add(new Label{Text="پشتیبان را کجا ذخیره کنیم؟",Dock=DockStyle.Fill,Font=MilelixTheme.UiFont(14F,FontStyle.Bold),TextAlign=ContentAlignment.MiddleLeft,ForeColor=MilelixDialogs.Brand,UseCompatibleTextRendering=true},0,0);
 layout.Controls.Add(new Label{Text="مسیر پیش‌فرض آماده است. می‌توانید نشانی دیگری وارد کنید یا پوشه را انتخاب کنید.",Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,UseCompatibleTextRendering=true},0,1);
 var input=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,Margin=Padding.Empty,RightToLeft=RightToLeft.Yes};input.RowStyles.Add(new RowStyle(SizeType.Percent,100F));input.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100F));input.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,165F));
@@ -20,7 +20,7 @@ actions.Controls.Add(accept,0,0);actions.Controls.Add(cancel,1,0);layout.Control
 // Below 600 pixels times the scale, the text box and browse button stack into one column and the
 // input row doubles from 52 to 104; the returned height is the sum of all rows plus vertical
 // padding, rounded up.
-new MilelixDialogFrame(this,layout,delegate{return Math.Max(1F,layout.Padding.Left/24F);},delegate(int width,float scale){var stacked=width<600F*scale;Control[] cells={path,browse};ColumnStyle[] columns=stacked?new[]{new ColumnStyle(SizeType.Percent,100F)}:new[]{new ColumnStyle(SizeType.Percent,100F),new ColumnStyle(SizeType.Absolute,170F*scale)};MilelixTableLayout.Rebuild(input,cells,cells,MilelixTableMap.Pair(stacked),columns);layout.RowStyles[2].Height=(stacked?104F:52F)*scale;layout.RowStyles[4].Height=(float)MilelixDialogFrame.Wrap(actions,new[]{accept,cancel},new[]{accept,cancel},width-layout.Padding.Horizontal,scale);return(int)Math.Ceiling(layout.RowStyles.Cast<RowStyle>().Sum(row=>row.Height)+layout.Padding.Vertical);});}}
+new MilelixDialogFrame(this,layout,delegate{return Math.Max(1F,layout.Padding.Left/24F);},delegate(int width,float scale){var stacked=width<600F*scale;Control[] cells={path,browse};ColumnStyle[] columns=stacked?new[]{new ColumnStyle(SizeType.Percent,100F)}:new[]{new ColumnStyle(SizeType.Percent,100F),new ColumnStyle(SizeType.Absolute,170F*scale)};MilelixTableLayout.Rebuild(input,cells,cells,MilelixTableMap.Pair(stacked),columns);layout.RowStyles[2].Height=(stacked?104F:52F)*scale;layout.RowStyles[4].Height=MilelixDialogFrame.Wrap(actions,new[]{accept,cancel},new[]{accept,cancel},width-layout.Padding.Horizontal,scale);return(int)Math.Ceiling(layout.RowStyles.Cast<RowStyle>().Sum(row=>row.Height)+layout.Padding.Vertical);});}}
  static class Program{internal static MilelixSingleInstance Instance;
  /// <summary>
  /// The finish-service helper is checked before anything else, so it never creates a desktop
@@ -40,7 +40,7 @@ MilelixSingleInstance.WaitForHandoff(args);
 if(Path.DirectorySeparatorChar!='\\'){RunWindow(args);return;}
 using(MilelixSingleInstance instance=new MilelixSingleInstance(MilelixSingleInstance.CurrentName()))
  {if(!instance.Owns)
-   {MilelixReplaceResult outcome=instance.ReplaceOlder(new Version("3.5.6"));
+   {MilelixReplaceResult outcome=instance.ReplaceOlder(new Version(DiagnosticEngine.CurrentVersion));
     if(outcome==MilelixReplaceResult.Blocked){Application.EnableVisualStyles();MilelixDialogs.Notice(null,"نسخهٔ قدیمی عیب‌یاب باز است","نسخهٔ "+instance.OtherVersion+" عیب‌یاب هنوز باز است و بسته نشد. آن پنجره را ببندید و دوباره همین برنامه را باز کنید.",DialogTone.Warning);}
     // Anything other than a successful replacement hands focus to the running copy and exits, so
     // two windows never share the instance.
