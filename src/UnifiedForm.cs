@@ -25,7 +25,7 @@ internal sealed class UnifiedForm : Form {
     internal UnifiedToolUpdate ToolUpdate;
     private readonly ProgressBar progress;
     private readonly TextBox detail;
-    private readonly Button reportButton, detailsButton, restoreDnsButton;
+    private readonly Button reportButton, detailsButton, toolsButton;
     private readonly ToolStripMenuItem dnsRestore;
     private readonly TableLayoutPanel root;
     private bool running, detailsOpen;
@@ -95,7 +95,7 @@ internal sealed class UnifiedForm : Form {
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Padding = new Padding(0, 6, 0, 0) };
         RunButton = Button("اجرا", 135, true); RunButton.Name = "Run"; RunButton.Click += async (_, __) => await RunAsync(); reportButton = Button("گزارش نتیجه", 135, false); reportButton.Enabled = false; reportButton.Click += (_, __) => SaveReport();
         detailsButton = Button("جزئیات", 95, false); detailsButton.Click += (_, __) => ToggleDetails();
-        restoreDnsButton = Button("ابزارها", 100, false);
+        toolsButton = Button("ابزارها", 100, false);
         var toolMenu = new ContextMenuStrip { RightToLeft = RightToLeft.Yes, Font = MilelixTheme.UiFont(10.0F) };
         var performance = new ToolStripMenuItem("آزادسازی RAM و تنظیم اولویت CPU");
         performance.Click += async (_, __) => await PerformanceAsync();
@@ -103,16 +103,16 @@ internal sealed class UnifiedForm : Form {
         dnsRestore = new ToolStripMenuItem("بازگردانی تغییر DNS") { Enabled = MilelixDnsRepair.HasBackup };
         dnsRestore.Click += async (_, __) => await RestoreDnsAsync();
         toolMenu.Items.Add(dnsRestore);
-        restoreDnsButton.Click += (_, __) => {
+        toolsButton.Click += (_, __) => {
             // Availability is checked again each time the menu opens, because a backup can appear
             // or disappear between runs.
             dnsRestore.Enabled = CanRestoreDns();
-            toolMenu.Show(restoreDnsButton, new Point(0, -toolMenu.PreferredSize.Height));
+            toolMenu.Show(toolsButton, new Point(0, -toolMenu.PreferredSize.Height));
         };
         Switch64Button = Button("نصب نسخهٔ ۶۴ بیتی", 165, false); Switch64Button.Name = "Switch64"; Switch64Button.Visible = false;
         Switch64Button.ForeColor = Color.DarkGreen; Switch64Button.FlatAppearance.BorderColor = Color.DarkGreen;
         Switch64Button.Click += async (_, __) => await RunAsync(true);
-        actions.Controls.AddRange(new Control[] { RunButton, reportButton, detailsButton, restoreDnsButton, Switch64Button }); root.Controls.Add(actions, 0, 7);
+        actions.Controls.AddRange(new Control[] { RunButton, reportButton, detailsButton, toolsButton, Switch64Button }); root.Controls.Add(actions, 0, 7);
         root.Controls.Add(new Label { Dock = DockStyle.Fill, Text = "تنظیمات و اتصال‌های ذخیره‌شده هنگام نصب پشتیبان‌گیری می‌شوند.", ForeColor = MilelixTheme.Muted, TextAlign = ContentAlignment.MiddleLeft, Font = MilelixTheme.UiFont(9.0F), AutoEllipsis = true }, 0, 8);
         NoDnsBox.CheckedChanged += (_, __) => ApplyOptions();
         DirectBox.CheckedChanged += (_, __) => ApplyOptions();
@@ -146,7 +146,7 @@ internal sealed class UnifiedForm : Form {
                 // the 64-bit switch cannot start while the update downloads.
                 running = busy;
                 RunButton.Enabled = !busy;
-                restoreDnsButton.Enabled = !busy;
+                toolsButton.Enabled = !busy;
                 Switch64Button.Enabled = !busy;
                 if (busy) { progress.Value = 0; Status.Text = "دریافت نسخهٔ جدید عیب‌یاب..."; }
                 else progress.Value = 0;
@@ -289,7 +289,7 @@ internal sealed class UnifiedForm : Form {
         Switch64Button.Enabled = false;
         UnifiedDns.SkipByUser = request.skipDns;
         UnifiedDirect.Set(DirectBox.Checked); NoDnsBox.Enabled = false; DirectBox.Enabled = false;
-        running = true; RunButton.Enabled = false; reportButton.Enabled = false; restoreDnsButton.Enabled = false;
+        running = true; RunButton.Enabled = false; reportButton.Enabled = false; toolsButton.Enabled = false;
         Results.Rows.Clear(); rows.Clear(); progress.Value = 0; outcome = null; savedReport = null; desktopReport = null;
         Status.ForeColor = MilelixTheme.Ink;
         try {
@@ -331,7 +331,7 @@ internal sealed class UnifiedForm : Form {
         } finally {
             running = false; RunButton.Enabled = true; RunButton.Text = "اجرای دوباره";
             // The report button is enabled only if the run log was actually written.
-            reportButton.Enabled = runLog != null && File.Exists(runLog); restoreDnsButton.Enabled = true; NoDnsBox.Enabled = true; DirectBox.Enabled = true; dnsRestore.Enabled = CanRestoreDns();
+            reportButton.Enabled = runLog != null && File.Exists(runLog); toolsButton.Enabled = true; NoDnsBox.Enabled = true; DirectBox.Enabled = true; dnsRestore.Enabled = CanRestoreDns();
             Switch64Button.Enabled = true;
         }
         try {
@@ -371,28 +371,28 @@ internal sealed class UnifiedForm : Form {
     }
     private async Task PerformanceAsync() {
         if (running) return;
-        running = true; RunButton.Enabled = false; restoreDnsButton.Enabled = false;
+        running = true; RunButton.Enabled = false; toolsButton.Enabled = false;
         try {
             string text = await Task.Run(() => UnifiedFlow.Exclusive(() => UnifiedPerformance.Run()));
             AddResult("منابع سیستم", "انجام شد", text);
             RecordOperation(text);
             Status.Text = text;
         } catch (Exception error) { Status.Text = "مدیریت منابع کامل نشد: " + error.Message; }
-        finally { running = false; RunButton.Enabled = true; restoreDnsButton.Enabled = true; }
+        finally { running = false; RunButton.Enabled = true; toolsButton.Enabled = true; }
     }
     private async Task RestoreDnsAsync() {
         // The DNS restore is refused while the user has asked that DNS be left alone, the same
         // rule CanRestoreDns applies to the menu.
         if (running || NoDnsBox.Checked) return;
         if (Elevate(RelaunchArguments("--restore-dns"))) return;
-        running = true; RunButton.Enabled = false; restoreDnsButton.Enabled = false; NoDnsBox.Enabled = false; DirectBox.Enabled = false;
+        running = true; RunButton.Enabled = false; toolsButton.Enabled = false; NoDnsBox.Enabled = false; DirectBox.Enabled = false;
         try {
             MaintenanceResult result = await Task.Run(() => UnifiedFlow.Exclusive(() => MilelixDnsRepair.Restore()));
             AddResult("بازگردانی DNS", result.Success ? "انجام شد" : "ناموفق", result.Message);
             RecordOperation(result.Message);
             Status.Text = result.Message;
         } catch (Exception error) { Status.Text = "بازگردانی کامل نشد: " + error.Message; }
-        finally { running = false; RunButton.Enabled = true; restoreDnsButton.Enabled = true; NoDnsBox.Enabled = true; DirectBox.Enabled = true; dnsRestore.Enabled = CanRestoreDns(); }
+        finally { running = false; RunButton.Enabled = true; toolsButton.Enabled = true; NoDnsBox.Enabled = true; DirectBox.Enabled = true; dnsRestore.Enabled = CanRestoreDns(); }
     }
 }
 }
