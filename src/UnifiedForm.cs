@@ -297,7 +297,7 @@ internal sealed class UnifiedForm : Form {
             // Each run gets its own log. The time stamp plus six random hex characters keeps two
             // runs in the same second apart.
             Directory.CreateDirectory(folder); runLog = Path.Combine(folder, "Run-" + DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".txt");
-            var operations = new NativeUnifiedOperations(skip => ConfirmInstall(skip), AddResult, SetProgress, runLog);
+            var operations = new NativeUnifiedOperations(installed => ConfirmInstall(installed), AddResult, SetProgress, runLog);
             // Exclusive wraps the whole flow, so the run, the performance tool and the DNS restore
             // run one at a time.
             outcome = await Task.Run(() => UnifiedFlow.Exclusive(() => request.switchTo64
