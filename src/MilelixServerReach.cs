@@ -458,12 +458,12 @@ namespace PrilaVia
             if (lastAnswered != null && f.Reference != null &&
                 f.Reference.Hops.Any(h => h.Answered && h.Hop > lastAnswered.Hop))
             {
-                bool private2 = PrivateAddress(lastAnswered.Address) || f.DefaultGateways.Contains(lastAnswered.Address);
-                v.Place = private2 ? BlockPlace.LocalRouter : BlockPlace.Beyond;
-                v.Where = (private2 ? "مسدودی در مودم/روتر یا شبکهٔ محل است" : "مسدودی بیرون از شبکهٔ محل است (سرویس\u200Cدهندهٔ اینترنت)") +
+                bool localNetwork = PrivateAddress(lastAnswered.Address) || f.DefaultGateways.Contains(lastAnswered.Address);
+                v.Place = localNetwork ? BlockPlace.LocalRouter : BlockPlace.Beyond;
+                v.Where = (localNetwork ? "مسدودی در مودم/روتر یا شبکهٔ محل است" : "مسدودی بیرون از شبکهٔ محل است (سرویس\u200Cدهندهٔ اینترنت)") +
                     ": مسیر " + ip + " پس از گام " + lastAnswered.Hop.ToString(CultureInfo.InvariantCulture) +
                     " (" + lastAnswered.Address + ") قطع می\u200Cشود، در حالی که مسیر 203.0.113.107 از آن عبور می\u200Cکند.";
-                v.Steps = private2 ? modemStep : beyondStep;
+                v.Steps = localNetwork ? modemStep : beyondStep;
                 return v;
             }
 
