@@ -109,9 +109,9 @@ namespace PrilaVia
             };
             // Order sets priority under the cap: app options first, then the built-in list, then
             // hosts seen in logs.
-            foreach (string text in rendezvousOptions ?? new string[0]) add(text, 21116, "app");
+            foreach (string text in rendezvousOptions ?? new string[0]) add(text, MilelixWrongCard.DefaultPort, "app");
             foreach (string text in relayOptions ?? new string[0]) add(text, 21117, "app");
-            foreach (string text in BuiltIn) add(MilelixNetworkSettings.Service(text), 21116, "built-in");
+            foreach (string text in BuiltIn) add(MilelixNetworkSettings.Service(text), MilelixWrongCard.DefaultPort, "built-in");
             foreach (string line in logLines ?? new string[0])
             {
                 if (found.Count >= MaxEndpoints) break;
@@ -121,7 +121,7 @@ namespace PrilaVia
                     // our own addresses and names. The full "host:port" text is then passed on, so
                     // the port from the log is kept.
                     string host = match.Groups[1].Value.Substring(0, match.Groups[1].Value.LastIndexOf(':'));
-                    if (OurHost.IsMatch(host)) add(match.Groups[1].Value, 21116, "log");
+                    if (OurHost.IsMatch(host)) add(match.Groups[1].Value, MilelixWrongCard.DefaultPort, "log");
                 }
             }
             return found;
@@ -472,7 +472,7 @@ namespace PrilaVia
             ReachProbe quick = f.Probes.FirstOrDefault(p => p.Error == 10065 || p.Error == 10051);
             // Winsock 10065 or 10051 returned in under 300 ms means Windows refused locally
             // without waiting on the network.
-            if (quick != null && quick.Ms < 300)
+            if (quick != null && quick.Ms < MilelixWrongCard.FastMs)
             {
                 v.Place = BlockPlace.ThisPc;
                 v.Where = "به احتمال زیاد مسدودی روی همین رایانه است: ویندوز اتصال به " + ip +
