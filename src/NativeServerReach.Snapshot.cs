@@ -36,9 +36,9 @@ namespace PrilaVia
                     {
                         bool encrypted;
                         string text = MilelixAppConfig.Decode(File.ReadAllBytes(location.Path), key, out encrypted);
-                        string r = MilelixAppConfig.GetOption(text, RendezvousOption), s = MilelixAppConfig.GetOption(text, RelayOption);
-                        if (!string.IsNullOrWhiteSpace(r)) rendezvous.Add(r);
-                        if (!string.IsNullOrWhiteSpace(s)) relay.Add(s);
+                        string rendezvousServer = MilelixAppConfig.GetOption(text, RendezvousOption), relayServer = MilelixAppConfig.GetOption(text, RelayOption);
+                        if (!string.IsNullOrWhiteSpace(rendezvousServer)) rendezvous.Add(rendezvousServer);
+                        if (!string.IsNullOrWhiteSpace(relayServer)) relay.Add(relayServer);
                     }
                     catch (Exception ex) { snap.Notes.Add("تنظیمات " + location.Label + " خوانده نشد: " + ex.GetBaseException().Message); }
                 }
