@@ -208,8 +208,8 @@ namespace PrilaVia
             public CommandResult EnableAutoSync()
             {
                 StringBuilder output = new StringBuilder();
-                CommandResult r1 = UnifiedClock.Command("sc.exe", "config W32Time start= auto", 6000);
-                output.Append("config: " + r1.ExitCode + "; ");
+                CommandResult config = UnifiedClock.Command("sc.exe", "config W32Time start= auto", 6000);
+                output.Append("config: " + config.ExitCode + "; ");
                 try
                 {
                     using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\W32Time\TimeProviders\NtpClient", true))
