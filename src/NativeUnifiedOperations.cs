@@ -13,21 +13,21 @@ namespace PrilaVia
         public ExtraOutcome FixOldCopies()
         {
             progress(49, "بررسی نسخهٔ دوم درسان‌دسک");
-            return MilelixOldCopies.Fix(new NativeOldCopyOps(tex => Log("Old copies | " + tex)));
+            return MilelixOldCopies.Fix(new NativeOldCopyOps(text => Log("Old copies | " + text)));
         }
 
         public ExtraOutcome FixServerReach()
         {
             progress(52, "بررسی دسترسی به سرورهای درسان");
             return MilelixServerReachFix.Run(
-                tex => Log("Server reach | " + tex),
+                text => Log("Server reach | " + text),
                 () => MilelixDataFiles.NewPrivateFolder("ServerReach", null));
         }
 
         public ExtraOutcome FixEcho()
         {
             progress(58, "بررسی کاهش پژواک صدای تماس");
-            return MilelixEchoOption.Fix(new NativeEchoOps(tex => Log("Echo | " + tex)));
+            return MilelixEchoOption.Fix(new NativeEchoOps(text => Log("Echo | " + text)));
         }
 
         internal NativeUnifiedOperations(Func<bool, InstallChoice> confirm, Action<string, string, string> report, Action<int, string> progress, string log)
@@ -105,8 +105,7 @@ namespace PrilaVia
         {
             var facts = UnifiedEdition.Gather();
             Log("Edition: " + UnifiedEdition.Describe(facts));
-            var verdict = UnifiedEdition.Decide(facts);
-            return verdict;
+            return UnifiedEdition.Decide(facts);
         }
         public UnifiedVersionResponse Check64(string version) {
             progress(20, "دریافت نشانی نسخهٔ ۶۴ بیتی از سرور درسان");
@@ -149,15 +148,14 @@ namespace PrilaVia
             catch (Exception ex) { var refused = new MilelixUpdateResult { Message = "نشانی فایل نصب پذیرفته نشد: " + ex.GetBaseException().Message, FailureStage = "آماده‌سازی نصب" }; Log("Install refused: " + refused.Message); return refused; }
             // p=100 gives 60, which leaves 60–85 for Scan. Scan maps onto 60–85, for example p=40
             // gives 70.
-            var r = UnifiedInstall.Run(new NativeInstallSteps(plan, (p, text) => progress(25 + p * 35 / 100, text), Log, false));
-            return r;
+            return UnifiedInstall.Run(new NativeInstallSteps(plan, (p, text) => progress(25 + p * 35 / 100, text), Log, false));
         }
         public DiagnosticRun Scan() { return new DiagnosticEngine().Run((p, text, row) => { progress(60 + p * 25 / 100, text); if (row != null) { Report(row.Title, row.Status, UnifiedReport.Detail(row)); } }); }
         public MaintenanceResult RepairTime() { return UnifiedClock.Ensure(true); }
         public bool ServerOs() { return UnifiedUpdate.ServerOs(); }
         public MaintenanceResult FixFirewall() { progress(52, "بررسی فایروال ویندوز"); return UnifiedFirewall.EnsureNative(t => Log(t)); }
         public MaintenanceResult CleanLeftovers() { progress(50, "بررسی ردپای نسخه‌های قدیمی"); return UnifiedLeftovers.CleanNative(t => Log(t)); }
-        public WrongCardOutcome FixWrongCard() { progress(53, "بررسی اتصال سرویس درسان‌دسک به سرور"); return MilelixWrongCard.Run(new NativeWrongCardOps(tex => Log("Wrong card | " + tex))); }
+        public WrongCardOutcome FixWrongCard() { progress(53, "بررسی اتصال سرویس درسان‌دسک به سرور"); return MilelixWrongCard.Run(new NativeWrongCardOps(text => Log("Wrong card | " + text))); }
         public MilelixFinishOutcome Finish()
         {
             progress(55, "اصلاح سرویس و اجرای درسان‌دسک");
