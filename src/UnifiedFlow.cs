@@ -127,7 +127,7 @@ namespace PrilaVia
                     else
                     {
                         // The version is normalized before it is sent or compared, so the check,
-                        // the comparison at 180 and the reports all use the same form.
+                        // the comparisons below and the reports all use the same form.
                         result.CurrentVersion = UnifiedUpdate.NormalizeVersion(result.CurrentVersion);
                         probeVersion = result.CurrentVersion;
                         ops.Report("شناسایی", "انجام شد", "نسخه درسان\u200cدسک: " + result.CurrentVersion);
