@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -53,9 +54,9 @@ namespace PrilaVia
             if (kind == 0 || Virtual(a)) return -1;
             // The first qualifying IPv4 address in enumeration order becomes the adapter's
             // address.
-            address = System.Linq.Enumerable.FirstOrDefault(a.Addresses ?? new IPAddress[0], Candidate);
+            address = (a.Addresses ?? new IPAddress[0]).FirstOrDefault(Candidate);
             if (address == null) return -1;
-            bool gateway = System.Linq.Enumerable.Any(a.Gateways ?? new IPAddress[0],
+            bool gateway = (a.Gateways ?? new IPAddress[0]).Any(
                 g => g != null && g.AddressFamily == AddressFamily.InterNetwork);
             // Example: a kind-2 adapter with an IPv4 gateway scores 6, and beats a kind-3 one
             // without a gateway, which scores 3.
@@ -66,7 +67,7 @@ namespace PrilaVia
         internal static CardAdapter Pick(IEnumerable<CardAdapter> adapters, out IPAddress address)
         {
             CardAdapter chosen = null; int best = -1; address = null;
-            foreach (CardAdapter a in adapters ?? System.Linq.Enumerable.Empty<CardAdapter>())
+            foreach (CardAdapter a in adapters ?? Enumerable.Empty<CardAdapter>())
             {
                 IPAddress candidate; int score = Score(a, out candidate);
                 if (score < 0) continue;
@@ -96,7 +97,7 @@ namespace PrilaVia
         {
             List<KeyValuePair<DateTime, string>> timed = new List<KeyValuePair<DateTime, string>>();
             DateTime? start = null;
-            foreach (string line in lines ?? System.Linq.Enumerable.Empty<string>())
+            foreach (string line in lines ?? Enumerable.Empty<string>())
             {
                 DateTime? when = MilelixWrongCard.LineTime(line);
                 // Lines without a readable timestamp are dropped entirely, so they can count
@@ -106,14 +107,14 @@ namespace PrilaVia
                 // The latest start is kept regardless of line order in the input.
                 if (ServiceStart.IsMatch(line)) { if (!start.HasValue || when.Value > start.Value) start = when; }
             }
-            List<string> after = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(timed,
-                    p => !start.HasValue || p.Key >= start.Value), p => p.Value));
+            List<string> after = timed
+                .Where(p => !start.HasValue || p.Key >= start.Value)
+                .Select(p => p.Value).ToList();
             // Both error lines must appear after the start, and a single success line after it
             // cancels the symptom.
-            return System.Linq.Enumerable.Any(after, l => UdpTimedOut.IsMatch(l))
-                && System.Linq.Enumerable.Any(after, l => Deadline.IsMatch(l))
-                && !System.Linq.Enumerable.Any(after, l => MilelixWrongCard.Success.IsMatch(l));
+            return after.Any(l => UdpTimedOut.IsMatch(l))
+                && after.Any(l => Deadline.IsMatch(l))
+                && !after.Any(l => MilelixWrongCard.Success.IsMatch(l));
         }
 
         internal static CardCheck Evaluate(List<CardAdapter> adapters, string version, IEnumerable<string> lines)
@@ -126,9 +127,9 @@ namespace PrilaVia
 
         private static string Join(IEnumerable<IPAddress> list)
         {
-            string[] texts = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(list ?? new IPAddress[0], x => x != null && x.AddressFamily == AddressFamily.InterNetwork),
-                x => x.ToString()));
+            string[] texts = (list ?? new IPAddress[0])
+                .Where(x => x != null && x.AddressFamily == AddressFamily.InterNetwork)
+                .Select(x => x.ToString()).ToArray();
             return texts.Length != 0 ? string.Join(", ", texts) : "-";
         }
 
@@ -160,19 +161,19 @@ namespace PrilaVia
             // A down adapter still takes static values unless the registry says DHCP or gives no
             // DHCP value (null compares unequal to 0), so an unknown state on a down card passes.
             if (!a.Up && enableDhcp != 0) return;
-            Func<string[], IPAddress[]> usable = list => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(list ?? new string[0], s =>
+            Func<string[], IPAddress[]> usable = list => (list ?? new string[0]).Select(s =>
             {
                 IPAddress ip; return IPAddress.TryParse((s ?? "").Trim(), out ip) ? ip : null;
-            }), ip => ip != null && ip.AddressFamily == AddressFamily.InterNetwork && !ip.Equals(IPAddress.Any)));
+            }).Where(ip => ip != null && ip.AddressFamily == AddressFamily.InterNetwork && !ip.Equals(IPAddress.Any)).ToArray();
             // Registry addresses are appended, not replaced, so existing non-candidate entries
             // such as link-local stay listed.
-            if (!System.Linq.Enumerable.Any(a.Addresses ?? new IPAddress[0], Candidate))
+            if (!(a.Addresses ?? new IPAddress[0]).Any(Candidate))
             {
                 IPAddress[] s = usable(addresses);
-                if (s.Length > 0) { a.Addresses = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(a.Addresses ?? new IPAddress[0], s)); a.AddressFromRegistry = true; }
+                if (s.Length > 0) { a.Addresses = (a.Addresses ?? new IPAddress[0]).Concat(s).ToArray(); a.AddressFromRegistry = true; }
             }
             // Gateways are replaced outright, since only IPv4 ones matter and none were present.
-            if (!System.Linq.Enumerable.Any(a.Gateways ?? new IPAddress[0], g => g.AddressFamily == AddressFamily.InterNetwork))
+            if (!(a.Gateways ?? new IPAddress[0]).Any(g => g.AddressFamily == AddressFamily.InterNetwork))
             {
                 IPAddress[] s = usable(gateways);
                 if (s.Length > 0) { a.Gateways = s; a.GatewayFromRegistry = true; }
@@ -194,8 +195,8 @@ namespace PrilaVia
                     try
                     {
                         IPInterfaceProperties p = n.GetIPProperties();
-                        a.Addresses = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(p.UnicastAddresses, u => u.Address), x => x != null));
-                        a.Gateways = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(p.GatewayAddresses, g => g.Address), x => x != null));
+                        a.Addresses = p.UnicastAddresses.Select(u => u.Address).Where(x => x != null).ToArray();
+                        a.Gateways = p.GatewayAddresses.Select(g => g.Address).Where(x => x != null).ToArray();
                         // IPv4 properties can throw on adapters without IPv4; Dhcp then stays null
                         // and may come from the registry.
                         try { a.Dhcp = p.GetIPv4Properties().IsDhcpEnabled; } catch (Exception) { }
