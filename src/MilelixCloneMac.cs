@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Net.NetworkInformation;
 
 namespace PrilaVia
@@ -41,8 +42,8 @@ namespace PrilaVia
         internal static string MacText(byte[] mac)
         {
             if (mac == null || mac.Length == 0) return "";
-            return string.Join("-", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(mac,
-                b => b.ToString("X2", CultureInfo.InvariantCulture))));
+            return string.Join("-", mac.Select(
+                b => b.ToString("X2", CultureInfo.InvariantCulture)).ToArray());
         }
 
         // The app's ID recipe: the last four MAC bytes with the top three bits cleared.
@@ -61,8 +62,8 @@ namespace PrilaVia
         {
             // Skips all-zero and non-6-byte addresses (tunnel or loopback entries); null or empty
             // input yields null.
-            return System.Linq.Enumerable.FirstOrDefault(cards ?? System.Linq.Enumerable.Empty<MacCard>(),
-                c => c.Mac != null && c.Mac.Length == 6 && System.Linq.Enumerable.Any(c.Mac, b => b != 0));
+            return (cards ?? Enumerable.Empty<MacCard>()).FirstOrDefault(
+                c => c.Mac != null && c.Mac.Length == 6 && c.Mac.Any(b => b != 0));
         }
 
         // Exactly 12 hex digits after stripping separators; anything else is "not our business".
@@ -133,10 +134,10 @@ namespace PrilaVia
                 MacCard card = null;
                 // Matches by adapter Id, not name, so a rename during restart does not lose the
                 // card; enumeration errors just count as a miss.
-                try { card = System.Linq.Enumerable.FirstOrDefault(ops.Cards(), c => string.Equals(c.Id, state.Card.Id, StringComparison.OrdinalIgnoreCase)); }
+                try { card = ops.Cards().FirstOrDefault(c => string.Equals(c.Id, state.Card.Id, StringComparison.OrdinalIgnoreCase)); }
                 catch { }
                 if (card == null || card.Mac == null || card.Mac.Length != 6) continue;
-                if (!System.Linq.Enumerable.Any(card.Mac, b => b != 0)) continue;
+                if (!card.Mac.Any(b => b != 0)) continue;
                 // An unchanged MAC means the override is still in effect or the card has not reset
                 // yet, so keep waiting.
                 if (card.MacText == r.OldMac) continue;
