@@ -58,11 +58,11 @@ namespace PrilaVia
         public void WaitRetry() { System.Threading.Thread.Sleep(800); }        public UnifiedVersionResponse Check(string version) {
             // Check can run before Installed, so the detected state is cached in lastState.
             // Check64 and SiteLatest rely on the globals set here.
-            progress(20, "بررسی نسخه از سرور درسان"); var s = lastState ?? Installed(); var installed = s.Executable;
+            progress(20, "بررسی نسخه از سرور درسان"); var s = lastState ?? Installed(); var executable = s.Executable;
             // The package architecture follows the installed executable when there is one,
             // otherwise Windows. The value is stored globally so SiteLatest and later plan
             // creation see the same target.
-            var target64 = UnifiedUpdate.PackageX64(UnifiedUpdate.ExecutableIs64(installed), Environment.Is64BitOperatingSystem);
+            var target64 = UnifiedUpdate.PackageX64(UnifiedUpdate.ExecutableIs64(executable), Environment.Is64BitOperatingSystem);
             UnifiedUpdate.TargetX64 = target64;
             var multiUserIds = s.Installed ? UnifiedSiteUpdate.ReadMultiUserValue() : null;
             multiUser = s.Installed && UnifiedSiteUpdate.MultiUserFromRegistry(multiUserIds, UnifiedUpdate.ServerOs.Invoke());
@@ -71,7 +71,7 @@ namespace PrilaVia
             UnifiedUpdate.AllowServerEdition = (!s.Installed && UnifiedUpdate.ServerOs.Invoke()) || multiUser;
             UnifiedUpdate.RequireServerEdition = multiUser;
             Log("Update edition: " + (target64 ? "x86_64" : "x86") +
-                (installed == null ? " (not installed, from Windows)" : " (from installed exe)") + "; multiUser=" + multiUser + " (multi_user_ids=" + (multiUserIds ?? "-") + "); serverOs=" + UnifiedUpdate.ServerOs.Invoke() + "; endpoint=" + UnifiedUpdate.Endpoint);
+                (executable == null ? " (not installed, from Windows)" : " (from installed exe)") + "; multiUser=" + multiUser + " (multi_user_ids=" + (multiUserIds ?? "-") + "); serverOs=" + UnifiedUpdate.ServerOs.Invoke() + "; endpoint=" + UnifiedUpdate.Endpoint);
             return CheckBothModes(UnifiedUpdate.Request(version, Environment.OSVersion.Version.ToString(), target64));
         }
         public SiteRelease SiteLatest()
