@@ -109,9 +109,9 @@ namespace PrilaVia
             };
             // Order sets priority under the cap: app options first, then the built-in list, then
             // hosts seen in logs.
-            foreach (string text in rendezvousOptions ?? new string[0]) add(text, 21116, "app");
+            foreach (string text in rendezvousOptions ?? new string[0]) add(text, MilelixWrongCard.DefaultPort, "app");
             foreach (string text in relayOptions ?? new string[0]) add(text, 21117, "app");
-            foreach (string text in BuiltIn) add(MilelixNetworkSettings.Service(text), 21116, "built-in");
+            foreach (string text in BuiltIn) add(MilelixNetworkSettings.Service(text), MilelixWrongCard.DefaultPort, "built-in");
             foreach (string line in logLines ?? new string[0])
             {
                 if (found.Count >= MaxEndpoints) break;
@@ -121,7 +121,7 @@ namespace PrilaVia
                     // our own addresses and names. The full "host:port" text is then passed on, so
                     // the port from the log is kept.
                     string host = match.Groups[1].Value.Substring(0, match.Groups[1].Value.LastIndexOf(':'));
-                    if (OurHost.IsMatch(host)) add(match.Groups[1].Value, 21116, "log");
+                    if (OurHost.IsMatch(host)) add(match.Groups[1].Value, MilelixWrongCard.DefaultPort, "log");
                 }
             }
             return found;
@@ -458,12 +458,12 @@ namespace PrilaVia
             if (lastAnswered != null && f.Reference != null &&
                 f.Reference.Hops.Any(h => h.Answered && h.Hop > lastAnswered.Hop))
             {
-                bool private2 = PrivateAddress(lastAnswered.Address) || f.DefaultGateways.Contains(lastAnswered.Address);
-                v.Place = private2 ? BlockPlace.LocalRouter : BlockPlace.Beyond;
-                v.Where = (private2 ? "مسدودی در مودم/روتر یا شبکهٔ محل است" : "مسدودی بیرون از شبکهٔ محل است (سرویس\u200Cدهندهٔ اینترنت)") +
+                bool localNetwork = PrivateAddress(lastAnswered.Address) || f.DefaultGateways.Contains(lastAnswered.Address);
+                v.Place = localNetwork ? BlockPlace.LocalRouter : BlockPlace.Beyond;
+                v.Where = (localNetwork ? "مسدودی در مودم/روتر یا شبکهٔ محل است" : "مسدودی بیرون از شبکهٔ محل است (سرویس\u200Cدهندهٔ اینترنت)") +
                     ": مسیر " + ip + " پس از گام " + lastAnswered.Hop.ToString(CultureInfo.InvariantCulture) +
                     " (" + lastAnswered.Address + ") قطع می\u200Cشود، در حالی که مسیر 203.0.113.107 از آن عبور می\u200Cکند.";
-                v.Steps = private2 ? modemStep : beyondStep;
+                v.Steps = localNetwork ? modemStep : beyondStep;
                 return v;
             }
 
@@ -472,7 +472,7 @@ namespace PrilaVia
             ReachProbe quick = f.Probes.FirstOrDefault(p => p.Error == 10065 || p.Error == 10051);
             // Winsock 10065 or 10051 returned in under 300 ms means Windows refused locally
             // without waiting on the network.
-            if (quick != null && quick.Ms < 300)
+            if (quick != null && quick.Ms < MilelixWrongCard.FastMs)
             {
                 v.Place = BlockPlace.ThisPc;
                 v.Where = "به احتمال زیاد مسدودی روی همین رایانه است: ویندوز اتصال به " + ip +
