@@ -159,19 +159,19 @@ namespace PrilaVia
         private void InitializeActionAvailability()
         {
             RefreshActionAvailability();
-            this.Activated += (param0, param1) => { RefreshActionAvailability(); RefreshInstallerAsync(); };
+            this.Activated += (s, e) => { RefreshActionAvailability(); RefreshInstallerAsync(); };
             // Posting with BeginInvoke lets the form finish painting before the installer search
             // starts.
-            this.Shown += (param0, param1) => BeginInvoke((Action)RefreshInstallerAsync);
-            footerActionsPanel.SizeChanged += (param0, param1) => ArrangeAvailableActions();
+            this.Shown += (s, e) => BeginInvoke((Action)RefreshInstallerAsync);
+            footerActionsPanel.SizeChanged += (s, e) => ArrangeAvailableActions();
             availabilityTimer = new System.Windows.Forms.Timer { Interval = 5000 };
             // The timer refreshes only while the form has focus and is idle, so a background
             // window does not search the installer cache every five seconds.
-            availabilityTimer.Tick += (param0, param1) => { if (ContainsFocus && !ActionsBusy) { RefreshActionAvailability(); RefreshInstallerAsync(); } };
+            availabilityTimer.Tick += (s, e) => { if (ContainsFocus && !ActionsBusy) { RefreshActionAvailability(); RefreshInstallerAsync(); } };
             availabilityTimer.Start();
             // The timer is stopped and disposed with the form so no Tick can touch disposed
             // controls.
-            Disposed += (param0, param1) => { availabilityTimer.Stop(); availabilityTimer.Dispose(); };
+            Disposed += (s, e) => { availabilityTimer.Stop(); availabilityTimer.Dispose(); };
         }
 
         private void RefreshActionAvailability()
