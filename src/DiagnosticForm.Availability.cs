@@ -223,7 +223,7 @@ namespace PrilaVia
             catch (Exception ex) { ShowActionError(ex); }
         }
 
-        // e6/e3: refresh the button state right before applying a dependent action, so a
+        // Refreshes the button state right before applying a dependent action, so a
         // result that went stale while the user idled cannot run against the wrong outcome
         private bool CanUseDependentAction(MilelixButtonId action) { RefreshActionAvailability(); return availableActions.Visible.Contains(action); }
 
