@@ -15,7 +15,7 @@ namespace PrilaVia
             toolUpdateChecked = true;
             ToolRelease release = await Task.Run(() => ToolUpdater.Check());
             if (release == null) return;
-            while (!IsDisposed && (ActionsBusy || freshOffersRunning || worker.IsBusy || !Visible || !ContainsFocus)) await Task.Delay(1500);
+            while (!IsDisposed && (ActionsBusy || freshOffersRunning || worker.IsBusy || !Visible || !ContainsFocus)) await Task.Delay(UnifiedToolUpdate.BusyPollMs);
             if (IsDisposed) return;
             MilelixDialogModel question = UnifiedToolUpdate.Question(release, "3.5.6");
             if (MilelixDialogs.Show(this, question) != DialogResult.Yes) return;
