@@ -17,7 +17,7 @@ namespace PrilaVia
             if (release == null) return;
             while (!IsDisposed && (ActionsBusy || freshOffersRunning || worker.IsBusy || !Visible || !ContainsFocus)) await Task.Delay(UnifiedToolUpdate.BusyPollMs);
             if (IsDisposed) return;
-            MilelixDialogModel question = UnifiedToolUpdate.Question(release, "3.5.6");
+            MilelixDialogModel question = UnifiedToolUpdate.Question(release, DiagnosticEngine.CurrentVersion);
             if (MilelixDialogs.Show(this, question) != DialogResult.Yes) return;
             SetUpdateUiEnabled(false);
             updateInProgress = true;

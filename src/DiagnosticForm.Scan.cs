@@ -456,7 +456,7 @@ namespace PrilaVia
             List<string> lines = new List<string>();
             lines.Add("MilelixDesk update result");
             lines.Add("Time: " + DateTime.Now.ToString("o"));
-            lines.Add("ToolVersion: 3.5.6");
+            lines.Add("ToolVersion: " + DiagnosticEngine.CurrentVersion);
             lines.Add("ExecutablePath: " + Application.ExecutablePath);
             lines.Add("IsAdministrator: " + IsRunningAsAdministrator());
             lines.Add("Success: " + result.Success);

@@ -103,8 +103,8 @@ namespace PrilaVia
                 result.DirectInstall = false;
                 result.FailureStage = "اجرای عملیات به‌روزرسانی";
                 result.FailureReason = ex.GetBaseException().Message;
-                result.Message = "به‌روزرسانی کامل نشد.\r\n\r\nنسخه ابزار: 3.5.6\r\nمرحله توقف: اجرای عملیات به‌روزرسانی\r\nعلت: " + ex.GetBaseException().Message;
-                result.LogLines.Add("ToolVersion=3.5.6");
+                result.Message = "به‌روزرسانی کامل نشد.\r\n\r\nنسخه ابزار: " + DiagnosticEngine.CurrentVersion + "\r\nمرحله توقف: اجرای عملیات به‌روزرسانی\r\nعلت: " + ex.GetBaseException().Message;
+                result.LogLines.Add("ToolVersion=" + DiagnosticEngine.CurrentVersion);
                 result.LogLines.Add("ExecutablePath=" + Application.ExecutablePath);
                 result.LogLines.Add("IsAdministrator=" + IsRunningAsAdministrator());
                 result.LogLines.Add(ex.ToString());

@@ -510,7 +510,7 @@ namespace PrilaVia {
       // The version digits are mapped to Extended Arabic-Indic digits by offset from U+06F0, so
       // "3" becomes U+06F3. Dots and other characters pass through unchanged.
       var meta = new Label {
-        Text = "نسخه " + new string("3.5.6".Select(c =>
+        Text = "نسخه " + new string(DiagnosticEngine.CurrentVersion.Select(c =>
           c >= '0' && c <= '9' ? (char)('\u06F0' + (c - '0')) : c).ToArray()),
         Dock = DockStyle.Fill,
         TextAlign = ContentAlignment.MiddleRight,

@@ -24,7 +24,7 @@ namespace PrilaVia
 
         internal MilelixDnsDialog(MilelixDnsScan scan, List<MilelixDnsAdapter> networks, string policy)
         {
-            Text = "بررسی و اصلاح DNS — 3.5.6";
+            Text = "بررسی و اصلاح DNS — " + DiagnosticEngine.CurrentVersion;
             Font = MilelixTheme.UiFont(9.5f);
             ForeColor = MilelixDialogs.Ink;
             BackColor = MilelixDialogs.Background;
