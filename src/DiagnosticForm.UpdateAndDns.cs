@@ -124,7 +124,7 @@ namespace PrilaVia
             }
             // The log is saved before any dialog, so its path can be shown in the details and
             // passed on to the maintenance record.
-            string restoreLog = SaveUpdateLog(result);
+            string updateLog = SaveUpdateLog(result);
             if (result.Success)
             {
                 string runReference = MilelixButtonNumbers.Ref(MilelixButtonId.Run) + " را بزنید.";
@@ -164,7 +164,7 @@ namespace PrilaVia
                         : "نسخهٔ جدید نصب شد" + (result.ConfigRestored ? " و تنظیمات شما برگردانده شد." : "."),
                     Tone = DialogTone.Success,
                     Details = result.Message + (string.IsNullOrWhiteSpace(result.DataBackupDirectory) ? "" : "\r\nBackup: " + result.DataBackupDirectory),
-                    LogPath = restoreLog
+                    LogPath = updateLog
                 };
                 doneModel.Steps.Add(new DialogStep("قدم بعدی", next));
                 doneModel.Details += "\r\nInstallerCachePath: " + result.InstallerCachePath +
@@ -209,7 +209,7 @@ namespace PrilaVia
                         (string.IsNullOrWhiteSpace(result.DataBackupDirectory) ? "" : "\r\nBackup: " + result.DataBackupDirectory) +
                         (string.IsNullOrWhiteSpace(result.MsiLogPath) ? "" : "\r\nMSI log: " + result.MsiLogPath) +
                         (string.IsNullOrWhiteSpace(result.InstallerCachePath) ? "" : "\r\nInstaller: " + result.InstallerCachePath),
-                    LogPath = restoreLog
+                    LogPath = updateLog
                 };
                 if (!string.IsNullOrWhiteSpace(result.FailureGuidance))
                 {
@@ -243,19 +243,19 @@ namespace PrilaVia
                     Success = result.Success,
                     Changed = result.RandomIdDataChanged,
                     Message = result.Message,
-                    LogPath = restoreLog,
+                    LogPath = updateLog,
                     DataBackupFolder = result.DataBackupDirectory
                 };
                 randomIdResult.Lines.AddRange(result.LogLines);
-                string resultLog = RecordMaintenanceResult("رفع شناسه تصادفی", randomIdResult);
+                string recordError = RecordMaintenanceResult("رفع شناسه تصادفی", randomIdResult);
                 // Buttons are enabled again here as well, since RecordMaintenanceResult comes
                 // after the finally block has already run.
                 SetUpdateUiEnabled(true);
                 // A non-empty return value is treated as a failure to record the result and is
                 // shown as an IO error.
-                if (!string.IsNullOrEmpty(resultLog))
+                if (!string.IsNullOrEmpty(recordError))
                 {
-                    ShowActionError(new IOException(resultLog));
+                    ShowActionError(new IOException(recordError));
                 }
                 if (!string.IsNullOrEmpty(result.DataBackupDirectory) && Directory.Exists(result.DataBackupDirectory))
                 {
