@@ -64,7 +64,6 @@ namespace PrilaVia
                 return;
             }
             UpdateProgressForm progressForm = new UpdateProgressForm();
-            MilelixUpdatePlan updatePlan = plan;
             SetUpdateUiEnabled(false);
             updateInProgress = true;
             UseWaitCursor = true;
@@ -77,7 +76,7 @@ namespace PrilaVia
                 // updater proceeds without asking the user at those points.
                 Func<MilelixUpdateResult> update = delegate
                 {
-                    return MilelixDeskUpdater.Execute(updatePlan, delegate (int percent, string text)
+                    return MilelixDeskUpdater.Execute(plan, delegate (int percent, string text)
                     {
                         progressForm.SetProgress(percent, text);
                     }, delegate (RegistryCleanupScan scan)
