@@ -56,17 +56,17 @@ namespace PrilaVia
             // grow without bound.
             XmlDocument doc = new XmlDocument { XmlResolver = null };
             using (XmlReader r = XmlReader.Create(marker, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 16777216L })) doc.Load(r);
-            XmlElement root0 = doc.DocumentElement;
-            if (root0 == null || root0.Name != "Config" || root0.GetAttribute("sid") != sid) throw new IOException("حساب ویندوز بک‌آپ config تطبیق ندارد.");
-            string archive = MilelixDataFiles.CleanPath(root0.GetAttribute("archive"));
+            XmlElement receiptElement = doc.DocumentElement;
+            if (receiptElement == null || receiptElement.Name != "Config" || receiptElement.GetAttribute("sid") != sid) throw new IOException("حساب ویندوز بک‌آپ config تطبیق ندارد.");
+            string archive = MilelixDataFiles.CleanPath(receiptElement.GetAttribute("archive"));
             // The archive must sit under the marker's own folder; a receipt that points elsewhere
             // is rejected before the archive is opened.
             if (!MilelixDataFiles.Inside(archive, Path.GetDirectoryName(marker))) throw new IOException("بک‌آپ خارج از پوشه خصوصی است.");
             MilelixDataFiles.RequirePlainPath(archive);
-            using (FileStream stream = File.OpenRead(archive)) if (MilelixDataFiles.Hash(stream) != root0.GetAttribute("sha256")) throw new IOException("بک‌آپ config تغییر کرده است.");
+            using (FileStream stream = File.OpenRead(archive)) if (MilelixDataFiles.Hash(stream) != receiptElement.GetAttribute("sha256")) throw new IOException("بک‌آپ config تغییر کرده است.");
             MilelixConfigBackup backup = new MilelixConfigBackup(root) { ConfigExisted = true };
             MilelixBackupReceipt receipt = new MilelixBackupReceipt { Path = archive, Files = new List<MilelixDataFile>(), DirectoryEntries = new List<string>(), Verified = true };
-            foreach (XmlNode node in root0.ChildNodes)
+            foreach (XmlNode node in receiptElement.ChildNodes)
             {
                 XmlElement e = node as XmlElement;
                 if (e == null) { }
