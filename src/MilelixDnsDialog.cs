@@ -125,7 +125,7 @@ namespace PrilaVia
                 {
                     // Only the action row height changes with width, since the buttons wrap into
                     // rows; the form height is the sum of all rows plus padding.
-                    body.RowStyles[4].Height = (float)MilelixDialogFrame.Wrap(actions, all, shown.ToArray(), width - body.Padding.Horizontal, scale);
+                    body.RowStyles[4].Height = MilelixDialogFrame.Wrap(actions, all, shown.ToArray(), width - body.Padding.Horizontal, scale);
                     return (int)Math.Ceiling(body.RowStyles.Cast<RowStyle>().Sum(row => row.Height) + body.Padding.Vertical);
                 });
         }
