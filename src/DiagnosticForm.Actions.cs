@@ -56,8 +56,7 @@ namespace PrilaVia {
                 if (!string.IsNullOrEmpty(result.DataBackupFolder) && Directory.Exists(result.DataBackupFolder)) {
                     // The folder path is quoted so that a path containing spaces reaches
                     // explorer.exe as one argument.
-                    var psi = new ProcessStartInfo("explorer.exe", MilelixDeskUpdater.QuoteWindowsArgument(result.DataBackupFolder)) { UseShellExecute = true };
-                    Process.Start(psi);
+                    Process.Start(new ProcessStartInfo("explorer.exe", MilelixDeskUpdater.QuoteWindowsArgument(result.DataBackupFolder)) { UseShellExecute = true });
                 }
             } catch (Exception ex) { ShowActionError(ex); }
             finally { updateInProgress = false; SetUpdateUiEnabled(true); }
@@ -140,9 +139,9 @@ namespace PrilaVia {
                     case DiagnosticActionKind.DateTimeSettings: StartSettingsWithFallback("ms-settings:dateandtime", "timedate.cpl"); break;
                     case DiagnosticActionKind.CodecGuide: CodecGuideClick(this, EventArgs.Empty); break;
                     case DiagnosticActionKind.GraphicsDeviceManager: {
-                        var devmgmt = new ProcessStartInfo("devmgmt.msc") { UseShellExecute = true }; Process.Start(devmgmt); break; }
+                        Process.Start(new ProcessStartInfo("devmgmt.msc") { UseShellExecute = true }); break; }
                     case DiagnosticActionKind.FirewallSettings: {
-                        var wf = new ProcessStartInfo("wf.msc") { UseShellExecute = true }; Process.Start(wf); break; }
+                        Process.Start(new ProcessStartInfo("wf.msc") { UseShellExecute = true }); break; }
                     case DiagnosticActionKind.InstalledApps: StartSettingsWithFallback("ms-settings:appsfeatures", "appwiz.cpl"); break;
                     case DiagnosticActionKind.DownloadMilelixDeskInstaller: OpenOfficialMilelixInstaller(); break;
                 }
