@@ -227,7 +227,7 @@ namespace PrilaVia
                 latestRun.PackagePath = package;
                 RebuildResultRows(); UpdateSummary(); return null;
             }
-            catch (Exception generic) { latestRun.PackagePath = null; return generic.Message; }
+            catch (Exception exception) { latestRun.PackagePath = null; return exception.Message; }
             finally { RefreshActionAvailability(); }
         }
 
