@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
@@ -19,8 +20,8 @@ namespace PrilaVia
         /// Median of the sorted times; with an even count it averages the middle two, e.g. {1, 2,
         /// 4, 8} gives 3.
         /// </summary>
-        internal double MedianSeconds { get { if (SetupSeconds.Count == 0) return 0; double[] v = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(SetupSeconds, delegate(double x) { return x; })); return v.Length % 2 == 1 ? v[v.Length / 2] : (v[v.Length / 2 - 1] + v[v.Length / 2]) / 2.0; } }
-        internal double SlowestSeconds { get { return SetupSeconds.Count == 0 ? 0 : System.Linq.Enumerable.Max(SetupSeconds); } }
+        internal double MedianSeconds { get { if (SetupSeconds.Count == 0) return 0; double[] v = SetupSeconds.OrderBy(x => x).ToArray(); return v.Length % 2 == 1 ? v[v.Length / 2] : (v[v.Length / 2 - 1] + v[v.Length / 2]) / 2.0; } }
+        internal double SlowestSeconds { get { return SetupSeconds.Count == 0 ? 0 : SetupSeconds.Max(); } }
         private static readonly Regex Setup = new Regex(@"(\d+(?:\.\d+)?)(ns|µs|us|ms|s) used to establish (\w+) connection", RegexOptions.CultureInvariant);
         private static readonly Regex RelayServer = new Regex(@"relay_server='([^'\s]+:\d{1,5})'", RegexOptions.CultureInvariant);
         /// <summary>
@@ -39,7 +40,7 @@ namespace PrilaVia
             // divided by 1,000,000.
             if (!result.FromSummary) foreach (Match match in Setup.Matches(text)) { double amount; if (!Double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out amount)) continue; string unit = match.Groups[2].Value; result.SetupSeconds.Add(unit == "s" ? amount : (unit == "ms" ? amount / 1000.0 : (unit == "ns" ? amount / 1000000000.0 : amount / 1000000.0))); if (String.Equals(match.Groups[3].Value, "Relay", StringComparison.OrdinalIgnoreCase)) result.Relay++; else result.Direct++; }
             // Relay servers are distinct host:port values ignoring case, most frequent first.
-            result.RelayServers.AddRange(System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.GroupBy(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<Match>(RelayServer.Matches(text)), delegate(Match m) { return m.Groups[1].Value; }), delegate(string s) { return s; }, StringComparer.OrdinalIgnoreCase), delegate(System.Linq.IGrouping<string, string> g) { return System.Linq.Enumerable.Count(g); }), delegate(System.Linq.IGrouping<string, string> g) { return g.Key; }));
+            result.RelayServers.AddRange(RelayServer.Matches(text).Cast<Match>().Select(m => m.Groups[1].Value).GroupBy(s => s, StringComparer.OrdinalIgnoreCase).OrderByDescending(g => g.Count()).Select(g => g.Key));
             return result;
         }
         internal static bool TrySplit(string server, out string host, out int port)
