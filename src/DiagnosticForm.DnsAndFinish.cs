@@ -46,7 +46,7 @@ namespace PrilaVia
             catch(Exception ex){ShowActionError(ex);} finally{updateInProgress=false;SetUpdateUiEnabled(true);}
         }
 
-        private async void FinishMilelixDeskButton_Click(object sender, EventArgs e)
+        private async void FinishMilelixDeskClick(object sender, EventArgs e)
         {
             if(finishRunning||IsDisposed||Path.DirectorySeparatorChar!='\\')return;
             finishRunning=true;var releaseToken=false;

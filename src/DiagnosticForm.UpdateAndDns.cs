@@ -181,7 +181,7 @@ namespace PrilaVia
                     MilelixDialogs.Show(this, doneModel);
                 }
                 // The finish step: the service starts and the product opens, as the step above says.
-                if (!result.RestartRequired) FinishMilelixDeskButton_Click(this, EventArgs.Empty);
+                if (!result.RestartRequired) FinishMilelixDeskClick(this, EventArgs.Empty);
             }
             else
             {
