@@ -64,7 +64,6 @@ namespace PrilaVia
                 return;
             }
             UpdateProgressForm progressForm = new UpdateProgressForm();
-            MilelixUpdatePlan updatePlan = plan;
             SetUpdateUiEnabled(false);
             updateInProgress = true;
             UseWaitCursor = true;
@@ -77,7 +76,7 @@ namespace PrilaVia
                 // updater proceeds without asking the user at those points.
                 Func<MilelixUpdateResult> update = delegate
                 {
-                    return MilelixDeskUpdater.Execute(updatePlan, delegate (int percent, string text)
+                    return MilelixDeskUpdater.Execute(plan, delegate (int percent, string text)
                     {
                         progressForm.SetProgress(percent, text);
                     }, delegate (RegistryCleanupScan scan)
@@ -103,8 +102,8 @@ namespace PrilaVia
                 result.DirectInstall = false;
                 result.FailureStage = "اجرای عملیات به‌روزرسانی";
                 result.FailureReason = ex.GetBaseException().Message;
-                result.Message = "به‌روزرسانی کامل نشد.\r\n\r\nنسخه ابزار: 3.5.6\r\nمرحله توقف: اجرای عملیات به‌روزرسانی\r\nعلت: " + ex.GetBaseException().Message;
-                result.LogLines.Add("ToolVersion=3.5.6");
+                result.Message = "به‌روزرسانی کامل نشد.\r\n\r\nنسخه ابزار: " + DiagnosticEngine.CurrentVersion + "\r\nمرحله توقف: اجرای عملیات به‌روزرسانی\r\nعلت: " + ex.GetBaseException().Message;
+                result.LogLines.Add("ToolVersion=" + DiagnosticEngine.CurrentVersion);
                 result.LogLines.Add("ExecutablePath=" + Application.ExecutablePath);
                 result.LogLines.Add("IsAdministrator=" + IsRunningAsAdministrator());
                 result.LogLines.Add(ex.ToString());
@@ -124,7 +123,7 @@ namespace PrilaVia
             }
             // The log is saved before any dialog, so its path can be shown in the details and
             // passed on to the maintenance record.
-            string restoreLog = SaveUpdateLog(result);
+            string updateLog = SaveUpdateLog(result);
             if (result.Success)
             {
                 string runReference = MilelixButtonNumbers.Ref(MilelixButtonId.Run) + " را بزنید.";
@@ -164,7 +163,7 @@ namespace PrilaVia
                         : "نسخهٔ جدید نصب شد" + (result.ConfigRestored ? " و تنظیمات شما برگردانده شد." : "."),
                     Tone = DialogTone.Success,
                     Details = result.Message + (string.IsNullOrWhiteSpace(result.DataBackupDirectory) ? "" : "\r\nBackup: " + result.DataBackupDirectory),
-                    LogPath = restoreLog
+                    LogPath = updateLog
                 };
                 doneModel.Steps.Add(new DialogStep("قدم بعدی", next));
                 doneModel.Details += "\r\nInstallerCachePath: " + result.InstallerCachePath +
@@ -182,7 +181,7 @@ namespace PrilaVia
                     MilelixDialogs.Show(this, doneModel);
                 }
                 // The finish step: the service starts and the product opens, as the step above says.
-                if (!result.RestartRequired) FinishMilelixDeskButton_Click(this, EventArgs.Empty);
+                if (!result.RestartRequired) FinishMilelixDeskClick(this, EventArgs.Empty);
             }
             else
             {
@@ -209,7 +208,7 @@ namespace PrilaVia
                         (string.IsNullOrWhiteSpace(result.DataBackupDirectory) ? "" : "\r\nBackup: " + result.DataBackupDirectory) +
                         (string.IsNullOrWhiteSpace(result.MsiLogPath) ? "" : "\r\nMSI log: " + result.MsiLogPath) +
                         (string.IsNullOrWhiteSpace(result.InstallerCachePath) ? "" : "\r\nInstaller: " + result.InstallerCachePath),
-                    LogPath = restoreLog
+                    LogPath = updateLog
                 };
                 if (!string.IsNullOrWhiteSpace(result.FailureGuidance))
                 {
@@ -243,19 +242,19 @@ namespace PrilaVia
                     Success = result.Success,
                     Changed = result.RandomIdDataChanged,
                     Message = result.Message,
-                    LogPath = restoreLog,
+                    LogPath = updateLog,
                     DataBackupFolder = result.DataBackupDirectory
                 };
                 randomIdResult.Lines.AddRange(result.LogLines);
-                string resultLog = RecordMaintenanceResult("رفع شناسه تصادفی", randomIdResult);
+                string recordError = RecordMaintenanceResult("رفع شناسه تصادفی", randomIdResult);
                 // Buttons are enabled again here as well, since RecordMaintenanceResult comes
                 // after the finally block has already run.
                 SetUpdateUiEnabled(true);
                 // A non-empty return value is treated as a failure to record the result and is
                 // shown as an IO error.
-                if (!string.IsNullOrEmpty(resultLog))
+                if (!string.IsNullOrEmpty(recordError))
                 {
-                    ShowActionError(new IOException(resultLog));
+                    ShowActionError(new IOException(recordError));
                 }
                 if (!string.IsNullOrEmpty(result.DataBackupDirectory) && Directory.Exists(result.DataBackupDirectory))
                 {
