@@ -8,11 +8,11 @@ using System.Text;
 using Xunit;
 
 namespace PrilaVia.Tests {
-// Part B: the data roots, file selection, backup archive and path rules of MilelixDataFiles, and
+// The data roots, file selection, backup archive and path rules of MilelixDataFiles, and
 // the jobs that rest on them (restore, process closing).
-public sealed class PartBTests : IDisposable {
-    readonly string temp = Path.Combine(Path.GetTempPath(), "PartB-" + Guid.NewGuid().ToString("N"));
-    public PartBTests() { Directory.CreateDirectory(temp); }
+public sealed class DataFilesTests : IDisposable {
+    readonly string temp = Path.Combine(Path.GetTempPath(), "DataFiles-" + Guid.NewGuid().ToString("N"));
+    public DataFilesTests() { Directory.CreateDirectory(temp); }
     public void Dispose() { try { Directory.Delete(temp, true); } catch (IOException) { } }
 
     string Put(string relative, string text, int ageDays = 0) {
