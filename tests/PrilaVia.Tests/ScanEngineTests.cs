@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PrilaVia.Tests
 {
-    public class PartCTests
+    public class ScanEngineTests
     {
         [Fact]
         public void RunCommandReturnsExitCodeAndBothStreamsOfAFailingCommand()
@@ -70,7 +70,7 @@ namespace PrilaVia.Tests
         [Fact]
         public void SessionFoldersAreOnlyTheWsessHexFolders()
         {
-            string root = Path.Combine(Path.GetTempPath(), "PartC-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "Sessions-" + Guid.NewGuid().ToString("N"));
             try
             {
                 Assert.Empty(MilelixSessionPaths.Find(root));
