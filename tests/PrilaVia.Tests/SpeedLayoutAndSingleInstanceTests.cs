@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace PrilaVia.Tests {
-public class PartDTests {
+public class SpeedLayoutAndSingleInstanceTests {
     // A speed endpoint on 127.0.0.1 that answers the probe's four steps; `fault` makes it refuse
     // the handshake ("protocol") or under-count an upload ("upload").
     sealed class SpeedServer : IDisposable {
