@@ -6,13 +6,13 @@ using System.Linq;
 using Xunit;
 
 namespace PrilaVia.Tests {
-// Part E: the uninstall commands and their quoting, the installer exit codes, the copies a full
+// The uninstall commands and their quoting, the installer exit codes, the copies a full
 // removal covers, and the data tools (connections backup, cache cleanup, restore of a backup).
 // The private folders of the tool go to a temporary data folder (XDG_DATA_HOME under Mono).
-public sealed class PartETests : IDisposable {
-    readonly string temp = Path.Combine(Path.GetTempPath(), "PartE-" + Guid.NewGuid().ToString("N"));
+public sealed class UninstallAndDataToolsTests : IDisposable {
+    readonly string temp = Path.Combine(Path.GetTempPath(), "DataTools-" + Guid.NewGuid().ToString("N"));
     readonly string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    public PartETests() { Directory.CreateDirectory(temp); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "home")); }
+    public UninstallAndDataToolsTests() { Directory.CreateDirectory(temp); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "home")); }
     public void Dispose() { Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); try { Directory.Delete(temp, true); } catch (IOException) { } }
 
     string Put(string relative, string text, int ageDays = 0) {
