@@ -9,10 +9,10 @@ using System.Threading;
 using Xunit;
 
 namespace PrilaVia.Tests {
-public class PartFTests : IDisposable {
+public class InstallerDownloadTests : IDisposable {
     const string Url = "https://downloads.example/download/desk-windows-x86_64.msi?os=windows&arch=x86_64&ext=msi";
-    readonly string temp = Path.Combine(Path.GetTempPath(), "PartF-" + Guid.NewGuid().ToString("N"));
-    public PartFTests() { Directory.CreateDirectory(temp); }
+    readonly string temp = Path.Combine(Path.GetTempPath(), "InstallerDownload-" + Guid.NewGuid().ToString("N"));
+    public InstallerDownloadTests() { Directory.CreateDirectory(temp); }
     public void Dispose() { try { Directory.Delete(temp, true); } catch (IOException) { } }
 
     // An installer server on 127.0.0.1: the file has an ETag and answers If-None-Match with 304,
