@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Xunit;
 
 namespace PrilaVia.Tests {
-public class PartFUpdaterTests {
+public class InstallSequenceTests {
     // The install sequence with every outside step recorded instead of done; the installer answers
     // with the given exit codes, one per attempt.
     sealed class Steps : IInstallSteps {
