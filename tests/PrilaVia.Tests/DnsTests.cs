@@ -11,7 +11,7 @@ using Xunit;
 
 namespace PrilaVia.Tests
 {
-    public class PartGTests
+    public class DnsTests
     {
         private static readonly string[] Hosts = { "dorsandesk.example", "api.dorsandesk.example" };
 
@@ -92,7 +92,7 @@ namespace PrilaVia.Tests
         [Fact]
         public void HostsRepairMapsTheHostsAndRestorePutsTheOldFileBack()
         {
-            string root = Path.Combine(Path.GetTempPath(), "partg-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "Dns-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             try
             {
@@ -128,7 +128,7 @@ namespace PrilaVia.Tests
         [InlineData("10.0.0.1,1.2.3.4 & calc", "invalid")]
         public void DnsRestoreHandsBackTheSavedServers(string saved, string outcome)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "partg-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "Dns-" + Guid.NewGuid().ToString("N"));
             try
             {
                 string[] servers = saved.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
