@@ -11,7 +11,7 @@ using Xunit;
 namespace PrilaVia.Tests {
 // UnifiedUpdate's statics (Endpoint, TargetX64, the edition flags) are shared by these tests.
 [Collection("UnifiedUpdate")]
-public class PartHTests : IDisposable {
+public class UnifiedUpdateTests : IDisposable {
     // A version API on 127.0.0.1: answers each POST with the next queued (status, body) and keeps
     // the request bodies it received.
     sealed class VersionServer : IDisposable {
@@ -44,7 +44,7 @@ public class PartHTests : IDisposable {
     readonly VersionServer server = new VersionServer();
     readonly string endpointBefore = UnifiedUpdate.Endpoint;
 
-    public PartHTests() {
+    public UnifiedUpdateTests() {
         // The way the program reaches a test server: its own command-line argument.
         UnifiedUpdate.Endpoint = UnifiedUpdate.EndpointFromArguments(new[] { "--run", "--update-endpoint=" + server.Endpoint });
         UnifiedUpdate.TargetX64 = true; UnifiedUpdate.AllowServerEdition = false; UnifiedUpdate.RequireServerEdition = false;
@@ -149,7 +149,7 @@ public class PartHTests : IDisposable {
 
     [Fact]
     public void ReinstallMarkerIsKeptNormalizedAndCleared() {
-        string before = UnifiedReinstallGuard.StorePath, folder = Path.Combine(Path.GetTempPath(), "PartH-" + Guid.NewGuid().ToString("N"));
+        string before = UnifiedReinstallGuard.StorePath, folder = Path.Combine(Path.GetTempPath(), "UnifiedUpdate-" + Guid.NewGuid().ToString("N"));
         UnifiedReinstallGuard.StorePath = Path.Combine(folder, "Unified", "UnconfirmedInstall.txt");
         try {
             Assert.Null(UnifiedReinstallGuard.Read());
