@@ -3,8 +3,8 @@ using System.Diagnostics;
 using Xunit;
 
 namespace PrilaVia.Tests {
-// Part I: the unified window's "free RAM and set CPU priority" tool.
-public sealed class PartITests {
+// The unified window's "free RAM and set CPU priority" tool.
+public sealed class UnifiedPerformanceTests {
     [Fact]
     public void PerformanceRaisesOnlyTheProductAndStopsTrimmingWithoutPsapi() {
         using (Process self = Process.GetCurrentProcess()) {
