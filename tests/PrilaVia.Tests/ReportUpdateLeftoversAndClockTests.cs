@@ -12,12 +12,12 @@ using Microsoft.Win32;
 using Xunit;
 
 namespace PrilaVia.Tests {
-// Part I: the unified run's report, this tool's own update (against a server on 127.0.0.1),
+// The unified run's report, this tool's own update (against a server on 127.0.0.1),
 // what an uninstall leaves behind, and the troubleshooter's clock repair and recheck.
-public sealed class PartIUnifiedTests : IDisposable {
-    readonly string temp = Path.Combine(Path.GetTempPath(), "PartI-" + Guid.NewGuid().ToString("N"));
+public sealed class ReportUpdateLeftoversAndClockTests : IDisposable {
+    readonly string temp = Path.Combine(Path.GetTempPath(), "Unified-" + Guid.NewGuid().ToString("N"));
     readonly string xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    public PartIUnifiedTests() { Directory.CreateDirectory(temp); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data")); }
+    public ReportUpdateLeftoversAndClockTests() { Directory.CreateDirectory(temp); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp, "data")); }
     public void Dispose() {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
         try { Directory.Delete(temp, true); } catch (IOException) { }
