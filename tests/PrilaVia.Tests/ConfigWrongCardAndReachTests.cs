@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PrilaVia.Tests
 {
-    public class PartJTests
+    public class ConfigWrongCardAndReachTests
     {
         const string Option = "voice-call-echo-suppression";
 
@@ -81,7 +81,7 @@ namespace PrilaVia.Tests
         [Fact]
         public void LogLinesAreReadSinceTimeWithinLimit()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "partj-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "WrongCard-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             try
             {
