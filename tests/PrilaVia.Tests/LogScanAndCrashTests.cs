@@ -11,12 +11,12 @@ using Xunit;
 
 namespace PrilaVia.Tests
 {
-    public class PartKScanTests
+    public class LogScanAndCrashTests
     {
         [Fact]
         public void ScanOfALogFolderFindsTheOldPeerAndPackagesRedactedLogsWithoutTheCrashRecords()
         {
-            string root = Path.Combine(Path.GetTempPath(), "PartK-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "LogScan-" + Guid.NewGuid().ToString("N"));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try
@@ -72,7 +72,7 @@ namespace PrilaVia.Tests
         [Fact]
         public void FreshScanCopiesSameNamedLogsOfTwoSubfoldersApart()
         {
-            string root = Path.Combine(Path.GetTempPath(), "PartK-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "LogScan-" + Guid.NewGuid().ToString("N"));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try
@@ -150,7 +150,7 @@ namespace PrilaVia.Tests
         [Fact]
         public void CrashRecordsAreFoundNewestFirstSinceTheWindowAndCopiedWithoutOverwriting()
         {
-            string root = Path.Combine(Path.GetTempPath(), "PartK-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "LogScan-" + Guid.NewGuid().ToString("N"));
             try
             {
                 string user = Path.Combine(root, "user"), other = Path.Combine(root, "other", "2025");
