@@ -5,7 +5,7 @@ using Xunit;
 
 namespace PrilaVia.Tests
 {
-    public class PartKTests
+    public class SupportRedactorTests
     {
         [Fact]
         public void RedactionRemovesTheUserSecretsAndOtherAddressesButKeepsWhatTheReportIsReadAgainst()
@@ -39,7 +39,7 @@ peer 198.51.100.23 via 203.0.113.107:21116 lan 192.168.1.20 loop 127.0.0.1 versi
         [Fact]
         public void RedactingAFolderRewritesEveryFileUnderItInPlace()
         {
-            string root = Path.Combine(Path.GetTempPath(), "PartK-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "Redactor-" + Guid.NewGuid().ToString("N"));
             try
             {
                 string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
