@@ -150,7 +150,7 @@ namespace PrilaVia.Tests
         [Fact]
         public void CrashRecordsAreFoundNewestFirstSinceTheWindowAndCopiedWithoutOverwriting()
         {
-            string root = Path.Combine(Path.GetTempPath(), "LogScan-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "CrashRecords-" + Guid.NewGuid().ToString("N"));
             try
             {
                 string user = Path.Combine(root, "user"), other = Path.Combine(root, "other", "2025");
