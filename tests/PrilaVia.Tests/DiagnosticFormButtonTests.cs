@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace PrilaVia.Tests {
-public class PartLTests {
+public class DiagnosticFormButtonTests {
     const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
     static IEnumerable<Button> Buttons(Control parent) {
