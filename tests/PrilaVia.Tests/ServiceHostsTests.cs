@@ -6,11 +6,11 @@ using Xunit;
 namespace PrilaVia.Tests
 {
     // The service-hosts mapping is process-wide, so these tests run alone.
-    [CollectionDefinition("PartM service hosts", DisableParallelization = true)]
-    public sealed class PartMServiceHostsCollection { }
+    [CollectionDefinition("Service hosts", DisableParallelization = true)]
+    public sealed class ServiceHostsCollection { }
 
-    [Collection("PartM service hosts")]
-    public sealed class PartMTests
+    [Collection("Service hosts")]
+    public sealed class ServiceHostsTests
     {
         private static Dictionary<string, string> Map(string host, string to)
         {
@@ -62,7 +62,7 @@ namespace PrilaVia.Tests
         [Fact]
         public void BadServiceHostsFileKeepsTheNetworkSettings()
         {
-            string temp = Path.Combine(Path.GetTempPath(), "PartM-" + Guid.NewGuid().ToString("N"));
+            string temp = Path.Combine(Path.GetTempPath(), "ServiceHosts-" + Guid.NewGuid().ToString("N"));
             string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
             try
