@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PrilaVia.Tests
 {
-    public class ReplyAndTraceTests
+    public class SpeedSampleAndReplyTests
     {
         static T Read<T>(string json) { using (var s = new MemoryStream(Encoding.UTF8.GetBytes(json))) return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(s); }
 
