@@ -42,10 +42,7 @@ internal sealed partial class DiagnosticEngine
     internal bool? ServiceRunningNow;
 
     // Every step records, before it does anything, the question list rule
-    // section it is working on. The catalogue is then recorded beside every finding that step produces,
-    // and the report file carries coverage counts. The section defaults to the step that is running, so that a
-    // finding raised later from a resumed scan or passed on to the setup analysis still carries the right reference;
-    // the setup analysis overrides it for the single finding it passes on.
+    // section it is working on.
     [ThreadStatic] private static int currentSection;
 
     /// <summary>
