@@ -36,9 +36,8 @@ internal sealed partial class DiagnosticEngine
     private Action<int, string, DiagnosticResult> progress;
     private readonly object resultsLock = new object();
 
-    // Filled in by the launcher once, so that building a report in Fix mode
-    // does not have to query the service a second time. Left empty it makes
-    // the report query the service itself, which is what the engine tests do.
+    // Filled in by the service step, from Windows or from ServiceRunningOverride;
+    // the log step reads it when the log shows the service was down.
     internal bool? ServiceRunningNow;
 
     // Every step records, before it does anything, the question list rule
@@ -74,7 +73,7 @@ internal sealed partial class DiagnosticEngine
             // A failed probe is retried once, so a relay is reported blocked only after two failed
             // attempts in a row.
             if (!path.Success) path = TestTcpEndpoint(endpoint);
-            // Counted whether or not the address split, it counts only relays that were probed;
+            // Counted whether or not the probe succeeded, it counts only relays that were probed;
             // the Ok text mentions reachability only when this is above zero.
             pathTested++;
             AddTechnical("سرور واسط استفاده‌شده " + relay, path.Detail);
