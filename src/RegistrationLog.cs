@@ -339,18 +339,18 @@ namespace PrilaVia
             // Entries are sorted by time first, because several log files may be concatenated out
             // of order; the walk below relies on chronological order.
             var ordered = addresses.OrderBy(a => a.Item1).ToList();
-            var udp = ordered.Where(a => a.Item3).ToList();
-            if (udp.Count > 0)
+            var localAddr = ordered.Where(a => a.Item3).ToList();
+            if (localAddr.Count > 0)
             {
-                var last = udp[udp.Count - 1].Item2;
+                var last = localAddr[localAddr.Count - 1].Item2;
                 // Walks back over the trailing run of the same local_addr value; e.g. local_addr
                 // A, B, B, B gives since = time of the first B.
-                var from = udp.Count - 1;
-                while (from > 0 && udp[from - 1].Item2 == last)
+                var from = localAddr.Count - 1;
+                while (from > 0 && localAddr[from - 1].Item2 == last)
                 {
                     from--;
                 }
-                var since = udp[from].Item1;
+                var since = localAddr[from].Item1;
                 // Entries without local_addr survive only if earlier than that run, so stale
                 // status lines repeating an old address cannot fake a later change.
                 ordered = ordered.Where(a => a.Item3 || a.Item1 < since).ToList();
