@@ -40,13 +40,13 @@ namespace PrilaVia
         }
 
         // Rewrites every file under the folder (or only in it) in place; a folder that does not exist has nothing to redact.
-        internal static void RedactFolder(string folder, IEnumerable<string> addresses, SearchOption files = SearchOption.AllDirectories)
+        internal static void RedactFolder(string folder, IEnumerable<string> addresses, SearchOption searchOption = SearchOption.AllDirectories)
         {
             if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return;
             List<string> keep = (addresses ?? new string[0]).ToList();
             string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             var encoding = new UTF8Encoding(false);
-            foreach (string file in Directory.GetFiles(folder, "*", files))
+            foreach (string file in Directory.GetFiles(folder, "*", searchOption))
             {
                 string text = File.ReadAllText(file, encoding);
                 string redacted = Redact(text, keep, profile);
