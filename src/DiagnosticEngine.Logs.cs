@@ -227,7 +227,7 @@ namespace PrilaVia
                 Add(DiagnosticLevel.Warning, "بررسی لاگ\u200Cها", "خواندن یا کپی\u200Cکردن بخشی از لاگ\u200Cها انجام نشد.", "درسان\u200Cدسک را ببندید و بررسی را دوباره اجرا کنید. اگر مشکل باقی ماند، پوشه گزارش را برای پشتیبانی بفرستید.", 79);
             }
         }
-        private List<LogWorkItem> BuildLogWorkItems(IEnumerable<FileInfo> eligibleLogs, LogScanBaseline analysisSnapshot)
+        private List<LogWorkItem> BuildLogWorkItems(IEnumerable<FileInfo> selectedLogs, LogScanBaseline analysisSnapshot)
         {
             List<LogWorkItem> result = new List<LogWorkItem>();
             // The floor sits two seconds before the cleanup snapshot, so timestamps written just
@@ -236,7 +236,7 @@ namespace PrilaVia
             DateTime freshContentFloor = freshLogBaseline == null
                 ? DateTime.MinValue
                 : freshLogBaseline.CapturedAt.AddSeconds(-2);
-            foreach (FileInfo file in eligibleLogs)
+            foreach (FileInfo file in selectedLogs)
             {
                 LogFileBaseline end;
                 // Files missing from the end snapshot are skipped. EndOffset therefore always
