@@ -202,17 +202,17 @@ namespace PrilaVia
                 n++;
             }
 
-            string addr = RegistrationLog.AddressChangeFinding(scan);
-            if (addr != null)
+            string addressFinding = RegistrationLog.AddressChangeFinding(scan);
+            if (addressFinding != null)
             {
-                Add(DiagnosticLevel.Info, "تغییر کارت یا نشانی شبکه", addr,
+                Add(DiagnosticLevel.Info, "تغییر کارت یا نشانی شبکه", addressFinding,
                     scan.FailuresAfterChange == 0 && scan.FailuresBeforeChange > 0
                         ? "پس از تغییر نشانی، خطای ارتباطی دیده نشد؛ خطاهای پیش از آن مربوط به شبکهٔ قبلی است."
                         : "شمارش جداگانه نشان می‌دهد خطاها مال کدام شبکه است.", 77);
             }
-            string upd = RegistrationLog.UpdateServerFinding(scan);
-            if (upd != null)
-                Add(DiagnosticLevel.Warning, "سرور به‌روزرسانی نسخهٔ قدیمی‌تر اعلام می‌کند", upd,
+            string updateFinding = RegistrationLog.UpdateServerFinding(scan);
+            if (updateFinding != null)
+                Add(DiagnosticLevel.Warning, "سرور به‌روزرسانی نسخهٔ قدیمی‌تر اعلام می‌کند", updateFinding,
                     "از این رایانه اقدامی لازم نیست؛ پشتیبانی درسان باید نسخهٔ اعلام‌شده در سرور به‌روزرسانی را درست کند.", 77);
             return n;
         }
