@@ -296,7 +296,7 @@ namespace PrilaVia
             if (versions.Count == 0)
             {
                 if (installed.Count > 0)
-                    Add(DiagnosticLevel.Info, "نسخه نصب‌شده درسان‌دسک", "درسان‌دسک در فهرست برنامه‌های ویندوز پیدا شد، اما شماره نسخه آن قابل تشخیص نبود.", "از داخل درسان‌دسک بخش درباره برنامه، نسخه را بررسی کنید. نسخه‌های کمتر از 10.8.5 باید به‌روزرسانی شوند.", 14, null, null, false, DiagnosticActionKind.InstalledApps, "باز کردن برنامه‌های نصب‌شده", null);
+                    Add(DiagnosticLevel.Info, "نسخه نصب‌شده درسان‌دسک", "درسان‌دسک در فهرست برنامه‌های ویندوز پیدا شد، اما شماره نسخه آن قابل تشخیص نبود.", "از داخل درسان‌دسک بخش درباره برنامه، نسخه را بررسی کنید. نسخه‌های کمتر از " + MinimumMilelixDeskVersionText + " باید به‌روزرسانی شوند.", 14, null, null, false, DiagnosticActionKind.InstalledApps, "باز کردن برنامه‌های نصب‌شده", null);
                 return;
             }
             // Mixed sources can disagree, and the report states the highest version seen.
@@ -312,13 +312,13 @@ namespace PrilaVia
                 MilelixUpdatePlan plan = CreateMilelixUpdatePlan(newest, installed);
                 run.UpdatePlan = plan;
                 AddTechnical("امکان نصب خودکار نسخه جدید", true);
-                Add(DiagnosticLevel.Warning, "نسخه درسان‌دسک قدیمی است", "نسخه شناسایی‌شده " + DisplayVersion(newest) + " است و از حداقل نسخه لازم 10.8.5 قدیمی‌تر است.", MilelixButtonNumbers.Ref(MilelixButtonId.Reinstall) + " را بزنید. ابزار نصب‌کننده مناسب " + plan.ArchitectureLabel + " را از نشانی رسمی دریافت و اعتبارسنجی می‌کند؛ سپس نصب‌کننده نسخه جدید اجرا می‌شود.", 14, null, null, false, DiagnosticActionKind.UpdateMilelixDesk, "دریافت و نصب نسخه جدید", "قدیمی");
+                Add(DiagnosticLevel.Warning, "نسخه درسان‌دسک قدیمی است", "نسخه شناسایی‌شده " + DisplayVersion(newest) + " است و از حداقل نسخه لازم " + MinimumMilelixDeskVersionText + " قدیمی‌تر است.", MilelixButtonNumbers.Ref(MilelixButtonId.Reinstall) + " را بزنید. ابزار نصب‌کننده مناسب " + plan.ArchitectureLabel + " را از نشانی رسمی دریافت و اعتبارسنجی می‌کند؛ سپس نصب‌کننده نسخه جدید اجرا می‌شود.", 14, null, null, false, DiagnosticActionKind.UpdateMilelixDesk, "دریافت و نصب نسخه جدید", "قدیمی");
                 return;
             }
             if (hasOld && hasSupported)
                 Add(DiagnosticLevel.Warning, "چند نسخه درسان‌دسک شناسایی شد", "هم نسخه " + DisplayVersion(newest) + " یا جدیدتر و هم ردپای نسخه قدیمی‌تر در سیستم دیده شد.", "برای حذف نسخه‌های ثبت‌شده و باقی‌مانده‌های تأییدشده، " + MilelixButtonNumbers.Ref(MilelixButtonId.FullUninstall) + " را بزنید. فقط config بک‌آپ می‌شود؛ سپس از دکمه " + MilelixButtonNumbers.Number(MilelixButtonId.Reinstall) + " برای نصب استفاده کنید.", 14, null, null, false, DiagnosticActionKind.CleanupRegistry, "حذف کامل همراه بک‌آپ", null);
             else
-                Add(DiagnosticLevel.Ok, "نسخه درسان‌دسک", "نسخه شناسایی‌شده " + DisplayVersion(newest) + " است و حداقل نسخه لازم 10.8.5 را تأمین می‌کند.", "در این بخش اقدامی لازم نیست.", 14, null, null, false, DiagnosticActionKind.None, null, null);
+                Add(DiagnosticLevel.Ok, "نسخه درسان‌دسک", "نسخه شناسایی‌شده " + DisplayVersion(newest) + " است و حداقل نسخه لازم " + MinimumMilelixDeskVersionText + " را تأمین می‌کند.", "در این بخش اقدامی لازم نیست.", 14, null, null, false, DiagnosticActionKind.None, null, null);
         }
 
         internal static MilelixUpdatePlan CreateMilelixUpdatePlan(Version detected, IEnumerable<MilelixInstallationInfo> installed)
