@@ -122,7 +122,7 @@ namespace PrilaVia
             // Only UDP replies logged within the last 24 hours count as evidence; the return value
             // is the number of probes whose state changed.
             int applied = MilelixScanFacts.ApplyUdpEvidence(run.EndpointProbes, run.Registration, DateTime.Now, TimeSpan.FromHours(24));
-            AddTechnical("پاسخ UDP سرورها در لاگ برنامه", "Servers=" + string.Join(",", System.Linq.Enumerable.ToArray(run.Registration.UdpReplies.Keys)) + "; ProbesUpdated=" + applied);
+            AddTechnical("پاسخ UDP سرورها در لاگ برنامه", "Servers=" + string.Join(",", run.Registration.UdpReplies.Keys.ToArray()) + "; ProbesUpdated=" + applied);
             // With no probe changed there is nothing to revise, so an existing summary keeps its
             // level and text.
             if (applied == 0)
