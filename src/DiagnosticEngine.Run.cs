@@ -367,7 +367,6 @@ namespace PrilaVia
             // The known folders are probed only when no strict registry entry exists, so registry
             // results take precedence.
             if (installed.Count == 0) installed.AddRange(FindKnownUninstallers());
-            List<MilelixInstallationInfo> unresolved = new List<MilelixInstallationInfo>();
             // Unlike the update plan, this plan does not filter by product name, because the
             // manual reinstall plan acts on every strict or known-path install.
             foreach (MilelixInstallationInfo item in installed)
@@ -375,9 +374,8 @@ namespace PrilaVia
                 if (MilelixDeskUpdater.CanBuildSafeUninstallCommand(item))
                     plan.OldInstallations.Add(item);
                 else
-                    unresolved.Add(item);
+                    plan.UnresolvedInstallations.Add(item);
             }
-            plan.UnresolvedInstallations.AddRange(unresolved);
             string[] versions = installed.Select((item) => item.DisplayVersion).Where((value) => !string.IsNullOrWhiteSpace(value)).Distinct().ToArray();
             // With no readable version, the plan shows "نامشخص" instead of an empty string.
             plan.DetectedVersion = versions.Length == 0 ? "نامشخص" : string.Join("، ", versions);
