@@ -227,7 +227,7 @@ internal sealed partial class DiagnosticEngine
 
     // Every log file in the folder a person's application essentially uses, together
     // with the files the service wrote. Descends into subfolders too, because a
-    // rolled day of logs in whichever folder.
+    // rolled day of logs may sit in a subfolder of either.
     internal static List<FileInfo> AllLogFiles(string userFolder)
     {
         var found = new List<FileInfo>();
@@ -241,11 +241,8 @@ internal sealed partial class DiagnosticEngine
                 found.AddRange(new DirectoryInfo(folder).GetFiles("*", SearchOption.AllDirectories)
                     .Where(f => !MilelixCrashRecords.IsRecord(f))
 
-                    // Whoever wrote the first name kept it. A reading does not find every trace: a network drive that
-                    // has gone away keeps what it last reported, and the next reconnection takes the new size, so a file
-                    // whose stored size is still the old one was still being written when it was listed. What the reports
-                    // actually needed from those stale entries was twelve folder listings, and the scan's eighty-five
-                    // seconds went on nothing else.
+                    // A listing's sizes can be stale (a file still being written, a network drive that has gone
+                    // away), so each file is read again as it is now; one that is gone or empty is left out.
                     .Select(LiveInfo).Where(f => f != null && f.Length > 0));
             }
             catch (Exception) { }
