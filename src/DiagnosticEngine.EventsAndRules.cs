@@ -275,7 +275,7 @@ namespace PrilaVia
                     // same event logged twice and is skipped for every rule, not only the failing
                     // one.
                     if (echo.HasValue && (echo.Value - unresolvedHandshakeFailure.Value).Duration() <= EchoWindow)
-                        continue; // error-level ASP beside [register]/[health]; count once
+                        continue; // an error-level echo of the pending failure; count once
                 }
 
                 DateTime? lineTime = null;

@@ -21,7 +21,7 @@ namespace PrilaVia
     }
 
     /// <summary>
-    /// Facts the Check page gathers — and the pure rules that turn them into
+    /// Facts the scan gathers — and the pure rules that turn them into
     /// findings. The rules take the gathered facts as inputs, so they can be
     /// tested without the network.
     /// </summary>
