@@ -102,7 +102,7 @@ namespace PrilaVia {
                 sb.AppendLine("برای خطا یا تأخیر شبکه، " + MilelixButtonNumbers.Ref(MilelixButtonId.Run) + " را هم اجرا کنید.");
             }
             sb.AppendLine("هر بار یک تنظیم را عوض کنید و یک دقیقه آزمایش کنید؛ طرف مقابل بررسی نشده و سرعت مربوط به سایت درسان است. تنظیمات شما خودکار عوض نمی‌شود.");
-            sb.AppendLine("نسخهٔ عیب‌یاب: 3.5.6");
+            sb.AppendLine("نسخهٔ عیب‌یاب: " + DiagnosticEngine.CurrentVersion);
             return sb.ToString();
         }
 

@@ -29,7 +29,7 @@ namespace PrilaVia {
             };
 
         internal MilelixAutoCodecDialog() {
-            Text = "بررسی خودکار کدک و اینترنت — 3.5.6";
+            Text = "بررسی خودکار کدک و اینترنت — " + DiagnosticEngine.CurrentVersion;
             Font = MilelixTheme.UiFont(9.5f);
             BackColor = MilelixDialogs.Background;
             ForeColor = MilelixDialogs.Ink;

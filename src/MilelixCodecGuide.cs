@@ -133,7 +133,7 @@ internal sealed class MilelixCodecGuideDialog : Form
 
     internal MilelixCodecGuideDialog()
     {
-        Text = "راهنمای کدک و شتاب‌دهی سخت‌افزاری — 3.5.6";
+        Text = "راهنمای کدک و شتاب‌دهی سخت‌افزاری — " + DiagnosticEngine.CurrentVersion;
         Font = MilelixTheme.UiFont(9.5f, FontStyle.Regular);
         BackColor = MilelixDialogs.Background;
         ForeColor = MilelixDialogs.Ink;

@@ -138,7 +138,7 @@ namespace PrilaVia {
             // installations the fact reads "not installed".
             model.Facts.Add(new DialogFact("نسخه فعلی", string.IsNullOrWhiteSpace(oldVersions) ? "نصب نیست" : oldVersions, !string.IsNullOrWhiteSpace(oldVersions)));
             model.Facts.Add(new DialogFact("سیستم", plan.ArchitectureLabel, false));
-            model.Details = "Tool version: 3.5.6\r\nInstaller: " + plan.InstallerUrl + "\r\nMinimum version: " + plan.MinimumVersion + "\r\nConfig backup: " + System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MilelixDesk", "config") + "\r\n\r\n" + string.Join("\r\n", plan.OldInstallations.Select(i => i.DisplayText + "\r\n" + i.RegistrySource).ToArray());
+            model.Details = "Tool version: " + DiagnosticEngine.CurrentVersion + "\r\nInstaller: " + plan.InstallerUrl + "\r\nMinimum version: " + plan.MinimumVersion + "\r\nConfig backup: " + System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MilelixDesk", "config") + "\r\n\r\n" + string.Join("\r\n", plan.OldInstallations.Select(i => i.DisplayText + "\r\n" + i.RegistrySource).ToArray());
             // An identity reset reuses the reinstall layout but replaces title, button, summary
             // and notice, and appends the exact data folders that will be wiped for this account.
             if (plan.ResetRandomId) {

@@ -13,7 +13,7 @@ namespace PrilaVia {
    // Save can be called with the same value later.
    if(!MilelixNetworkSettings.PasswordMatches(enteredPassword))throw new UnauthorizedAccessException("رمز تنظیمات نادرست است.");
    password=enteredPassword;
-   Text="تنظیم آی\u200cپی\u200cها و پورت\u200cها — 3.5.6";Font=MilelixTheme.UiFont(9.5f,System.Drawing.FontStyle.Regular);BackColor=MilelixDialogs.Background;ForeColor=MilelixDialogs.Ink;AutoScaleDimensions=new System.Drawing.SizeF(96,96);AutoScaleMode=AutoScaleMode.Dpi;ClientSize=new System.Drawing.Size(820,780);MinimumSize=new System.Drawing.Size(360,300);StartPosition=FormStartPosition.CenterParent;ShowInTaskbar=false;RightToLeft=RightToLeft.Yes;RightToLeftLayout=false;
+   Text="تنظیم آی\u200cپی\u200cها و پورت\u200cها — "+DiagnosticEngine.CurrentVersion;Font=MilelixTheme.UiFont(9.5f,System.Drawing.FontStyle.Regular);BackColor=MilelixDialogs.Background;ForeColor=MilelixDialogs.Ink;AutoScaleDimensions=new System.Drawing.SizeF(96,96);AutoScaleMode=AutoScaleMode.Dpi;ClientSize=new System.Drawing.Size(820,780);MinimumSize=new System.Drawing.Size(360,300);StartPosition=FormStartPosition.CenterParent;ShowInTaskbar=false;RightToLeft=RightToLeft.Yes;RightToLeftLayout=false;
    var body=MilelixDialogs.Table(1);body.Padding=new Padding(24);body.RowCount=5;body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
    // Fixed row heights let the frame callback below compute the client height by summing them plus
    // the padding.

@@ -31,7 +31,7 @@ internal static class SupportMessage {
         // lines are formatted the same way.
         var persian = new Func<int, string>(FreshRepairPlanner.Persian);
         var b = new StringBuilder();
-        b.AppendLine("گزارش عیب\u200Cیاب درسان\u200Cدسک (نسخهٔ 3.5.6)");
+        b.AppendLine("گزارش عیب\u200Cیاب درسان\u200Cدسک (نسخهٔ " + DiagnosticEngine.CurrentVersion + ")");
         // Invariant culture keeps the timestamp in Gregorian yyyy-MM-dd form whatever the user's
         // culture is.
         b.AppendLine("زمان بررسی: " + run.StartedAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture));
