@@ -132,10 +132,10 @@ namespace PrilaVia {
             pair.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 62F));
             pair.RightToLeft = RightToLeft.Yes;
             string caption = MilelixDialogs.NormalizeText(fact.Caption), value = MilelixDialogs.NormalizeText(fact.Value);
-            Label left = new Label { Text = caption, Dock = DockStyle.Fill, ForeColor = MilelixDialogs.Muted, TextAlign = ContentAlignment.MiddleLeft, UseCompatibleTextRendering = true, UseMnemonic = false, Margin = Padding.Empty };
-            Label right = new Label { Text = value, Dock = DockStyle.Fill, ForeColor = MilelixDialogs.Ink, TextAlign = ContentAlignment.MiddleLeft, UseCompatibleTextRendering = true, UseMnemonic = false, Margin = Padding.Empty, RightToLeft = fact.LeftToRight ? RightToLeft.No : RightToLeft.Yes };
-            pair.Controls.Add(left, 0, 0);
-            pair.Controls.Add(right, 1, 0);
+            Label captionLabel = new Label { Text = caption, Dock = DockStyle.Fill, ForeColor = MilelixDialogs.Muted, TextAlign = ContentAlignment.MiddleLeft, UseCompatibleTextRendering = true, UseMnemonic = false, Margin = Padding.Empty };
+            Label valueLabel = new Label { Text = value, Dock = DockStyle.Fill, ForeColor = MilelixDialogs.Ink, TextAlign = ContentAlignment.MiddleLeft, UseCompatibleTextRendering = true, UseMnemonic = false, Margin = Padding.Empty, RightToLeft = fact.LeftToRight ? RightToLeft.No : RightToLeft.Yes };
+            pair.Controls.Add(captionLabel, 0, 0);
+            pair.Controls.Add(valueLabel, 1, 0);
             AddRow(pair, (width, scale) => Math.Max(Measure(caption, Font, (int)(width * 0.38F) - 6), Measure(value, Font, (int)(width * 0.62F) - 6)) + 8F * scale);
         }
 
