@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace PrilaVia
 {
-    // What the codec probe found on this computer. CacheUtc is MinValue when the product's codec
-    // record has no time.
+    // What the codec probe found on this computer. CacheUtc stays MinValue when no codec record of
+    // the product was read.
     internal sealed class AutoCodecEvidence
     {
         internal readonly HashSet<string> Encode = new HashSet<string>();

@@ -18,7 +18,7 @@ namespace PrilaVia {
         }
 
         internal static string NormalizeText(string value) {
-            // Collapses CRLF, lone CR and LF all to CRLF: CRLF first becomes LF, stray CR is
+            // Brings CRLF and LF to CRLF and drops a lone CR: CRLF first becomes LF, stray CR is
             // dropped, then every LF is widened. Null gives an empty string. Example:
             // "a\r\nb\rc\n" becomes "a\r\nbc".
             return (value ?? "").Replace("\r\n", "\n").Replace("\r", "").Replace("\n", "\r\n").Trim();
@@ -99,7 +99,7 @@ namespace PrilaVia {
             // survives in that case.
             if (!string.IsNullOrEmpty(result.DataBackupFolder)) model.Notice = result.DataBackupVerified ? "فایل پشتیبان ذخیره شد. ممکن است رمزها را داشته باشد؛ آن را جای امن نگه دارید." : "ساخت فایل پشتیبان تأیید نشد.";
             // Appended with += so the report error keeps whatever notice is already set; with no
-            // notice it starts from null and reads as just the newline and error text.
+            // notice it starts from empty and reads as just the newline and error text.
             if (!string.IsNullOrWhiteSpace(reportError)) model.Notice += "\r\nگزارش اصلی به\u200Cروز نشد: " + reportError;
             return model;
         }
