@@ -86,12 +86,12 @@ namespace PrilaVia
 
         private static bool ConfirmMsiAbsent(MilelixInstallationInfo item, out string detail)
         {
-            uint all;
+            uint installedContext;
             // The SID "S-1-1-0" together with context 7 asks Windows Installer about every user
             // and every install context, not just the caller. Only index 0 is read, because one
             // hit is enough to show the product is still registered.
             uint enumerationCode = MsiEnumProductsExW(item.ProductCode, "S-1-1-0", 7u, 0u,
-                new System.Text.StringBuilder(39), out all, IntPtr.Zero, IntPtr.Zero);
+                new System.Text.StringBuilder(39), out installedContext, IntPtr.Zero, IntPtr.Zero);
             int state = MsiQueryProductStateW(item.ProductCode);
             detail = "EnumAllUsers=" + enumerationCode + "; CurrentState=" + state;
             return IsAbsentMsiState(enumerationCode, state);
