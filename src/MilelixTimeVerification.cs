@@ -56,14 +56,13 @@ namespace PrilaVia
         {
             bool csv = true;
             string args = Arguments(server, csv);
-            bool fallback = false;
             TimeVerificationResult result = null;
             for (int attempt = 1; attempt <= 2; attempt++)
             {
                 // Each run is given 25000 ms, as the second argument of the execute callback.
                 CommandResult command = execute(args, 25000);
                 result = Analyze(command);
-                result.Server = server; result.UsedFallback = fallback; result.Attempts = attempt;
+                result.Server = server; result.UsedFallback = false; result.Attempts = attempt;
                 if (log != null)
                     log("TimeVerification Attempt=" + attempt + "; Server=" + server + "; ResolvedAddress=" + (result.ResolvedAddress ?? "") + "; State=" + result.State + "; Samples=" + result.SampleCount + "; Rejected=" + result.RejectedSamples + "; TimeoutSamples=" + result.TimeoutSamples + "; MaxOffsetSeconds=" + (result.HasMeasuredPair ? result.MaximumOffset.ToString("R", System.Globalization.CultureInfo.InvariantCulture) : "unmeasured") + "; Format=" + result.Format + "; Exit=" + command.ExitCode + "; TimedOut=" + command.TimedOut);
                 if (result.State == TimeVerificationState.Verified || result.State == TimeVerificationState.AccessDenied) return result;
