@@ -205,19 +205,19 @@ namespace PrilaVia
             List<ServerEndpoint> defaults = DiagnosticEngine.CreateDefaultEndpoints();
             if (value.Endpoints.Count != defaults.Count || value.Resolvers.Length != 4)
                 throw new IOException("تعداد مقصدها یا DNSها معتبر نیست.");
-            MilelixNetworkOptions v = new MilelixNetworkOptions
+            MilelixNetworkOptions normalized = new MilelixNetworkOptions
             {
                 ExpectedDnsAddress = NormalizeIp(value.ExpectedDnsAddress),
                 Resolvers = value.Resolvers.Select(NormalizeIp).ToArray()
             };
-            if (v.Resolvers.Distinct().Count() != 4)
+            if (normalized.Resolvers.Distinct().Count() != 4)
                 throw new IOException("نشانی چهار DNS نباید تکراری باشد.");
             for (int i = 0; i < value.Endpoints.Count; i++)
             {
                 ServerEndpoint e = value.Endpoints[i];
                 if (e == null || e.Protocol != defaults[i].Protocol || e.ServerKind != defaults[i].ServerKind)
                     throw new IOException("نوع مقصد و پروتکل باید مطابق ردیف اصلی باشد.");
-                v.Endpoints.Add(new ServerEndpoint
+                normalized.Endpoints.Add(new ServerEndpoint
                 {
                     ServerKind = defaults[i].ServerKind,
                     Protocol = defaults[i].Protocol,
@@ -227,9 +227,9 @@ namespace PrilaVia
             }
             // The uniqueness key is protocol, address and port together, so the same IP and port
             // may appear once under each protocol.
-            if (v.Endpoints.Select(e => e.Protocol + "|" + e.Address + "|" + e.Port).Distinct().Count() != v.Endpoints.Count)
+            if (normalized.Endpoints.Select(e => e.Protocol + "|" + e.Address + "|" + e.Port).Distinct().Count() != normalized.Endpoints.Count)
                 throw new IOException("مقصد تکراری وجود دارد؛ ترکیب آی‌پی، پورت و پروتکل باید یکتا باشد.");
-            return v;
+            return normalized;
         }
 
 
