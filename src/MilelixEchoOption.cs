@@ -236,7 +236,7 @@ namespace PrilaVia
             int i = 0;
             // Names are numbered 01, 02, … so two locations of the same kind cannot collide;
             // overwrite is false, so an existing name throws.
-            foreach (AppConfigLocation file in files) { string name = (++i).ToString("00", CultureInfo.InvariantCulture) + "-" + (file.Service ? "service" : "user") + "-MilelixDesk2.toml"; File.Copy(file.Path, Path.Combine(folder, name), false); list.AppendLine(name + "\t" + file.Path); }
+            foreach (AppConfigLocation file in files) { string name = (++i).ToString("00", CultureInfo.InvariantCulture) + "-" + (file.Service ? "service" : "user") + "-" + MilelixAppConfig.FileName; File.Copy(file.Path, Path.Combine(folder, name), false); list.AppendLine(name + "\t" + file.Path); }
             // Files.txt maps each backup name to its original path, tab-separated.
             File.WriteAllText(Path.Combine(folder, "Files.txt"), list.ToString(), new UTF8Encoding(false));
             return folder;

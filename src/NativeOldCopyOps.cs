@@ -177,7 +177,7 @@ namespace PrilaVia {
                     // The numeric prefix keeps the file names of configs from different locations
                     // apart, for example 01-service-MilelixDesk2.toml and
                     // 02-user-MilelixDesk2.toml.
-                    var name = (++index).ToString("00", CultureInfo.InvariantCulture) + "-" + (item.Service ? "service" : "user") + "-MilelixDesk2.toml";
+                    var name = (++index).ToString("00", CultureInfo.InvariantCulture) + "-" + (item.Service ? "service" : "user") + "-" + MilelixAppConfig.FileName;
                     try { File.Copy(item.Path, Path.Combine(folder, name)); report.AppendLine("config: " + name + "\t" + item.Path); }
                     catch (Exception ex) { report.AppendLine("config not copied: " + item.Path + " " + ex.Message); }
                     foreach (var sideName in new[] { "MilelixDesk.toml", "MilelixDesk_local.toml" }) {
