@@ -27,7 +27,7 @@ namespace PrilaVia {
         public bool Administrator {
             get {
                 try {
-                    using (var item = WindowsIdentity.GetCurrent()) return new WindowsPrincipal(item).IsInRole(WindowsBuiltInRole.Administrator);
+                    using (var identity = WindowsIdentity.GetCurrent()) return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
                 } catch (Exception) { return false; }
             }
         }
@@ -260,11 +260,11 @@ namespace PrilaVia {
         }
         public int UninstallMsi(string productCode, string logFolder) {
             if (!UnifiedLeftovers.IsGuid(productCode)) throw new ArgumentException("product code");
-            var log = Path.Combine(logFolder, "uninstall-" + productCode.Trim('{', '}') + ".log");
-            using (var process = Process.Start(new ProcessStartInfo(NativeServerReach.System32("msiexec.exe"), "/x " + productCode + " /qn /norestart REBOOT=ReallySuppress /l*v \"" + log + "\"") { UseShellExecute = false, CreateNoWindow = true })) {
+            var logFile = Path.Combine(logFolder, "uninstall-" + productCode.Trim('{', '}') + ".log");
+            using (var process = Process.Start(new ProcessStartInfo(NativeServerReach.System32("msiexec.exe"), "/x " + productCode + " /qn /norestart REBOOT=ReallySuppress /l*v \"" + logFile + "\"") { UseShellExecute = false, CreateNoWindow = true })) {
                 // Returns -2 after five minutes, and msiexec may still be running at that point.
-                if (!process.WaitForExit(300000)) { this.log("MSI uninstall still running after 5 min"); return -2; }
-                this.log("MSI uninstall " + productCode + ": exit=" + process.ExitCode); return process.ExitCode;
+                if (!process.WaitForExit(300000)) { log("MSI uninstall still running after 5 min"); return -2; }
+                log("MSI uninstall " + productCode + ": exit=" + process.ExitCode); return process.ExitCode;
             }
         }
     }
