@@ -188,11 +188,11 @@ namespace PrilaVia
                 observed = ReadCopies(ops, key);
             }
             List<Copy> verified = observed.Where(c => c.Readable).ToList();
-            bool serviceCopy = verified.Any(c => c.Location.Service) && verified.Where(c => c.Location.Service).All(c => Off(c.Value));
+            bool serviceOff = verified.Any(c => c.Location.Service) && verified.Where(c => c.Location.Service).All(c => Off(c.Value));
             // Y copies count as settled here, but earlier returns mean a readable Y never reaches
             // this point; an empty readable set is never reported as fixed.
             bool allOff = verified.Count > 0 && verified.All(c => Off(c.Value) || On(c.Value));
-            if (serviceCopy && allOff) { outcome.State = ExtraState.Fixed; outcome.Message = FixedMessage + (backup == null ? "" : " (پشتیبان تنظیمات: " + backup + ")"); return outcome; }
+            if (serviceOff && allOff) { outcome.State = ExtraState.Fixed; outcome.Message = FixedMessage + (backup == null ? "" : " (پشتیبان تنظیمات: " + backup + ")"); return outcome; }
             outcome.State = ExtraState.Attention;
             outcome.Message = "خاموش کردن کاهش پژواک صدا تأیید نشد" + (detail.Count > 0 ? " (" + string.Join("؛ ", detail.ToArray()) + ")" : "") + "؛ در پنجرهٔ تماس درسان‌دسک دکمهٔ «کاهش پژواک» را خاموش کنید.";
             return outcome;
