@@ -113,11 +113,11 @@ namespace PrilaVia {
       // exited, and rethrown for live candidates.
       if(item.SessionId!=session)continue; // Another user's copy remains untouched.
       if(item.HasExited)continue;
-      var value=Snapshot(item);
-      if(!IsIdentifiedProduct(value.Path))throw new InvalidOperationException("هویت فایل درسان‌دسک در حال اجرا تأیید نشد؛ برنامه را دستی ببندید. مسیر: "+value.Path);
+      var snapshot=Snapshot(item);
+      if(!IsIdentifiedProduct(snapshot.Path))throw new InvalidOperationException("هویت فایل درسان‌دسک در حال اجرا تأیید نشد؛ برنامه را دستی ببندید. مسیر: "+snapshot.Path);
       // Checked again because the process can exit while it is being snapshotted and identified.
       if(item.HasExited)continue;
-      result.Add(value);log("Identified interactive MilelixDesk process; PID="+value.Id+"; session="+value.Session+"; startedUtcTicks="+value.StartedUtcTicks+"; path="+value.Path);
+      result.Add(snapshot);log("Identified interactive MilelixDesk process; PID="+snapshot.Id+"; session="+snapshot.Session+"; startedUtcTicks="+snapshot.StartedUtcTicks+"; path="+snapshot.Path);
      }
      catch(Win32Exception){if(candidate&&!HasExited(item))throw;}
      catch(InvalidOperationException){if(candidate&&!HasExited(item))throw;}
