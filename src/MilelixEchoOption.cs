@@ -215,7 +215,7 @@ namespace PrilaVia
         {
             // Falls back to the executable from the detected install state if lookup fails or
             // finds nothing.
-            try { string e = new NativeMilelixServiceSetup(delegate(string t) { }).FindExecutable(false); if (!string.IsNullOrEmpty(e)) return e; } catch (Exception) { }
+            try { string executable = new NativeMilelixServiceSetup(delegate(string t) { }).FindExecutable(false); if (!string.IsNullOrEmpty(executable)) return executable; } catch (Exception) { }
             return State == null ? null : State.Executable;
         }
         public List<AppConfigLocation> Locations() { return MilelixAppConfig.SystemLocations(); }
