@@ -188,11 +188,11 @@ namespace PrilaVia
                 observed = ReadCopies(ops, key);
             }
             List<Copy> verified = observed.Where(c => c.Readable).ToList();
-            bool serviceCopy = verified.Any(c => c.Location.Service) && verified.Where(c => c.Location.Service).All(c => Off(c.Value));
+            bool serviceOff = verified.Any(c => c.Location.Service) && verified.Where(c => c.Location.Service).All(c => Off(c.Value));
             // Y copies count as settled here, but earlier returns mean a readable Y never reaches
             // this point; an empty readable set is never reported as fixed.
             bool allOff = verified.Count > 0 && verified.All(c => Off(c.Value) || On(c.Value));
-            if (serviceCopy && allOff) { outcome.State = ExtraState.Fixed; outcome.Message = FixedMessage + (backup == null ? "" : " (پشتیبان تنظیمات: " + backup + ")"); return outcome; }
+            if (serviceOff && allOff) { outcome.State = ExtraState.Fixed; outcome.Message = FixedMessage + (backup == null ? "" : " (پشتیبان تنظیمات: " + backup + ")"); return outcome; }
             outcome.State = ExtraState.Attention;
             outcome.Message = "خاموش کردن کاهش پژواک صدا تأیید نشد" + (detail.Count > 0 ? " (" + string.Join("؛ ", detail.ToArray()) + ")" : "") + "؛ در پنجرهٔ تماس درسان‌دسک دکمهٔ «کاهش پژواک» را خاموش کنید.";
             return outcome;
@@ -215,7 +215,7 @@ namespace PrilaVia
         {
             // Falls back to the executable from the detected install state if lookup fails or
             // finds nothing.
-            try { string e = new NativeMilelixServiceSetup(delegate(string t) { }).FindExecutable(false); if (!string.IsNullOrEmpty(e)) return e; } catch (Exception) { }
+            try { string executable = new NativeMilelixServiceSetup(delegate(string t) { }).FindExecutable(false); if (!string.IsNullOrEmpty(executable)) return executable; } catch (Exception) { }
             return State == null ? null : State.Executable;
         }
         public List<AppConfigLocation> Locations() { return MilelixAppConfig.SystemLocations(); }
@@ -236,7 +236,7 @@ namespace PrilaVia
             int i = 0;
             // Names are numbered 01, 02, … so two locations of the same kind cannot collide;
             // overwrite is false, so an existing name throws.
-            foreach (AppConfigLocation file in files) { string name = (++i).ToString("00", CultureInfo.InvariantCulture) + "-" + (file.Service ? "service" : "user") + "-MilelixDesk2.toml"; File.Copy(file.Path, Path.Combine(folder, name), false); list.AppendLine(name + "\t" + file.Path); }
+            foreach (AppConfigLocation file in files) { string name = (++i).ToString("00", CultureInfo.InvariantCulture) + "-" + (file.Service ? "service" : "user") + "-" + MilelixAppConfig.FileName; File.Copy(file.Path, Path.Combine(folder, name), false); list.AppendLine(name + "\t" + file.Path); }
             // Files.txt maps each backup name to its original path, tab-separated.
             File.WriteAllText(Path.Combine(folder, "Files.txt"), list.ToString(), new UTF8Encoding(false));
             return folder;
