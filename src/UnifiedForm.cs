@@ -137,7 +137,7 @@ internal sealed class UnifiedForm : Form {
             SkipReason = ToolUpdateSkip,
             Busy = () => running || !Visible || !ContainsFocus || WindowState == FormWindowState.Minimized,
             Gone = () => IsDisposed || Disposing,
-            Ask = release => MilelixDialogs.Show(this, UnifiedToolUpdate.Question(release, "3.5.6"))
+            Ask = release => MilelixDialogs.Show(this, UnifiedToolUpdate.Question(release, DiagnosticEngine.CurrentVersion))
                 == DialogResult.Yes,
             Download = release => ToolUpdater.Download(release, percent =>
                 SetProgress(percent, "دریافت نسخهٔ جدید عیب‌یاب...")),

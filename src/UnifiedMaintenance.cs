@@ -177,7 +177,7 @@ namespace PrilaVia
                 // Redirects are not followed, because the redirect answer itself already carries a
                 // Date header.
                 request.Method = "HEAD"; request.Timeout = timeoutMs; request.ReadWriteTimeout = timeoutMs; request.AllowAutoRedirect = false;
-                request.UserAgent = "Milelix-Unified/3.5.6";
+                request.UserAgent = "Milelix-Unified/" + DiagnosticEngine.CurrentVersion;
                 var sent = DateTime.UtcNow;
                 HttpWebResponse response;
                 // The server's answer is already in hand when its status is not a success.

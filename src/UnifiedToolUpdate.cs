@@ -85,7 +85,7 @@ namespace PrilaVia
             // Failed.
             try { release = await Task.Run(Check); }
             catch (Exception ex) { release = null; Log("Tool update: check failed: " + ex.Message); }
-            if (release == null) { Log("Tool update: no newer verified build (current 3.5.6)."); return Result.NoUpdate; }
+            if (release == null) { Log("Tool update: no newer verified build (current " + DiagnosticEngine.CurrentVersion + ")."); return Result.NoUpdate; }
             Log("Tool update: " + release.Version + " found (" + (release.FromCms ? "CMS link" : "release file") + "): " + release.Url);
 
             // a question over an unattended flow would block such a flow; ask only after the window is idle
