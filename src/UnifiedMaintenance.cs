@@ -224,7 +224,7 @@ namespace PrilaVia
             verification.SampleCount = 2;
             verification.MaximumOffset = offset;
             verification.SignedOffset = m.OffsetSeconds;
-            // A measured clock outside its tolerance is OutOfSync. That is distinct from
+            // A measured clock outside its tolerance is OffsetTooLarge. That is distinct from
             // NoResponse, which means nothing was measured at all.
             verification.State = Accurate(m) ? TimeVerificationState.Verified : TimeVerificationState.OffsetTooLarge;
             verification.CustomFinding = (Accurate(m) ? "ساعت دقیق است" : "ساعت " + Describe(m.OffsetSeconds))
