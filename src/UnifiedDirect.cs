@@ -25,7 +25,7 @@ namespace PrilaVia
         // Set when the toggle was set on purpose (checkbox or argument). A directly launched assembly carries
         // no toggle, and must never touch the app's saved setting.
         internal static bool Configured = false;
-        // A rung was run through the system path (fallback, or a gateway-less physical card).
+        // A connection gave up the bound card and went through the system path (a failed bind or a retry).
         internal static bool FellBack = false;
 
         /// <summary>
