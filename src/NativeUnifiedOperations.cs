@@ -55,7 +55,8 @@ namespace PrilaVia
 
         public MaintenanceResult ConfigureDns() { progress(8, "بررسی خودکار اتصال"); return UnifiedDns.Configure(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Report); }
         public MaintenanceResult PrepareClock() { progress(3, "بررسی ساعت ویندوز"); return UnifiedClock.Ensure(false); }
-        public void WaitRetry() { System.Threading.Thread.Sleep(800); }        public UnifiedVersionResponse Check(string version) {
+        public void WaitRetry() { System.Threading.Thread.Sleep(800); }
+        public UnifiedVersionResponse Check(string version) {
             // Check can run before Installed, so the detected state is cached in lastState.
             // Check64 and SiteLatest rely on the globals set here.
             progress(20, "بررسی نسخه از سرور درسان"); var s = lastState ?? Installed(); var executable = s.Executable;
