@@ -58,7 +58,7 @@ namespace PrilaVia
         public void WaitRetry() { System.Threading.Thread.Sleep(800); }
         public UnifiedVersionResponse Check(string version) {
             // Check can run before Installed, so the detected state is cached in lastState.
-            // Check64 and SiteLatest rely on the globals set here.
+            // SiteLatest and Install rely on the globals set here.
             progress(20, "بررسی نسخه از سرور درسان"); var s = lastState ?? Installed(); var executable = s.Executable;
             // The package architecture follows the installed executable when there is one,
             // otherwise Windows. The value is stored globally so SiteLatest and later plan
