@@ -177,7 +177,7 @@ namespace PrilaVia
                 // Redirects are not followed, because the redirect answer itself already carries a
                 // Date header.
                 request.Method = "HEAD"; request.Timeout = timeoutMs; request.ReadWriteTimeout = timeoutMs; request.AllowAutoRedirect = false;
-                request.UserAgent = "Milelix-Unified/3.5.6";
+                request.UserAgent = "Milelix-Unified/" + DiagnosticEngine.CurrentVersion;
                 var sent = DateTime.UtcNow;
                 HttpWebResponse response;
                 // The server's answer is already in hand when its status is not a success.
@@ -224,7 +224,7 @@ namespace PrilaVia
             verification.SampleCount = 2;
             verification.MaximumOffset = offset;
             verification.SignedOffset = m.OffsetSeconds;
-            // A measured clock outside its tolerance is OutOfSync. That is distinct from
+            // A measured clock outside its tolerance is OffsetTooLarge. That is distinct from
             // NoResponse, which means nothing was measured at all.
             verification.State = Accurate(m) ? TimeVerificationState.Verified : TimeVerificationState.OffsetTooLarge;
             verification.CustomFinding = (Accurate(m) ? "ساعت دقیق است" : "ساعت " + Describe(m.OffsetSeconds))
