@@ -174,7 +174,7 @@ namespace PrilaVia
             UseWaitCursor = true;
             worker.RunWorkerAsync(new DiagnosticRequest
             {
-                LogLookbackDays = 1,
+                LogLookbackDays = MilelixNetworkSettings.DefaultLogDays,
                 FreshLogBaseline = freshLogBaseline
             });
         }
@@ -183,7 +183,7 @@ namespace PrilaVia
         {
             // A missing or foreign argument falls back to a one-day lookback with no baseline,
             // which means a full scan.
-            DiagnosticRequest request = e.Argument as DiagnosticRequest ?? new DiagnosticRequest { LogLookbackDays = 1 };
+            DiagnosticRequest request = e.Argument as DiagnosticRequest ?? new DiagnosticRequest { LogLookbackDays = MilelixNetworkSettings.DefaultLogDays };
             DiagnosticEngine engine = new DiagnosticEngine(request.LogLookbackDays, request.FreshLogBaseline);
             // A snapshot is taken so the background engine does not enumerate the list while the
             // UI thread changes it.
