@@ -112,8 +112,8 @@ namespace PrilaVia {
             finally { updateInProgress = false; SetUpdateUiEnabled(true); }
         }
         async void OpenSelectedAction(object sender, EventArgs e) {
-            // The double-click does nothing unless the selected-action button is usable and a row
-            // is selected.
+            // The click does nothing unless the selected-action button is usable and a row is
+            // selected.
             if (!CanUseDependentAction(MilelixButtonId.SelectedAction) || resultsGrid.SelectedRows.Count == 0) return;
             var item = resultsGrid.SelectedRows[0].Tag as DiagnosticResult;
             // A row with no result attached, or a result that offers no action, is ignored.
