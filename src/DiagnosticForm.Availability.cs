@@ -258,7 +258,7 @@ namespace PrilaVia
 
         }
 
-        // ---- batch orchestration helpers (logic extracted from nested lambdas) ----
+        // ---- batch orchestration helpers ----
         private static bool IsAutomatic(FreshRepairOffer o) { return o.Automatic; }
         /// <summary>
         /// A manual offer is one that needs administrator rights, whatever its label.
