@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 namespace PrilaVia
 {
-    /// <summary>The DNS diagnosis and repair dialog (3.5.6).
+    /// <summary>The DNS diagnosis and repair dialog.
     ///
     /// <para>The text shows the scan's findings so that the user can select and
     /// copy them for the helpdesk. The dialog itself changes nothing: it only
