@@ -12,7 +12,7 @@ namespace PrilaVia
 {
     internal sealed partial class DiagnosticForm : Form
     {
-        private static readonly Color BrandGreen = MilelixTheme.Accent;
+        private static readonly Color AccentColor = MilelixTheme.Accent;
         private static readonly Color PageBackground = MilelixTheme.Page;
         private static readonly Color TextColor = MilelixTheme.Ink;
         private static readonly Color MutedColor = MilelixTheme.Muted;

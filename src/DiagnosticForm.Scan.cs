@@ -87,7 +87,7 @@ namespace PrilaVia
                 UseVisualStyleBackColor = false,
                 UseMnemonic = false,
                 AutoEllipsis = false,
-                BackColor = primary ? BrandGreen : Color.White,
+                BackColor = primary ? AccentColor : Color.White,
                 ForeColor = primary ? Color.White : TextColor,
                 Cursor = System.Windows.Forms.Cursors.Hand,
                 Enabled = primary,
@@ -333,7 +333,7 @@ namespace PrilaVia
             switch (level)
             {
                 case DiagnosticLevel.Ok:
-                    return BrandGreen;
+                    return AccentColor;
                 case DiagnosticLevel.Warning:
                     return Color.FromArgb(218, 151, 18);
                 case DiagnosticLevel.Error:

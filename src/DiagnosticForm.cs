@@ -140,7 +140,7 @@ namespace PrilaVia {
         UseVisualStyleBackColor = false,
         UseMnemonic = false,
         BackColor = PageBackground,
-        ForeColor = BrandGreen,
+        ForeColor = AccentColor,
         Font = MilelixTheme.UiFont(9F, FontStyle.Bold),
         Cursor = Cursors.Hand,
         Margin = new Padding(0, 3, 0, 3),
@@ -467,21 +467,21 @@ namespace PrilaVia {
     }
 
     /// <summary>
-    /// Builds the green header strip: title and subtitle stacked on the left, and the version label
+    /// Builds the accent header strip: title and subtitle stacked on the left, and the version label
     /// spanning both rows on the right.
     /// </summary>
     Panel BuildHeader() {
       var header = new Panel {
         Dock = DockStyle.Top,
         Height = 68,
-        BackColor = BrandGreen,
+        BackColor = AccentColor,
         Padding = new Padding(18, 7, 18, 7),
       };
       var grid = new TableLayoutPanel {
         Dock = DockStyle.Fill,
         ColumnCount = 2,
         RowCount = 2,
-        BackColor = BrandGreen,
+        BackColor = AccentColor,
         Margin = Padding.Empty,
         RightToLeft = RightToLeft.Yes,
       };
