@@ -23,7 +23,7 @@ namespace PrilaVia
                 .Select(c => (char)(0x06F0 + c - '0')).ToArray());
         }
 
-        // Number and plain name for lists, grids, reports and the progress line.
+        // Number and plain name, as a numbered button shows them; Bind uses it with an empty name.
         internal static string Caption(int number, string text)
         {
             string persian = new string(number.ToString(CultureInfo.InvariantCulture)
