@@ -12,7 +12,7 @@ namespace PrilaVia
 {
     internal sealed partial class DiagnosticForm : Form
     {
-        private static readonly Color BrandGreen = MilelixTheme.Accent;
+        private static readonly Color AccentColor = MilelixTheme.Accent;
         private static readonly Color PageBackground = MilelixTheme.Page;
         private static readonly Color TextColor = MilelixTheme.Ink;
         private static readonly Color MutedColor = MilelixTheme.Muted;
@@ -258,7 +258,7 @@ namespace PrilaVia
 
         }
 
-        // ---- batch orchestration helpers (logic extracted from nested lambdas) ----
+        // ---- batch orchestration helpers ----
         private static bool IsAutomatic(FreshRepairOffer o) { return o.Automatic; }
         /// <summary>
         /// A manual offer is one that needs administrator rights, whatever its label.
